@@ -1,0 +1,3 @@
+namespace AionDPS.Ui;
+
+public sealed record CharacterSkillRow(string Name, int Level, string BonusDisplay);
