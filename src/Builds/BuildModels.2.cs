@@ -2,9 +2,6 @@ using System.Collections.Generic;
 
 namespace AionDPS.Builds;
 
-/// <summary>Resultado uniforme para exibir se os dados vieram da rede ou do cache local.</summary>
-public sealed record ProviderResult<T>(T Data, bool FromCache, string SourceStatus);
-
 /// <summary>
 /// BoardCount is 0 or 1 as produced by Parse.
 /// </summary>

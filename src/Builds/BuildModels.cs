@@ -3,6 +3,17 @@ using System.Collections.Generic;
 
 namespace AionDPS.Builds;
 
+/// <summary>One build of a listing page, without its variants.</summary>
+public sealed record BuildSummary(
+    string Id,
+    string Name,
+    string Cls,
+    string Region,
+    string[] Tags,
+    string Author,
+    int Likes,
+    long Updated);
+
 /// <summary>One page of build summaries.</summary>
 public sealed record BuildListResponse(
     int Total,

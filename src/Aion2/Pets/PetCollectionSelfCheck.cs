@@ -59,9 +59,9 @@ public static class PetCollectionSelfCheck
         // The switch applies only when the trusted player id matches the one in the frame. The
         // next check replays the same bytes under another id and expects no change.
         var switched = decoder.Accept(new(now.AddSeconds(2), 0x0B90, OpcodeFamily.Unknown,
-            switchBytes, false), trustedPlayerId: 12689) && decoder.State.ActivePetId == 1111;
+            switchBytes, false), localPlayerId: 12689) && decoder.State.ActivePetId == 1111;
         var otherPlayerIgnored = !decoder.Accept(new(now.AddSeconds(3), 0x0B90,
-            OpcodeFamily.Unknown, switchBytes, false), trustedPlayerId: 99999) && decoder.State.ActivePetId == 1111;
+            OpcodeFamily.Unknown, switchBytes, false), localPlayerId: 99999) && decoder.State.ActivePetId == 1111;
         var presetBytes = Convert.FromHexString("90E2000006020000");
         var presetSelected = decoder.Accept(new(now.AddSeconds(4), 0x90E2, OpcodeFamily.Unknown,
             presetBytes, false)) && decoder.State.ActiveInsightPreset == 2;
@@ -183,11 +183,11 @@ public static class PetCollectionSelfCheck
             "1A3796A5010000CE5A55C7A4E3894700F030463E99");
         var noHeading = Convert.FromHexString("0238D423000250C3009A00D423BD599A439E550100");
         var radarAccepted = radar.Accept(new(fixTime, 0x2A38,
-            OpcodeFamily.Unknown, localFix, false), trustedPlayerId: 4564)
+            OpcodeFamily.Unknown, localFix, false), localPlayerId: 4564)
             && radar.Accept(new(fixTime, 0x1A37, OpcodeFamily.Unknown,
-                monsterFix, false), trustedPlayerId: 4564)
+                monsterFix, false), localPlayerId: 4564)
             && radar.Accept(new(fixTime, 0x0238, OpcodeFamily.Unknown,
-                noHeading, false), trustedPlayerId: 4564);
+                noHeading, false), localPlayerId: 4564);
         // The resolver maps entity 21142 to source 2100179, which the catalogue must tie to pet
         // 1210. Other entities resolve to null.
         var radarSnapshot = radar.Snapshot(fixTime, entity => entity == 21142 ? 2100179 : null);
@@ -220,16 +220,16 @@ public static class PetCollectionSelfCheck
         var walkLocal = BuildRadarPosition(10808, 4564, 100, 100, true);
         var walkMonster = BuildRadarPosition(6711, 21142, 249, 100, false);
         var walkAccepted = walking.Accept(new(walkTime, 0x2A38, OpcodeFamily.Unknown,
-            walkLocal, false), trustedPlayerId: 4564)
+            walkLocal, false), localPlayerId: 4564)
             && walking.Accept(new(walkTime, 0x1A37, OpcodeFamily.Unknown,
-                walkMonster, false), trustedPlayerId: 4564);
+                walkMonster, false), localPlayerId: 4564);
         var walkingPrediction = walkAccepted
             && walking.Snapshot(walkTime, entity => entity == 21142 ? 2100179 : null).Monsters.Count == 1;
 
         // The monster moves from 149 to 151 units from the player at (100, 100), just past the 150
         // the summary line calls radius150, so it must vanish.
         walking.Accept(new(walkTime.AddSeconds(1), 0x1A37, OpcodeFamily.Unknown,
-            BuildRadarPosition(6711, 21142, 251, 100, false), false), trustedPlayerId: 4564);
+            BuildRadarPosition(6711, 21142, 251, 100, false), false), localPlayerId: 4564);
         var pausedSnapshot = walking.Snapshot(walkTime.AddSeconds(1), entity => entity == 21142 ? 2100179 : null);
         var headingExpires = walkingPrediction && pausedSnapshot.Monsters.Count == 0;
 
@@ -240,9 +240,9 @@ public static class PetCollectionSelfCheck
         // It must still be listed.
         var stationaryMonster = BuildRadarPosition(6711, 21142, 110, 100, false);
         var stationaryAccepted = stationary.Accept(new(stationaryTime, 0x2A38,
-            OpcodeFamily.Unknown, stationaryLocal, false), trustedPlayerId: 4564)
+            OpcodeFamily.Unknown, stationaryLocal, false), localPlayerId: 4564)
             && stationary.Accept(new(stationaryTime.AddSeconds(6), 0x1A37, OpcodeFamily.Unknown,
-                stationaryMonster, false), trustedPlayerId: 4564);
+                stationaryMonster, false), localPlayerId: 4564);
         var headingFallback = stationaryAccepted
             && stationary.Snapshot(stationaryTime.AddSeconds(6),
                 entity => entity == 21142 ? 2100179 : null).Monsters.Count == 1;

@@ -1,0 +1,7 @@
+namespace AionDPS.Aion2.Protocol;
+
+/// <summary>The group an opcode belongs to in the protocol table.</summary>
+public enum OpcodeFamily
+{
+    Unknown,
+}
