@@ -30,7 +30,10 @@ public static class Aion2CharacterStore
         }
     }
 
-    /// <summary>Writes the directory's local character with its equipment, skills and boards.</summary>
+    /// <summary>
+    /// Writes the directory's local character with its equipment, skills and boards. A failed
+    /// write is skipped, as in the other stores; the next change writes again.
+    /// </summary>
     public static void Save(string path, Aion2EntityDirectory directory)
     {
         if (directory.LocalCharacter is not { } character) return;
@@ -45,8 +48,14 @@ public static class Aion2CharacterStore
             [.. directory.LocalEquipment.Select(item => new Aion2SavedCharacter.SavedItem(item.SlotIndex, item.ItemId, item.Enchant))],
             [.. directory.LocalSkills.Select(skill => new Aion2SavedCharacter.SavedSkill(skill.SkillId, skill.Level))],
             [.. directory.LocalDaevanion.Select(board => new Aion2SavedCharacter.SavedBoard(board.BoardId, board.NodeIds))]);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, JsonSerializer.Serialize(saved, Options));
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, JsonSerializer.Serialize(saved, Options));
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+        }
     }
 }
 
