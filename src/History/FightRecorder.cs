@@ -164,13 +164,13 @@ public sealed class FightRecorder
             Kind: trainingTarget ? "training" : "pve",
             TotalDamage: segment.Hits.Sum(h => h.Amount),
             ParticipantCount: participants.Count,
-            PlayerName: participants.FirstOrDefault(p => p.IsSelf)?.Name,
+            SelfName: participants.FirstOrDefault(p => p.IsSelf)?.Name,
             InstanceName: trainingTarget ? null : context.InstanceOf(segment.TargetId),
             ContentType: trainingTarget ? null : context.ContentTypeOf(segment.TargetId),
-            DefeatedBy: trainingTarget ? null : "kill",
+            Outcome: trainingTarget ? null : "kill",
             PvpKind: null,
-            Deaths: participants.Sum(p => p.Deaths),
-            Spiritstones: participants.Sum(p => p.Spiritstones));
+            TotalDeaths: participants.Sum(p => p.Deaths),
+            TotalSpiritstones: participants.Sum(p => p.Spiritstones));
 
         // Consommables posés pendant le combat : on élargit la fenêtre du résumé de quelques secondes
         // pour capter ceux posés dans le sillage de la dernière attaque (ex. pierre de résurrection).
@@ -290,13 +290,13 @@ public sealed class FightRecorder
             Kind: "pvp",
             TotalDamage: pvpHits.Sum(e => e.Amount),
             ParticipantCount: participants.Count,
-            PlayerName: participants.FirstOrDefault(p => p.IsSelf)?.Name,
+            SelfName: participants.FirstOrDefault(p => p.IsSelf)?.Name,
             InstanceName: null,
             ContentType: "pvp",
-            DefeatedBy: null,
+            Outcome: null,
             PvpKind: context.PvpKind,
-            Deaths: participants.Sum(p => p.Deaths),
-            Spiritstones: participants.Sum(p => p.Spiritstones));
+            TotalDeaths: participants.Sum(p => p.Deaths),
+            TotalSpiritstones: participants.Sum(p => p.Spiritstones));
 
         var summaryConsumables = allConsumables
             .Where(e => e.Timestamp >= segment.Start && e.Timestamp <= segment.End.Add(AionDPS.Combat.Deaths.BlowWindow))

@@ -31,6 +31,9 @@ public sealed record FightSummary(
     // Spiritstones earned in this fight. 0 for older rows.
     int TotalSpiritstones = 0)
 {
+    /// <summary>Classes of the fight's participants, filled in when the fight is read back from the history.</summary>
+    public IReadOnlyList<string> PlayerClasses { get; init; } = [];
+
     public TimeSpan Duration => EndedAt - StartedAt;
 
     /// <summary>
