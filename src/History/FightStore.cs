@@ -86,7 +86,7 @@ public sealed class FightStore : IDisposable
         using var command = Command($"SELECT id, {SummaryColumns}, detail FROM fights WHERE id = $id", ("$id", id));
         using var reader = command.ExecuteReader();
         if (!reader.Read()) return null;
-        var stored = JsonSerializer.Deserialize<StoredDetail>(reader.GetString(18))!;
+        var stored = JsonSerializer.Deserialize<StoredDetail>(reader.GetString(17))!;
         return new FightDetail(ReadSummary(reader), stored.Participants, stored.Events, stored.Names, stored.Consumables);
     }
 
