@@ -4,4 +4,15 @@ namespace AionDPS.Aion2.Protocol;
 public enum OpcodeFamily
 {
     Unknown,
+    Session,
+    Compressed,
+    Combat,
+    Entity,
+    Character,
+    Inventory,
+    Content,
+    Group,
+    Map,
+    Movement,
+    Pet,
 }
