@@ -9,7 +9,7 @@ public static class CaptureAdapters
     private static readonly string[] VpnMarks = ["vpn", "tap-", "tun", "wireguard", "wintun", "exitlag", "openvpn"];
     private static readonly string[] VirtualMarks = ["virtual", "vmware", "hyper-v", "vethernet", "loopback", "docker", "veth"];
 
-    /// <summary>Devices with an IPv4 address; a real adapter with a gateway is recommended.</summary>
+    /// <summary>Devices with an IPv4 address, loopback included; a real adapter with a gateway is recommended.</summary>
     public static IReadOnlyList<CaptureAdapter> List() => LibPcapLiveDeviceList.New()
         .Where(device => Ipv4Of(device) is not null)
         .Select(device =>
@@ -37,7 +37,9 @@ public static class CaptureAdapters
         })
         .ToList();
 
+    /// <summary>Npcap's loopback adapter lists no address; it carries 127.0.0.1, where local relays run.</summary>
     private static string? Ipv4Of(LibPcapLiveDevice device) => device.Addresses
         .Select(address => address.Addr?.ipAddress)
-        .FirstOrDefault(address => address?.AddressFamily == AddressFamily.InterNetwork)?.ToString();
+        .FirstOrDefault(address => address?.AddressFamily == AddressFamily.InterNetwork)?.ToString()
+        ?? (device.Loopback ? "127.0.0.1" : null);
 }
