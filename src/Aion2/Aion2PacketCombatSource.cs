@@ -70,10 +70,7 @@ public sealed class Aion2PacketCombatSource : ICombatSource
         try
         {
             if (_packetLogPath is not null)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_packetLogPath))!);
                 _packetLog = new StreamWriter(_packetLogPath, append: true);
-            }
             foreach (var device in CaptureAdapters.Select(_adapterId))
             {
                 try
