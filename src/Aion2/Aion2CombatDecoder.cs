@@ -11,30 +11,17 @@ namespace AionDPS.Aion2;
 /// varints, text as a varint byte count and UTF-8, lists as a varint count and their items. A
 /// message that ends before its last field is dropped whole.
 /// </summary>
-internal sealed class Aion2CombatDecoder(Aion2EntityDirectory directory)
+internal sealed class Aion2CombatDecoder(Aion2EntityDirectory directory, Aion2Protocol protocol)
 {
-    /// <summary>Opcodes of the messages this decoder reads, by message name.</summary>
-    internal static readonly IReadOnlyDictionary<string, int> Opcodes = new Dictionary<string, int>
-    {
-        ["LocalCharacter"] = 0x0133,
-        ["PlayerSpawn"] = 0x0437,
-        ["NpcSpawn"] = 0x0537,
-        ["SummonSpawn"] = 0x0637,
-        ["Damage"] = 0x0438,
-        ["Heal"] = 0x0538,
-        ["Avoid"] = 0x0638,
-        ["HitPoints"] = 0x0738,
-        ["Consumable"] = 0x0838,
-        ["WorldRaidBossFieldKill"] = 0x2438,
-        ["ConfirmBattleInfo"] = 0x2359,
-        ["Equipment"] = 0x0156,
-        ["Skills"] = 0x0157,
-        ["DaevanionBoards"] = 0x0158,
-        ["InspectedProfile"] = 0x0159,
-        ["CombatStats"] = 0x015A,
-    };
+    /// <summary>The messages this decoder reads, by their names in the protocol table.</summary>
+    private static readonly string[] MessageNames =
+    [
+        "LocalCharacter", "PlayerSpawn", "NpcSpawn", "SummonSpawn", "Damage", "Heal", "Avoid", "HitPoints",
+        "Consumable", "RaidBossKill", "GroupRoom", "Equipment", "Skills", "DaevanionBoards", "InspectedProfile",
+        "CombatStats",
+    ];
 
-    private static readonly Dictionary<int, string> Messages = Opcodes.ToDictionary(entry => entry.Value, entry => entry.Key);
+    private readonly Dictionary<int, string> _messages = MessageNames.ToDictionary(protocol.OpcodeOf);
 
     private readonly object _gate = new();
     private List<DamageEvent> _damage = new();
@@ -45,7 +32,7 @@ internal sealed class Aion2CombatDecoder(Aion2EntityDirectory directory)
     /// <summary>Decodes one frame; messages it does not read are left alone.</summary>
     public void Accept(Aion2ObservedFrame frame)
     {
-        if (!Messages.TryGetValue(frame.Opcode, out var message) || frame.Data.Length < 2) return;
+        if (!_messages.TryGetValue(frame.Opcode, out var message) || frame.Data.Length < 2) return;
         var at = frame.Timestamp.ToLocalTime();
         var reader = new FrameReader(frame.Data.AsSpan(2));
         switch (message)
@@ -89,11 +76,11 @@ internal sealed class Aion2CombatDecoder(Aion2EntityDirectory directory)
                 if (reader.Ok) Add(_consumables, new ConsumableEvent(at, actor, consumer, consumableSkill,
                     SkillName(consumableSkill) ?? "", (consumableFlags & 1) != 0));
                 break;
-            case "WorldRaidBossFieldKill":
+            case "RaidBossKill":
                 var (victim, killer) = (reader.Int(), reader.Int());
                 if (reader.Ok) Add(_kills, new KillEvent(at, killer > 0 ? killer : null, victim, directory.IsKnownPlayer(victim)));
                 break;
-            case "ConfirmBattleInfo":
+            case "GroupRoom":
                 var room = ReadGroupRoom(ref reader, at);
                 if (reader.Ok) directory.LearnGroupRoom(room);
                 break;

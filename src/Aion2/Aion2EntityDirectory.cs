@@ -181,7 +181,7 @@ public sealed class Aion2EntityDirectory(string? localName = null) : IEntityDire
             _localEquipment = LocalCharacter.Equipment;
             _localSkills = [.. saved.Skills.Select(skill => new Aion2LearnedSkill(skill.SkillId, skill.Level, skill.Level))];
             _localDaevanion = [.. saved.Daevanion.Select(board => new Aion2DaevanionBoard(board.BoardId, board.NodeIds))];
-            _localName ??= saved.Name;
+            _localName = saved.Name;
         }
     }
 

@@ -27,7 +27,7 @@ public sealed class Aion2PacketCombatSource : ICombatSource
     private readonly string _characterStorePath;
     private readonly string? _packetLogPath;
     private readonly int _compressedOpcode;
-    private readonly Aion2EntityDirectory _entities = new();
+    private readonly Aion2EntityDirectory _entities;
     private readonly Aion2CombatDecoder _decoder;
     private readonly AdaptiveGameFlowDetector _flows = new();
     private readonly Aion2TcpConnectionLocator? _locator = OperatingSystem.IsWindows() ? new() : null;
@@ -47,7 +47,18 @@ public sealed class Aion2PacketCombatSource : ICombatSource
         _characterStorePath = characterStorePath;
         _packetLogPath = packetLogPath;
         _compressedOpcode = protocol.OpcodeOf("Compressed");
-        _decoder = new Aion2CombatDecoder(_entities);
+        _entities = new Aion2EntityDirectory(characterName);
+        // The stored character stands in until the game confirms one, unless another name is configured.
+        if (Aion2CharacterStore.Load(_characterStorePath) is { } saved
+            && (string.IsNullOrWhiteSpace(_characterName) || saved.Name == _characterName))
+            _entities.RestoreCharacter(saved);
+        // Every confirmation, and every change of its gear, skills or boards, is stored and its name reported.
+        _entities.CharacterChanged += character =>
+        {
+            Aion2CharacterStore.Save(_characterStorePath, _entities);
+            LocalNameLearned?.Invoke(character.Name);
+        };
+        _decoder = new Aion2CombatDecoder(_entities, protocol);
     }
 
     public IEntityDirectory Entities => _entities;

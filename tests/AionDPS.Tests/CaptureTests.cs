@@ -9,6 +9,7 @@ using StandIn = GameStandIn.Program;
 
 namespace AionDPS.Tests;
 
+[Collection("Loopback capture")]
 public sealed class CaptureTests
 {
     private static readonly Aion2Protocol Protocol = Aion2Protocol.Load();

@@ -7,6 +7,7 @@ namespace AionDPS.Tests;
 
 public class DecodingTests
 {
+    internal static readonly Aion2Protocol Protocol = Aion2Protocol.Load();
     private static readonly DateTime At = new(2026, 5, 1, 20, 0, 0, DateTimeKind.Local);
 
     /// <summary>A message as the game sends it: opcode bytes, then varints (int, long) and texts.</summary>
@@ -14,7 +15,7 @@ public class DecodingTests
 
     internal static Aion2ObservedFrame Frame(string message, DateTime at, params object[] fields)
     {
-        var opcode = Aion2CombatDecoder.Opcodes[message];
+        var opcode = Protocol.OpcodeOf(message);
         var bytes = new List<byte> { (byte)(opcode >> 8), (byte)opcode };
         foreach (var field in fields)
         {
@@ -35,10 +36,10 @@ public class DecodingTests
         bytes.Add((byte)value);
     }
 
-    private static (Aion2EntityDirectory Directory, Aion2CombatDecoder Decoder) Decoder(string? localName = null)
+    internal static (Aion2EntityDirectory Directory, Aion2CombatDecoder Decoder) Decoder(string? localName = null)
     {
         var directory = new Aion2EntityDirectory(localName);
-        return (directory, new Aion2CombatDecoder(directory));
+        return (directory, new Aion2CombatDecoder(directory, Protocol));
     }
 
     [Fact]
@@ -62,8 +63,8 @@ public class DecodingTests
         var (_, decoder) = Decoder();
         decoder.Accept(Frame("PlayerSpawn", 8, "Bia", 29, 1001, ""));
         decoder.Accept(Frame("Avoid", 900, 8));
-        decoder.Accept(Frame("WorldRaidBossFieldKill", 900, 8));
-        decoder.Accept(Frame("WorldRaidBossFieldKill", 8, 0));
+        decoder.Accept(Frame("RaidBossKill", 900, 8));
+        decoder.Accept(Frame("RaidBossKill", 8, 0));
         decoder.Accept(Frame("Consumable", 8, 8, 161000010, 1));
 
         var batch = decoder.Drain();
@@ -141,7 +142,7 @@ public class DecodingTests
     {
         var (directory, decoder) = Decoder();
         decoder.Accept(Frame("LocalCharacter", 7, "Ana", 10, 45, 1001, 0, 0L, 0, 0));
-        decoder.Accept(Frame("ConfirmBattleInfo", 41, "Sala", 600100, 4, 2, 2,
+        decoder.Accept(Frame("GroupRoom", 41, "Sala", 600100, 4, 2, 2,
             0, 7, 1001, "Ana", 10, 45, 520, 88000L, 3,
             1, 8, 1002, "Bia", 33, 44, 510, 80000L, 4, 12L));
 
@@ -183,7 +184,7 @@ public class DecodingTests
             Frame("Damage", 7, 900, 0, 5400L, 0, 0, 0),
             Frame("PlayerSpawn", 8, "Bia", 29, 1001, ""),
             Frame("LocalCharacter", 7, "Ana", 6, 45, 1001, 520, 88000L, 22, 1, 1, 100123, 5),
-            Frame("ConfirmBattleInfo", 41, "Sala", 600100, 4, 2, 1, 1, 8, 1002, "Bia", 29, 44, 510, 80000L, 4, 12L),
+            Frame("GroupRoom", 41, "Sala", 600100, 4, 2, 1, 1, 8, 1002, "Bia", 29, 44, 510, 80000L, 4, 12L),
             Frame("HitPoints", 900, 300000L),
         ];
         foreach (var frame in frames)

@@ -16,8 +16,7 @@ public sealed class SessionFileTests : IDisposable
     [Fact]
     public void SessionIsSavedAndLoadedBackWithItsDirectory()
     {
-        var live = new Aion2EntityDirectory();
-        var decoder = new Aion2CombatDecoder(live);
+        var (live, decoder) = Decoder();
         decoder.Accept(Frame("LocalCharacter", 7, "Ana", 10, 45, 1001, 520, 88000L, 0, 0));
         decoder.Accept(Frame("PlayerSpawn", 8, "Bia", 33, 1002, "Guilda"));
         decoder.Accept(Frame("NpcSpawn", 900, 2000));
@@ -59,8 +58,7 @@ public sealed class SessionFileTests : IDisposable
     [Fact]
     public void CharacterStoreKeepsTheConfirmedCharacterForTheNextStart()
     {
-        var live = new Aion2EntityDirectory();
-        var decoder = new Aion2CombatDecoder(live);
+        var (live, decoder) = Decoder();
         decoder.Accept(Frame("LocalCharacter", 7, "Ana", 10, 45, 1001, 520, 88000L, 0, 1, 2, 100456, 7));
         decoder.Accept(Frame("Skills", 1, 11020000, 12, 10));
         decoder.Accept(Frame("DaevanionBoards", 1, 3, 2, 31, 32));
