@@ -33,10 +33,10 @@ public static class SkillBreakdown
     /// With no main impact, the raw events stand in for the hit count and the
     /// min/max values.
     /// </remarks>
-    public static List<SkillUsage> For( IReadOnlyList<DamageEvent> events, bool heals = false )
+    public static List<SkillUsage> For( IReadOnlyList<DamageEvent> events, bool isHeal = false )
     {
         // Events without a skill name are grouped into an auto-attack row.
-        return events.Where( e => e.IsHeal == heals )
+        return events.Where( e => e.IsHeal == isHeal )
             .ToList()
             .GroupBy( e => e.Skill ?? "(auto attack)" )
             .Select( g =>

@@ -322,14 +322,14 @@ public partial class MainWindow : Window
         var loc = LocalizationManager.Instance;
         var pct = result.Ratio.ToString("P1", CultureInfo.CurrentCulture);
         // A total above full health counts as a warning even when the verdict is Match.
-        var warn = result.OverFullHealth || result.Verdict != HpCheckVerdict.Match;
+        var warn = result.OverFullHealth || result.Verdict != HpCheckVerdict.Ok;
         HpCheckText.Text = result.OverFullHealth
             ? string.Format(loc["Main.HpCheck.OverFull"],
                 result.RunTotal.ToString("N0"), result.Highest.ToString("N0"))
             : result.Verdict switch
             {
-                HpCheckVerdict.Missing => string.Format(loc["Main.HpCheck.Missing"], pct, result.Lost.ToString("N0")),
-                HpCheckVerdict.Excess => string.Format(loc["Main.HpCheck.Excess"], pct, result.Lost.ToString("N0")),
+                HpCheckVerdict.Undercount => string.Format(loc["Main.HpCheck.Missing"], pct, result.Lost.ToString("N0")),
+                HpCheckVerdict.Overcount => string.Format(loc["Main.HpCheck.Excess"], pct, result.Lost.ToString("N0")),
                 _ => string.Format(loc["Main.HpCheck.Match"], pct, result.Lost.ToString("N0"))
             };
         HpCheckText.SetResourceReference(TextBlock.ForegroundProperty,

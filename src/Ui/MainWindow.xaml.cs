@@ -45,7 +45,7 @@ namespace AionDPS.Ui
         private PvpTargetOverlayWindow? _pvpTargetOverlay;
         private bool _pvpTargetOverlayDismissed;
 
-        private readonly InventoryStackTracker _resurrectionStoneInventory = new();
+        private readonly InventoryStackTracker _resurrectionStoneInventory = new(ResurrectionStoneItemIds);
         private readonly ResurrectionStoneCountReconciler _resurrectionStoneCount = new();
         private long? _lastKnownResurrectionStoneCount;
         private ResurrectionStoneOverlayWindow? _resurrectionStoneOverlay;
@@ -134,7 +134,7 @@ namespace AionDPS.Ui
         private bool _pvpOnly;
 
         private readonly AbyssPvpSession _abyssPvpSession = new();
-        private AbyssPvpSnapshot _abyssPvpSnapshot = AbyssPvpSnapshot.Empty;
+        private AbyssPvpSnapshot _abyssPvpSnapshot = AbyssPvpSnapshot.Inactive;
         private bool _abyssAutomaticModeEnabled;
         private bool _applyingAbyssAutomaticMode;
         private bool _abyssModeBeforePvp;

@@ -110,6 +110,9 @@ namespace AionDPS.Aion2.Research
             || ServerRawCounters.Count > 0
             || CharacterValues.Count > 0;
 
+        /// <summary>A new state with nothing observed; each read gives its own instance.</summary>
+        public static ContentCounterState Empty => new();
+
         /// <summary>
         /// Creates an independent snapshot so later parser observations and the UI
         /// consumer do not share mutable dictionaries.
@@ -195,6 +198,45 @@ namespace AionDPS.Aion2.Research
             MergeRawCounters(CharacterRawCounters, other.CharacterRawCounters, overwriteWithNewer: false);
             MergeRawCounters(ServerRawCounters, other.ServerRawCounters, overwriteWithNewer: false);
             MergeValues(CharacterValues, other.CharacterValues, overwriteWithNewer: false);
+        }
+
+        /// <summary>
+        /// Carries live decoder values onto a display state: every value other has overwrites this
+        /// one, and values other has not seen are kept. Raw counters merge with newer ones winning.
+        /// </summary>
+        public void ApplyKnownFrom(ContentCounterState other)
+        {
+            OdyleEntityId = other.OdyleEntityId ?? OdyleEntityId;
+            OdyleBase = other.OdyleBase ?? OdyleBase;
+            OdyleDynamic = other.OdyleDynamic ?? OdyleDynamic;
+            OdyleTotal = other.OdyleTotal ?? OdyleTotal;
+            OdyleObservedAtUtc = other.OdyleObservedAtUtc ?? OdyleObservedAtUtc;
+            Kinah = other.Kinah ?? Kinah;
+            AbyssPoints = other.AbyssPoints ?? AbyssPoints;
+            DailyKinahEarned = other.DailyKinahEarned ?? DailyKinahEarned;
+            DailyAbyssPointsEarned = other.DailyAbyssPointsEarned ?? DailyAbyssPointsEarned;
+            DailyAbyssPointsCap = other.DailyAbyssPointsCap ?? DailyAbyssPointsCap;
+            DailyDungeonEntriesRemaining = other.DailyDungeonEntriesRemaining ?? DailyDungeonEntriesRemaining;
+            NightmareAttemptsRemaining = other.NightmareAttemptsRemaining ?? NightmareAttemptsRemaining;
+            NightmareTickets = other.NightmareTickets ?? NightmareTickets;
+            ShugoFestivalKeys = other.ShugoFestivalKeys ?? ShugoFestivalKeys;
+            DimensionalInvasionKeys = other.DimensionalInvasionKeys ?? DimensionalInvasionKeys;
+            AscensionAttemptsRemaining = other.AscensionAttemptsRemaining ?? AscensionAttemptsRemaining;
+            AbyssTimeRemainingMilliseconds = other.AbyssTimeRemainingMilliseconds ?? AbyssTimeRemainingMilliseconds;
+            AbyssTimeObservedAtUtc = other.AbyssTimeObservedAtUtc ?? AbyssTimeObservedAtUtc;
+            AbyssActive = other.AbyssActive ?? AbyssActive;
+            CurrentMapId = other.CurrentMapId ?? CurrentMapId;
+            SupplyUrgentCompleted = other.SupplyUrgentCompleted ?? SupplyUrgentCompleted;
+            SupplyUrgentTotal = other.SupplyUrgentTotal ?? SupplyUrgentTotal;
+            SupplyUrgentTabId = other.SupplyUrgentTabId ?? SupplyUrgentTabId;
+            SupplyWeeklyCompleted = other.SupplyWeeklyCompleted ?? SupplyWeeklyCompleted;
+            SupplyWeeklyTotal = other.SupplyWeeklyTotal ?? SupplyWeeklyTotal;
+            SupplyWeeklyTabId = other.SupplyWeeklyTabId ?? SupplyWeeklyTabId;
+            ArenaSoloWins = other.ArenaSoloWins ?? ArenaSoloWins;
+            ArenaTeamWins = other.ArenaTeamWins ?? ArenaTeamWins;
+            MergeRawCounters(CharacterRawCounters, other.CharacterRawCounters, overwriteWithNewer: true);
+            MergeRawCounters(ServerRawCounters, other.ServerRawCounters, overwriteWithNewer: true);
+            MergeValues(CharacterValues, other.CharacterValues, overwriteWithNewer: true);
         }
 
         /// <summary>

@@ -219,6 +219,22 @@ public sealed partial class ContentCounterDecoder
         return true;
     }
 
+    /// <summary>
+    /// One entry in the snapshot format behind a lead byte of 0 or 1. The trailer is 5 bytes when
+    /// the lead byte is 1, otherwise 1; any other leftover length rejects the message.
+    /// </summary>
+    internal static bool TryReadCounterChange(ReadOnlySpan<byte> payload, out CounterReading counter)
+    {
+        int offset = 1;
+        if (payload.Length < 1 || payload[0] > 1 || !TryReadCounter(payload, ref offset, out counter)
+            || payload.Length - offset != (payload[0] == 1 ? 5 : 1))
+        {
+            counter = default;
+            return false;
+        }
+        return true;
+    }
+
     internal static bool TryReadValueSnapshot(ReadOnlySpan<byte> payload, out List<ValueReading> values)
     {
         values = [];

@@ -37,6 +37,43 @@ public static class FieldBossStore
         Normalize(first.Concat(second)).Select(Clone).ToArray();
 
     /// <summary>
+    /// Merges the snapshots into the server's saved history and replaces the file through a
+    /// temporary one; the named mutex keeps other processes from writing at the same time.
+    /// </summary>
+    public static void Save(string path, int serverId, IEnumerable<FieldBossSnapshot> snapshots)
+    {
+        if (serverId <= 0) return;
+        lock (Gate)
+        {
+            using var crossProcessGate = new Mutex(false, CrossProcessGateName);
+            try
+            {
+                crossProcessGate.WaitOne();
+            }
+            catch (AbandonedMutexException)
+            {
+                // The mutex is still acquired when its previous owner exited without releasing it.
+            }
+            try
+            {
+                var document = Read(path);
+                document.Servers[serverId] = [.. MergeLatest(document.Servers.GetValueOrDefault(serverId) ?? [], snapshots)];
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                var tempPath = path + ".tmp";
+                File.WriteAllText(tempPath, JsonSerializer.Serialize(document, Options));
+                File.Move(tempPath, path, overwrite: true);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+            }
+            finally
+            {
+                crossProcessGate.ReleaseMutex();
+            }
+        }
+    }
+
+    /// <summary>
     /// A missing, unreadable or malformed file reads as an empty document, so such a file loads as
     /// no history.
     /// </summary>
