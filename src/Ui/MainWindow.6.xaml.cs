@@ -321,7 +321,7 @@ public partial class MainWindow : Window
 
         var loc = LocalizationManager.Instance;
         var pct = result.Ratio.ToString("P1", CultureInfo.CurrentCulture);
-        // A total above full health counts as a warning even when the verdict is Match.
+        // A total above full health counts as a warning even when the verdict is Ok.
         var warn = result.OverFullHealth || result.Verdict != HpCheckVerdict.Ok;
         HpCheckText.Text = result.OverFullHealth
             ? string.Format(loc["Main.HpCheck.OverFull"],
