@@ -17,7 +17,7 @@ internal sealed class Aion2CombatDecoder(Aion2EntityDirectory directory, Aion2Pr
     private static readonly string[] MessageNames =
     [
         "LocalCharacter", "PlayerSpawn", "NpcSpawn", "SummonSpawn", "Damage", "Heal", "Avoid", "HitPoints",
-        "Consumable", "RaidBossKill", "GroupRoom", "Equipment", "Skills", "DaevanionBoards", "InspectedProfile",
+        "Consumable", "WorldRaidBossFieldKill", "ConfirmBattleInfo", "Equipment", "Skills", "DaevanionBoards", "InspectedProfile",
         "CombatStats",
     ];
 
@@ -76,11 +76,11 @@ internal sealed class Aion2CombatDecoder(Aion2EntityDirectory directory, Aion2Pr
                 if (reader.Ok) Add(_consumables, new ConsumableEvent(at, actor, consumer, consumableSkill,
                     SkillName(consumableSkill) ?? "", (consumableFlags & 1) != 0));
                 break;
-            case "RaidBossKill":
+            case "WorldRaidBossFieldKill":
                 var (victim, killer) = (reader.Int(), reader.Int());
                 if (reader.Ok) Add(_kills, new KillEvent(at, killer > 0 ? killer : null, victim, directory.IsKnownPlayer(victim)));
                 break;
-            case "GroupRoom":
+            case "ConfirmBattleInfo":
                 var room = ReadGroupRoom(ref reader, at);
                 if (reader.Ok) directory.LearnGroupRoom(room);
                 break;

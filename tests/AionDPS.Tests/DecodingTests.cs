@@ -63,8 +63,8 @@ public class DecodingTests
         var (_, decoder) = Decoder();
         decoder.Accept(Frame("PlayerSpawn", 8, "Bia", 29, 1001, ""));
         decoder.Accept(Frame("Avoid", 900, 8));
-        decoder.Accept(Frame("RaidBossKill", 900, 8));
-        decoder.Accept(Frame("RaidBossKill", 8, 0));
+        decoder.Accept(Frame("WorldRaidBossFieldKill", 900, 8));
+        decoder.Accept(Frame("WorldRaidBossFieldKill", 8, 0));
         decoder.Accept(Frame("Consumable", 8, 8, 161000010, 1));
 
         var batch = decoder.Drain();
@@ -142,7 +142,7 @@ public class DecodingTests
     {
         var (directory, decoder) = Decoder();
         decoder.Accept(Frame("LocalCharacter", 7, "Ana", 10, 45, 1001, 0, 0L, 0, 0));
-        decoder.Accept(Frame("GroupRoom", 41, "Sala", 600100, 4, 2, 2,
+        decoder.Accept(Frame("ConfirmBattleInfo", 41, "Sala", 600100, 4, 2, 2,
             0, 7, 1001, "Ana", 10, 45, 520, 88000L, 3,
             1, 8, 1002, "Bia", 33, 44, 510, 80000L, 4, 12L));
 
@@ -184,7 +184,7 @@ public class DecodingTests
             Frame("Damage", 7, 900, 0, 5400L, 0, 0, 0),
             Frame("PlayerSpawn", 8, "Bia", 29, 1001, ""),
             Frame("LocalCharacter", 7, "Ana", 6, 45, 1001, 520, 88000L, 22, 1, 1, 100123, 5),
-            Frame("GroupRoom", 41, "Sala", 600100, 4, 2, 1, 1, 8, 1002, "Bia", 29, 44, 510, 80000L, 4, 12L),
+            Frame("ConfirmBattleInfo", 41, "Sala", 600100, 4, 2, 1, 1, 8, 1002, "Bia", 29, 44, 510, 80000L, 4, 12L),
             Frame("HitPoints", 900, 300000L),
         ];
         foreach (var frame in frames)
