@@ -17,8 +17,8 @@ internal sealed class Aion2CombatDecoder(Aion2EntityDirectory directory, Aion2Pr
     private static readonly string[] MessageNames =
     [
         "LocalCharacter", "PlayerSpawn", "NpcSpawn", "SummonSpawn", "Damage", "Heal", "Avoid", "HitPoints",
-        "Consumable", "WorldRaidBossFieldKill", "ConfirmBattleInfo", "Equipment", "Skills", "DaevanionBoards", "InspectedProfile",
-        "CombatStats",
+        "Consumable", "WorldRaidBossFieldKill", "ConfirmBattleInfo", "Equipment", "Skills", "DaevanionBoards",
+        "InspectedProfile", "CombatStats",
     ];
 
     private readonly Dictionary<int, string> _messages = MessageNames.ToDictionary(protocol.OpcodeOf);
