@@ -61,6 +61,9 @@ public sealed class PetProgressState
 
 public sealed class PetCollectionState
 {
+    /// <summary>A fresh state with no pets, so callers never share one instance.</summary>
+    public static PetCollectionState Empty => new();
+
     public int ActivePetId { get; set; }
     public int ActiveInsightPreset { get; set; }
     public Dictionary<string, bool> InsightLocks { get; set; } = new(StringComparer.Ordinal);

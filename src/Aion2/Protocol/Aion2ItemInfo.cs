@@ -6,7 +6,8 @@ namespace AionDPS.Aion2.Protocol;
 /// <summary>
 /// Fields of one entry in the bundled item info catalog
 /// (assets/aion2/items/item_info.json), keyed by item id, each
-/// <c>["name","slot","grade","tier","itemLevel"]</c>.
+/// <c>["name","slot","grade","tier","itemLevel","category","icon"]</c>; category and icon may be
+/// left out.
 /// </summary>
 public sealed record Aion2ItemInfo(
     int Id,
@@ -14,12 +15,23 @@ public sealed record Aion2ItemInfo(
     string Slot,
     int Grade,
     int Tier,
-    int ItemLevel);
+    int ItemLevel,
+    int Category = 0,
+    string? Icon = null)
+{
+    /// <summary>The icon file under assets/aion2/items/icons/, or null when none is shipped.</summary>
+    public string? IconLocalPath => string.IsNullOrWhiteSpace(Icon)
+        ? null
+        : Path.Combine(AppContext.BaseDirectory, "assets", "aion2", "items", "icons", Path.GetFileName(Icon)) is var path && File.Exists(path)
+            ? path
+            : null;
+}
 
 /// <summary>
 /// Loader for assets/aion2/items/item_info.json. Expected schema:
-/// { "&lt;itemId&gt;": ["name","slot",grade,tier,itemLevel], … } — each value is a
-/// 5-element array (name, slot, grade, tier, itemLevel).
+/// { "&lt;itemId&gt;": ["name","slot",grade,tier,itemLevel,category,"icon"], … } — each value is
+/// an array of at least 5 elements (name, slot, grade, tier, itemLevel), then optionally the
+/// category and the icon file name.
 ///
 /// The bundled asset is optional: when missing or unparseable the catalog is
 /// empty. Parsed once and cached.
@@ -43,8 +55,8 @@ public static class Aion2ItemCatalog {
                     // Keys that are not integers are skipped; "007" and "7" both map to id 7, and
                     // the later entry wins.
                     if (!int.TryParse(kv.Name, out var id)) continue;
-                    // Values with fewer than five elements are skipped, and elements past the
-                    // fifth are ignored.
+                    // Values with fewer than five elements are skipped; category and icon are read
+                    // when present, and elements past the seventh are ignored.
                     if (kv.Value.GetArrayLength() < 5) continue;
                     map[id] = new Aion2ItemInfo(
                         Id:        id,
@@ -52,7 +64,9 @@ public static class Aion2ItemCatalog {
                         Slot:      kv.Value[1].GetString() ?? "",
                         Grade:     kv.Value[2].GetInt32(),
                         Tier:      kv.Value[3].GetInt32(),
-                        ItemLevel: kv.Value[4].GetInt32());
+                        ItemLevel: kv.Value[4].GetInt32(),
+                        Category:  kv.Value.GetArrayLength() > 5 ? kv.Value[5].GetInt32() : 0,
+                        Icon:      kv.Value.GetArrayLength() > 6 ? kv.Value[6].GetString() : null);
                 }
             }
         }
@@ -69,4 +83,43 @@ public static class Aion2ItemCatalog {
     /// for unknown ids.</summary>
     public static Aion2ItemInfo? Find(int itemId) =>
         Load().GetValueOrDefault(itemId);
+
+    /// <summary>Equipment slot index to its Portuguese name; unknown indexes read "Espaço &lt;n&gt;".</summary>
+    public static string SlotName(int slotIndex) => slotIndex switch {
+        1 => "Arma",
+        2 => "Secundária",
+        3 => "Capacete",
+        4 => "Ombros",
+        5 => "Peitoral",
+        6 => "Calças",
+        7 => "Luvas",
+        8 => "Botas",
+        9 => "Colar",
+        10 or 11 => "Brinco",
+        12 or 13 => "Anel",
+        14 => "Pulseira",
+        15 => "Cinto",
+        16 => "Capa",
+        _ => $"Espaço {slotIndex}"
+    };
+
+    /// <summary>Item grade in Portuguese, from 1 (common) up; others read "Grau &lt;n&gt;".</summary>
+    public static string GradeName(int grade) => grade switch {
+        1 => "Comum",
+        2 => "Incomum",
+        3 => "Raro",
+        4 => "Heroico",
+        5 => "Lendário",
+        6 => "Mítico",
+        _ => $"Grau {grade}"
+    };
+
+    /// <summary>Item category in Portuguese; unknown categories read "Categoria &lt;n&gt;".</summary>
+    public static string CategoryName(int category) => category switch {
+        1 => "Arma",
+        2 => "Armadura",
+        3 => "Acessório",
+        4 => "Asas",
+        _ => $"Categoria {category}"
+    };
 }
