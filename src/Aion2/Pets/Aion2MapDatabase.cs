@@ -102,7 +102,7 @@ public sealed class Aion2MapDatabase
     }
 
     private static JsonElement Section(JsonElement root, string name) =>
-        root.TryGetProperty(name, out var value) ? value.Clone() : JsonDocument.Parse("[]").RootElement.Clone();
+        root.TryGetProperty(name, out var value) ? value.Clone() : JsonSerializer.SerializeToElement(Array.Empty<object>());
 
     /// <summary>World position to map pixels at the region's full size; null when off the map.</summary>
     private static Aion2KnownMonsterPoint? Project(PetMapRegion region, string name, double worldX, double worldY) =>
