@@ -131,7 +131,8 @@ internal sealed class Aion2CombatDecoder(Aion2EntityDirectory directory, Aion2Pr
     }
 
     /// <summary>Null for auto-attacks (skill 0).</summary>
-    private static string? SkillName(int skillId) => skillId == 0 ? null : skillId.ToString();
+    private static string? SkillName(int skillId) =>
+        skillId == 0 ? null : Aion2SkillNames.NameOf(skillId, Aion2SkillNames.Load());
 
     private static Aion2GroupRoom ReadGroupRoom(ref FrameReader reader, DateTime at)
     {
@@ -142,7 +143,7 @@ internal sealed class Aion2CombatDecoder(Aion2EntityDirectory directory, Aion2Pr
                 (r.Int(), r.Int(), r.Int(), r.Text(), r.Int(), r.Int(), r.Int(), r.Long(), r.Int());
             // Bit 2 says the resurrection stone count follows.
             long? stones = (flags & 4) != 0 ? r.Long() : null;
-            return new Aion2GroupMember(slot, entityId, serverId, name, Aion2EntityDirectory.ClassName(classCode) ?? "",
+            return new Aion2GroupMember(slot, entityId, serverId, name, Aion2SkillNames.ClassFromCode(classCode) ?? "",
                 level, itemLevel, combatPower, (flags & 1) != 0, (flags & 2) != 0, stones);
         });
         var instance = Aion2BossCatalog.FindInstanceByDungeonId(dungeonId);

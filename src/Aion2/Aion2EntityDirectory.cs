@@ -11,10 +11,6 @@ namespace AionDPS.Aion2;
 /// </summary>
 public sealed class Aion2EntityDirectory(string? localName = null) : IEntityDirectory
 {
-    /// <summary>Class names by class id (class code / 4); sample of the game's table.</summary>
-    private static readonly string?[] ClassNames =
-        [null, "Gladiator", "Templar", "Assassin", "Ranger", "Sorcerer", "Spiritmaster", "Cleric", "Chanter"];
-
     /// <summary>Faction names by class code % 4.</summary>
     private static readonly string?[] FactionNames = [null, "Elyos", "Asmodian"];
 
@@ -195,7 +191,7 @@ public sealed class Aion2EntityDirectory(string? localName = null) : IEntityDire
             _localEquipment = character.Equipment;
             _stats[character.CombatId] = new Aion2CombatStats(character.ItemLevel, character.CombatPower);
             LearnPlayerLocked(new Aion2KnownPlayer(character.CombatId, character.Name,
-                ClassName(character.ClassCode), FactionName(character.ClassCode), character.ServerId));
+                Aion2SkillNames.ClassFromCode(character.ClassCode), FactionName(character.ClassCode), character.ServerId));
         }
         CharacterChanged?.Invoke(character);
     }
@@ -212,7 +208,7 @@ public sealed class Aion2EntityDirectory(string? localName = null) : IEntityDire
     internal void LearnPlayer(int id, string name, int classCode, int serverId, string? guild)
     {
         lock (_gate)
-            LearnPlayerLocked(new Aion2KnownPlayer(id, name, ClassName(classCode), FactionName(classCode), serverId, guild));
+            LearnPlayerLocked(new Aion2KnownPlayer(id, name, Aion2SkillNames.ClassFromCode(classCode), FactionName(classCode), serverId, guild));
     }
 
     internal void LearnNpc(int id, int npcId)
@@ -243,7 +239,7 @@ public sealed class Aion2EntityDirectory(string? localName = null) : IEntityDire
         {
             _profiles[id] = profile;
             var code = (profile.ClassId ?? 0) * 4 + (profile.Faction ?? 0);
-            LearnPlayerLocked(new Aion2KnownPlayer(id, name, ClassName(code), FactionName(code), serverId));
+            LearnPlayerLocked(new Aion2KnownPlayer(id, name, Aion2SkillNames.ClassFromCode(code), FactionName(code), serverId));
         }
     }
 
@@ -257,9 +253,6 @@ public sealed class Aion2EntityDirectory(string? localName = null) : IEntityDire
             _partyNames = room.Members.Select(member => member.Name).Where(name => name != own).ToHashSet();
         }
     }
-
-    internal static string? ClassName(int classCode) =>
-        classCode / 4 < ClassNames.Length ? ClassNames[classCode / 4] : null;
 
     private static string? FactionName(int classCode) => FactionNames.ElementAtOrDefault(classCode % 4);
 

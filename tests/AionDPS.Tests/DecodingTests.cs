@@ -51,7 +51,7 @@ public class DecodingTests
 
         var batch = decoder.Drain();
 
-        Assert.Equal(new DamageEvent(At, 7, 900, 5400, false, "11020000", true, false, 11020000,
+        Assert.Equal(new DamageEvent(At, 7, 900, 5400, false, "Sample Guard Stance", true, false, 11020000,
             DamageModifiers.Back | DamageModifiers.Double, 2), batch.Damage[0]);
         Assert.Equal(new DamageEvent(At, 8, 7, 1200, true, null, false, true), batch.Damage[1]);
         Assert.Empty(decoder.Drain().Damage);
