@@ -35,9 +35,17 @@ public sealed class BuildServices
 
     public BuildServices(string? baseUrl = null)
     {
-        _serviceBaseUrl = (baseUrl ?? Environment.GetEnvironmentVariable("A2_SERVICE_BASE_URL")
-            ?? ReadConfiguredBaseUrl()).TrimEnd('/');
+        _serviceBaseUrl = ServiceBaseUrl(baseUrl);
     }
+
+    /// <summary>
+    /// The program's web service without a trailing slash: the given address, else
+    /// A2_SERVICE_BASE_URL, else baseUrl in assets/app/service.json. The account and upload
+    /// clients read it the same way.
+    /// </summary>
+    internal static string ServiceBaseUrl(string? baseUrl = null) =>
+        (baseUrl ?? Environment.GetEnvironmentVariable("A2_SERVICE_BASE_URL")
+            ?? ReadConfiguredBaseUrl()).TrimEnd('/');
 
     public async Task<ProviderResult<BuildListResponse>> GetBuildsAsync(
         string cls, string region, string tag, string search, int page, CancellationToken token)

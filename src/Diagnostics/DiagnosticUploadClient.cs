@@ -9,20 +9,14 @@ namespace AionDPS.Diagnostics;
 public static class DiagnosticUploadClient
 {
     /// <summary>
-    /// Must match the entropy used when account.bin was protected, or Unprotect throws
-    /// CryptographicException.
-    /// </summary>
-    private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("A2 Overlay account session v1");
-
-    /// <summary>
     /// Returns null on success, otherwise a user-facing message; only the listed exception types
     /// are turned into messages, others propagate.
     /// </summary>
     public static async Task<string?> SendAsync(CancellationToken token = default)
     {
         var configPath = Path.Combine(AppContext.BaseDirectory, "assets", "app", "service.json");
-        var sessionPath = Path.Combine(Environment.GetFolderPath(
-            Environment.SpecialFolder.ApplicationData), "A2 Overlay", "account.bin");
+        // account.bin is the session AccountService keeps.
+        var sessionPath = AccountService.SessionPath;
         if (!File.Exists(configPath) || !File.Exists(sessionPath))
             return "Entre em sua conta para enviar os registros.";
 
@@ -37,7 +31,7 @@ public static class DiagnosticUploadClient
             var protectedToken = await File.ReadAllBytesAsync(sessionPath, token);
             // CurrentUser scope means only the same Windows account that saved the session can
             // read it.
-            var tokenBytes = ProtectedData.Unprotect(protectedToken, Entropy, DataProtectionScope.CurrentUser);
+            var tokenBytes = ProtectedData.Unprotect(protectedToken, AccountService.Entropy, DataProtectionScope.CurrentUser);
             var session = JsonSerializer.Deserialize<AccountSession>(tokenBytes, json);
             // A missing or relative BaseUrl is reported as an expired session, the same as a null
             // or past-expiry token.

@@ -127,7 +127,7 @@ public static partial class Aion2OfficialArtworkClient
         return client;
     }
 
-    private static async Task<string?> FindCharacterIdAsync(
+    internal static async Task<string?> FindCharacterIdAsync(
         string name, int serverId, string region, CancellationToken cancellationToken)
     {
         // Search is tried under each locale in turn; a failure or an unusable response in one
@@ -160,7 +160,7 @@ public static partial class Aion2OfficialArtworkClient
         return null;
     }
 
-    private static async Task<JsonDocument> GetJsonAsync(
+    internal static async Task<JsonDocument> GetJsonAsync(
         string path, CancellationToken cancellationToken)
     {
         using var response = await Http.GetAsync(path, cancellationToken).ConfigureAwait(false);

@@ -8,7 +8,7 @@ public sealed record Aion2ServerInfo(int Id, string Name, string RegionCode, int
 /// </summary>
 public static class Aion2Servers
 {
-    private static readonly IReadOnlyDictionary<int, Aion2ServerInfo> All = new Aion2ServerInfo[]
+    internal static readonly IReadOnlyDictionary<int, Aion2ServerInfo> All = new Aion2ServerInfo[]
     {
         new(1001, "Atreia", "na", 1),
         new(1002, "Elysea", "na", 1),
