@@ -29,7 +29,7 @@ public static class Program
     {
         if (args.Length == 0 || !int.TryParse(args[0], out var port))
         {
-            Console.Error.WriteLine("uso: ServiceStandIn <porta> [personagens.json] [builds.json]");
+            Console.Error.WriteLine("uso: ServiceStandIn <porta> [characters.json] [builds.json]");
             return 2;
         }
         await using var app = await StartAsync(port,
