@@ -90,6 +90,28 @@ public sealed class ServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task DiscordSignsInOnceItsPageIsOpened()
+    {
+        var account = new AccountService(_url);
+        var authorization = await account.StartDiscordAsync();
+
+        // The browser's part: opening the authorisation page.
+        using (var browser = new HttpClient()) await browser.GetStringAsync(authorization.AuthorizationUrl);
+        await SignInAsync(() => account.WaitForDiscordAsync(authorization.State));
+
+        Assert.True(account.Session?.User.DiscordLinked);
+    }
+
+    [Fact]
+    public async Task AnOfficialProfileComesThroughTheService()
+    {
+        var profile = await new AccountService(_url).GetOfficialCharacterProfileAsync("na", 1001, "marina");
+
+        Assert.Equal("Clérigo", profile.Info.GetProperty("profile").GetProperty("className").GetString());
+        Assert.StartsWith(_url + "/", profile.ShareUrl);
+    }
+
+    [Fact]
     public async Task ALiveShareIsStartedTouchedAndEnded()
     {
         var account = new AccountService(_url);
