@@ -48,6 +48,34 @@ public partial class ContentTrackerOverlayWindow : Window
 
     public event Action? Dismissed;
 
+    public ContentTrackerOverlayWindow(ContentCounterState snapshot, string characterName)
+    {
+        InitializeComponent();
+        _collapsedIdleTimer = new System.Windows.Threading.DispatcherTimer { Interval = CollapsedIdleDelay };
+        _collapsedIdleTimer.Tick += OnCollapsedIdleTimerTick;
+        SourceInitialized += OnWindowSourceInitialized;
+        Closed += OnWindowClosed;
+
+        // Size and position saved by an older layout are dropped, so the default placement is
+        // used again.
+        MeterSettings settings = MeterSettings.Load();
+        bool currentLayout = settings.ContentOverlayLayoutVersion == CurrentLayoutVersion;
+        SetOverlayScale(currentLayout ? settings.ContentOverlayScale : 1.0);
+        if (currentLayout && settings.ContentOverlayLeft is { } left && settings.ContentOverlayTop is { } top)
+        {
+            Left = left;
+            Top = top;
+            _hasSavedPosition = true;
+        }
+        _opacityCustomized = settings.ContentOverlayOpacityCustomized;
+        _applyingOpacity = true;
+        OpacitySlider.Value = _opacityCustomized ? settings.ContentOverlayOpacity : settings.ResolveOverlayOpacity();
+        _applyingOpacity = false;
+        ApplyOpacity(OpacitySlider.Value);
+        SetCollapsed(settings.ContentOverlayCollapsed, save: false);
+        UpdateCounters(snapshot, characterName);
+    }
+
     public void ShowTracker(Window meter)
     {
         // A NaN Left means the window was never positioned. Only then, with no saved position, is

@@ -50,6 +50,25 @@ public partial class OverlayControlBarWindow : Window
     private bool? _lastMapAvailable;
 
     public event Action<OverlayControlTarget>? TargetToggled;
+
+    public OverlayControlBarWindow()
+    {
+        InitializeComponent();
+        Loaded += OnBarLoaded;
+        SourceInitialized += OnBarSourceInitialized;
+        Closed += OnBarClosed;
+        // The saved zoom is kept to the 70-150% range; OnBarLoaded applies it with the collapsed
+        // state.
+        var settings = MeterSettings.Load();
+        _scale = Math.Clamp(settings.OverlayControlBarScale, MinScale, MaxScale);
+        _collapsed = settings.OverlayControlBarCollapsed;
+        if (settings.OverlayControlBarLeft is { } left && settings.OverlayControlBarTop is { } top)
+        {
+            Left = left;
+            Top = top;
+            _hasSavedPosition = true;
+        }
+    }
     public void ShowBar()
     {
         if (!_hasSavedPosition && double.IsNaN(Left))

@@ -14,6 +14,22 @@ public partial class PvpTargetOverlayWindow : Window
 
     public event Action? Dismissed;
 
+    public PvpTargetOverlayWindow()
+    {
+        InitializeComponent();
+        SourceInitialized += OnOverlaySourceInitialized;
+        Closed += OnOverlayClosed;
+        // Only a position saved by the current placement (version 1) is restored.
+        var settings = MeterSettings.Load();
+        if (settings.PvpTargetOverlayPlacementVersion == 1
+            && settings.PvpTargetOverlayLeft is { } left && settings.PvpTargetOverlayTop is { } top)
+        {
+            Left = left;
+            Top = top;
+            _hasSavedPosition = true;
+        }
+    }
+
     /// <summary>
     /// Dims the configured opacity less while active: 0.5 becomes 0.8, and anything at or above 0.7
     /// clamps to 1.0.
