@@ -49,14 +49,18 @@ public sealed class GlobalHotkeys : IDisposable
         return conflicts;
     }
 
-    // Ids stay clear of 0, which RegisterHotKey callers avoid.
-    private static int IdOf(HotkeyAction action) => 0x100 + (int)action;
+    // The hotkey id is the action offset by a base, so WM_HOTKEY's wParam maps back to it.
+    private const int IdBase = 0x100;
+
+    private static int IdOf(HotkeyAction action) => IdBase + (int)action;
 
     private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
-        if (msg == Win32.WM_HOTKEY && _registered.Contains((HotkeyAction)(wParam.ToInt32() - 0x100)))
+        if (msg != Win32.WM_HOTKEY) return IntPtr.Zero;
+        var action = (HotkeyAction)(wParam.ToInt64() - IdBase);
+        if (_registered.Contains(action))
         {
-            Pressed?.Invoke((HotkeyAction)(wParam.ToInt32() - 0x100));
+            Pressed?.Invoke(action);
             handled = true;
         }
         return IntPtr.Zero;
