@@ -6,9 +6,9 @@ using AionDPS.Interop;
 namespace AionDPS.Ui;
 
 /// <summary>
-/// The native side of an overlay window: overlay mode (a tool window kept out of Alt+Tab and the
-/// taskbar that clicks do not activate), click-through, keep-on-top and the iconic preview DWM shows for a transparent
-/// window. Created once the window has its handle (SourceInitialized); Dispose removes the hook.
+/// The native side of an overlay window: overlay mode (clicks do not activate the window),
+/// click-through, keep-on-top and the iconic preview DWM shows for a transparent window.
+/// Created once the window has its handle (SourceInitialized); Dispose removes the hook.
 /// </summary>
 public sealed class NativeOverlay : IDisposable
 {
@@ -34,7 +34,7 @@ public sealed class NativeOverlay : IDisposable
     public void SetOverlayMode(bool enabled)
     {
         // Clicks on an overlay do not activate it, so the game keeps the keyboard focus.
-        Win32.SetExtendedStyle(_hwnd, Win32.WS_EX_TOOLWINDOW | Win32.WS_EX_NOACTIVATE, enabled);
+        Win32.SetExtendedStyle(_hwnd, Win32.WS_EX_NOACTIVATE, enabled);
         // The frame is refreshed so the style change takes effect on a window already shown.
         Win32.SetWindowPos(_hwnd, IntPtr.Zero, 0, 0, 0, 0,
             Win32.SWP_NOMOVE | Win32.SWP_NOSIZE | Win32.SWP_NOZORDER | Win32.SWP_NOACTIVATE | Win32.SWP_FRAMECHANGED);
