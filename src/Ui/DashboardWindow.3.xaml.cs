@@ -374,14 +374,7 @@ public partial class DashboardWindow : Window
         CharacterGearCountText.Text = equipped.Count.ToString();
         CharacterSkillCountText.Text = skills.Count.ToString();
         CharacterNodeCountText.Text = directory.LocalDaevanion.Sum(board => Aion2DaevanionCatalog.Summarize(board.BoardId, board.NodeIds).ActiveNodes).ToString();
-        CharacterGearList.ItemsSource = equipped.Select(entry => new CharacterGearRow(
-            SlotCode(entry.Info?.Slot),
-            SlotName(entry.Info?.Slot, entry.Item.SlotIndex),
-            entry.Info?.Name ?? $"Item {entry.Item.ItemId}",
-            entry.Info?.ItemLevel ?? 0,
-            entry.Item.Enchant > 0 ? $"+{entry.Item.Enchant}" : "",
-            maxItemLevel == 0 ? 0 : (entry.Info?.ItemLevel ?? 0) * 100.0 / maxItemLevel,
-            GradeBrush(entry.Info?.Grade ?? 0))).ToList();
+        CharacterGearList.ItemsSource = equipped.Select(entry => CharacterGear.Row(entry.Item, entry.Info, maxItemLevel)).ToList();
         CharacterSkillList.ItemsSource = skills;
         // An empty boards list is replaced by a single placeholder row, so the list never appears
         // blank.
