@@ -89,6 +89,10 @@ public sealed class MeterSettings
     public bool PetOverlayEnabled { get; set; } = true;
     public bool PetOverlayOpen { get; set; } = true;
     public bool PetProgressOverlayOpen { get; set; } = true;
+    public double? PetTrackerOverlayLeft { get; set; }
+    public double? PetTrackerOverlayTop { get; set; }
+    public double? PetProgressOverlayLeft { get; set; }
+    public double? PetProgressOverlayTop { get; set; }
     public bool PvpTargetOverlayOpen { get; set; } = true;
     public double? PvpTargetOverlayLeft { get; set; }
     public double? PvpTargetOverlayTop { get; set; }
