@@ -18,8 +18,9 @@ internal sealed record PetRadarRow(string Name, string Detail, double Angle, Pet
 public partial class PetTrackerOverlayWindow : PetOverlayWindow
 {
     private const double RadarRadius = 90;
-    private static readonly Brush MonsterBrush = new SolidColorBrush(Color.FromRgb(214, 91, 71));
-    private static readonly Brush PinnedBrush = new SolidColorBrush(Color.FromRgb(232, 193, 90));
+    private const int MaxListedMonsters = 8;
+    private static readonly Brush MonsterBrush = Brushes.IndianRed;
+    private static readonly Brush PinnedBrush = Brushes.Gold;
 
     public PetTrackerOverlayWindow()
     {
@@ -45,7 +46,8 @@ public partial class PetTrackerOverlayWindow : PetOverlayWindow
         RadarHint.Text = radar.X is null
             ? "Posição ainda não lida"
             : radar.HeadingDegrees is null ? "Norte para cima" : "Direção do personagem para cima";
-        var rows = radar.Monsters.Select(monster => new PetRadarRow(
+        // The radar draws every monster; the list keeps the first few (pinned first, then nearest).
+        var rows = radar.Monsters.Take(MaxListedMonsters).Select(monster => new PetRadarRow(
             monster.Name,
             $"{monster.DistanceMeters:0} m · faltam {monster.SoulsNeeded}",
             monster.BearingDegrees - heading,
