@@ -13,21 +13,8 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Animation;
 using System.Windows.Interop;
-using AionDPS.Analysis;
-using AionDPS.Catalog;
-using AionDPS.Core;
-using AionDPS.Capture.Tcp;
-using AionDPS.Logging;
-using AionDPS.Metrics;
-using AionDPS.Packets;
-using AionProtocol.Packets;
-using AionDPS.Session;
-using AionDPS.Ui.Models;
 using AionDPS.Update;
 using Microsoft.Win32;
-using ItemData = AionDPS.Catalog.ItemData;
-using AionDPS.Uploader;
-using AionDPS.Uploader.ML;
 using AionDPS.Upload;
 
 namespace AionDPS.Ui;
@@ -47,18 +34,7 @@ public partial class MainWindow : Window
     private static readonly string[] JewelrySlotKeywords =
         { "Belt", "Ring", "Earring", "Necklace", "Helm", "Helmet" };
 
-    /// <summary>
-    /// Buffs seen up to thirty seconds before the pull still count toward the fight.
-    /// </summary>
-    private static readonly TimeSpan BuffPrePullGrace = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan RestartSnapshotMaxAge = TimeSpan.FromMinutes(15);
-    /// <summary>
-    /// Formats grouped numbers with a dot, so 1234567 shows as 1.234.567.
-    /// </summary>
-    private static readonly NumberFormatInfo DotGroupedNumberFormat = new()
-    {
-        NumberGroupSeparator = "."
-    };
     private sealed partial record PendingContentCompletion(
         int EntityId,
         string Message,

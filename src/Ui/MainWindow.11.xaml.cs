@@ -5,29 +5,17 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using AionDPS.Auth;
-using AionDPS.Abyss;
-using AionDPS.Analysis.Boss;
 using AionDPS.Aion2;
 using AionDPS.Aion2.Protocol;
 using AionDPS.Combat;
-using AionDPS.Combat.Patterns;
 using AionDPS.Combat.Sources;
 using AionDPS.History;
-using AionDPS.Sync;
 using AionDPS.Upload;
 
 namespace AionDPS.Ui;
 
 public partial class MainWindow
 {
-    internal enum AbyssCombatKind
-    {
-        None,
-        Mobs,
-        Pvp,
-    }
-
     private enum MeterMode
     {
         Damage = 0,

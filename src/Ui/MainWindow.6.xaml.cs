@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using AionDPS.Aion2;
 using AionDPS.Combat;
 using AionDPS.Combat.Sources;
-using AionDPS.Drivers;
 using AionDPS.History;
 using System.Windows;
 using System.Windows.Controls;

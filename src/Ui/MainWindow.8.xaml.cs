@@ -26,27 +26,6 @@ namespace AionDPS.Ui;
 
 public partial class MainWindow : Window
 {
-    readonly ResurrectionStoneCountReconciler _resurrectionStoneCount = new();
-
-    readonly ObservableCollection<PlayerRow> _rows = [];
-    readonly Dictionary<int, string> _targetNames = [];
-    readonly LiveAggregator _aggregator = new(TimeSpan.FromSeconds(10));
-    bool? _compactOverlayManualCollapsed;
-    readonly List<AvoidEvent> _avoids = [];
-    readonly List<KillEvent> _kills = [];
-    bool _historyMode;
-    ICombatSource? _source;
-    int? _lastGroupRoomId;
-    int? _startedGroupRoomId;
-    bool _groupLobbyWaiting;
-    bool _groupContentSessionActive;
-    int? _activeGroupDungeonId;
-    readonly GroupContentCompletionGate _groupContentCompletionGate = new();
-    int? _completedGroupRoomId;
-    int? _completedGroupDungeonId;
-    PendingContentCompletion? _pendingContentCompletion;
-    readonly DispatcherTimer _contentCompletionDelayTimer;
-    readonly DispatcherTimer _contentCompletionHideTimer;
     readonly List<(DateTime At, int TargetId, string Name)> _buffCasts = [];
 
     // How long before a target first took damage a buff cast still counts as

@@ -9,7 +9,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using AionDPS.Combat;
-using AionDPS.Combat.Sinks;
 using AionDPS.Combat.Sources;
 using AionDPS.History;
 using AionDPS.Update;

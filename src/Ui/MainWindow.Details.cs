@@ -6,8 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using AionDPS.Combat;
-using AionDPS.Settings;
-using AionDPS.Stats;
 
 namespace AionDPS.Ui;
 

@@ -5,8 +5,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using AionDPS.Combat;
-using AionDPS.Settings;
-using AionDPS.Stats;
 
 namespace AionDPS.Ui;
 

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using AionDPS.Aion2;
 using AionDPS.Combat;
-using AionDPS.Settings;
 
 namespace AionDPS.Ui;
 

@@ -266,45 +266,6 @@ public partial class MainWindow
         UpdateAbyssPvpOverlay();
     }
 
-    /// <summary>
-    /// With no decoded flag, the zone counts as abyss only on live maps 20, 22 and 23; a decoded
-    /// true or false always wins over the map id.
-    /// </summary>
-    internal static bool ResolveAbyssActive(bool? decodedActive, uint? liveMapId) =>
-        decodedActive ?? liveMapId is 20 or >= 22 and <= 23;
-
-    internal enum AbyssCombatKind { None, Pvp, Mobs }
-
-    /// <summary>
-    /// Only damage touching the own side counts, so fights between other groups in the zone never
-    /// flip the mode.
-    /// </summary>
-    internal static AbyssCombatKind ClassifyAbyssCombat(
-        IReadOnlyList<DamageEvent> damage, IReadOnlySet<int> ownSideIds, Func<int, bool> isPlayer)
-    {
-        var latest = AbyssCombatKind.None;
-        var latestAt = DateTime.MinValue;
-        foreach (var hit in damage)
-        {
-            if (hit.IsHeal || hit.Amount <= 0) continue;
-            if (!ownSideIds.Contains(hit.SourceObjectId) && !ownSideIds.Contains(hit.TargetObjectId)) continue;
-            var sourcePlayer = isPlayer(hit.SourceObjectId);
-            var targetPlayer = isPlayer(hit.TargetObjectId);
-            // A hit is PvP only between two distinct players; exactly one player side means mobs;
-            // two non-players or self-damage classify as nothing and are ignored.
-            var kind = sourcePlayer && targetPlayer && hit.SourceObjectId != hit.TargetObjectId
-                ? AbyssCombatKind.Pvp : sourcePlayer != targetPlayer ? AbyssCombatKind.Mobs : AbyssCombatKind.None;
-            // Using >= lets a later hit with an equal timestamp override, so the kind of the most
-            // recent qualifying hit wins regardless of list order.
-            if (kind != AbyssCombatKind.None && hit.Timestamp >= latestAt)
-            {
-                latestAt = hit.Timestamp;
-                latest = kind;
-            }
-        }
-        return latest;
-    }
-
     internal static DateTime? LatestAbyssModeActivity(
         IReadOnlyList<DamageEvent> damage, IReadOnlySet<int> ownSideIds,
         Func<int, bool> isPlayer, AbyssCombatKind kind) => kind == AbyssCombatKind.None ? null : damage

@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.Windows.Input;
 using AionDPS.Combat;
 using AionDPS.Aion2;
-using AionDPS.Settings;
 using AionDPS.Update;
 
 namespace AionDPS.Ui;

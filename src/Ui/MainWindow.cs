@@ -3,13 +3,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using AionDPS.Combat;
-using AionDPS.Classes;
 using AionDPS.Combat.Sources;
-using AionDPS.Updates;
 using AionDPS.Diagnostics;
-using AionDPS.Extraction;
 using AionDPS.History;
-using AionDPS.Support;
 using AionDPS.Upload;
 
 namespace AionDPS.Ui;

@@ -264,13 +264,6 @@ namespace AionDPS.Ui
         private readonly DispatcherTimer _updateTimer;
         private Velopack.UpdateInfo? _downloadedUpdate;
         private Velopack.UpdateInfo? _pendingRestartUpdate;
-        /// <summary>
-        /// Ring buffer of recent (timestamp, caster-object-id, skill-name) entries,
-        /// populated by OnStatusEvent with "[Buff] " prefixed names. Lookback
-        /// at damage-display time attributes a damage row to the most recent
-        /// buff cast by its actor within the window (Blessings, Earth Bless, etc.).
-        /// </summary>
-        private readonly List<(DateTime Time, int CasterId, string Name)> _buffCasts = new();
         private DateTime _lastPreviewInvalidate = DateTime.MinValue;
         /// <summary>A gap between captured hits longer than this (two minutes) starts a new
         /// capture-time cluster when grouping runs into per-play runs.</summary>
