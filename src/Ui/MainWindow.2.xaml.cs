@@ -15,6 +15,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 using AionDPS.Aion2;
 using AionDPS.Aion2.Pets;
 using AionDPS.Aion2.Protocol;
@@ -515,6 +516,16 @@ public partial class MainWindow : Window
         view.IsLiveSorting = true;
         view.LiveSortingProperties.Add("IsSelf");
         view.LiveSortingProperties.Add("Damage");
+        // 200 ms polls make every fifth (slow) tick one second.
+        _pollTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
+        // The delay lets the last hits and the killing blow's window arrive before the fight is
+        // recorded; the notice stays up as long as its glow and particle animations repeat.
+        _contentCompletionDelayTimer = new DispatcherTimer { Interval = Deaths.BlowWindow };
+        _contentCompletionHideTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+        // Silent update checks at the dashboard's automatic interval.
+        _updateTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(5) };
+        _updateTimer.Tick += (_, _) => _ = RunUpdateCheck(false);
+        if (!Headless) _updateTimer.Start();
         _pollTimer.Tick += OnPollTimerTick;
         _contentCompletionDelayTimer.Tick += OnContentCompletionDelayElapsed;
         _contentCompletionHideTimer.Tick += OnContentCompletionHideElapsed;
@@ -575,7 +586,7 @@ public partial class MainWindow : Window
         _roundDps = settings.RoundDps;
         _pinSelfToTop = settings.PinSelfToTop;
         _petOverlayEnabled = settings.PetOverlayEnabled;
-        _scope = Enum.TryParse<MeterScope>(settings.ViewScope, true, out var parsedScope) ? parsedScope : MeterScope.Trash;
+        _scope = Enum.TryParse<MeterScope>(settings.ViewScope, true, out var parsedScope) ? parsedScope : MeterScope.Group;
         UpdateScopeControls();
         _compactOverlay = true;
         SetCompactOverlayScale(settings.OverlayScale);

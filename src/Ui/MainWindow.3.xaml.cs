@@ -600,6 +600,7 @@ public partial class MainWindow
         HideResurrectionStoneOverlay();
         _petProgressOverlay?.HideTracker();
         _petTrackerOverlay?.HideTracker();
+        _groupLobbyOverlay?.HideLobby();
         _overlayControlBar?.HideBar();
     }
 
@@ -648,7 +649,7 @@ public partial class MainWindow
                 CopyChatLineChunk(BuildDmgRankingText(), "No damage has been recorded yet.");
                 break;
             case HotkeyAction.ClearDamage:
-                ClearDamageData(reapplyAnticipation: true, autoClearTriggered: false);
+                ClearDamageData(true, false);
                 break;
             case HotkeyAction.NextMode:
                 NextMode();

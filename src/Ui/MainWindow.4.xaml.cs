@@ -385,6 +385,8 @@ public partial class MainWindow : Window
         _petProgressOverlay = null;
         _overlayControlBar?.CloseForOwner();
         _overlayControlBar = null;
+        _groupLobbyOverlay?.CloseForOwner();
+        _groupLobbyOverlay = null;
         _frameRateMonitor.Dispose();
         _overlay?.Dispose();
         _hotkeys?.Dispose();

@@ -247,8 +247,8 @@ public partial class MainWindow : Window
         {
             _aggregator.IngestEvents(batch.Damage);
         }
-        RecordFinishedFights(includeCurrentBosses: true, clearFightHistory: true, pending: pending);
-        ClearDamageData(preserveContentSession: false, resetGroupSession: true);
+        RecordFinishedFights(true, completion: pending);
+        ClearDamageData();
         CompleteGroupContentSession();
         ShowContentCompletion(pending.Message);
     }

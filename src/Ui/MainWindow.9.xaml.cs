@@ -410,7 +410,7 @@ public partial class MainWindow : Window
         try
         {
             SessionFile.Save(dialog.FileName, _aggregator.Events, _avoids, _kills, names,
-                null, _consumables);
+                (_source?.Entities as Aion2EntityDirectory)?.Snapshot(), _consumables);
             ShowUploadStatus($"Session saved to {Path.GetFileName(dialog.FileName)}.");
         }
         catch (IOException ex)
@@ -511,11 +511,19 @@ public partial class MainWindow : Window
         // Every saved id maps to itself, so the lookups below keep ids as they were saved. An id
         // missing from the names falls back to itself.
         var idMap = session.Names.ToDictionary(kv => kv.Key, kv => kv.Key);
+        // The saved roster gives the replay its players, classes and bosses back.
+        var replayDirectory = (Aion2EntityDirectory)replay.Entities;
+        if (session.Directory is { } savedDirectory)
+            replayDirectory.RestoreFrom(savedDirectory);
 
         ReplaceSource(replay);
         // Old damage data is cleared after the replay source is in place and before anything from
         // the file is added.
         ClearDamageData(false, false);
+        // Names the roster does not hold (mobs, adds) name their targets.
+        foreach (var (id, name) in session.Names)
+            if (!replayDirectory.HasName(id))
+                _targetNames[id] = name;
 
         var events = session.Events.Select(ev => ev with
         {

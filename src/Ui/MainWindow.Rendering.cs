@@ -206,7 +206,7 @@ public partial class MainWindow
             _abyssAutomaticModeEnabled = true;
             _abyssCombatKind = AbyssCombatKind.Pvp;
             _abyssObservedPlayerIds.Clear();
-            ClearDamageData(restartCapture: false, clearCaptureData: false);
+            ClearDamageData();
             ApplyAbyssAutomaticMode(AbyssCombatKind.Pvp);
         }
         bool IsPlayerCandidate(int id) => directory?.IsKnownPlayer(id) == true || IsPlayerName(id);
@@ -261,7 +261,7 @@ public partial class MainWindow
             RestoreModeAfterAbyss();
             _abyssObservedPlayerIds.Clear();
             _abyssCombatKind = AbyssCombatKind.None;
-            ClearDamageData(restartCapture: false, clearCaptureData: false);
+            ClearDamageData();
         }
         UpdateAbyssPvpOverlay();
     }

@@ -609,9 +609,10 @@ public partial class MainWindow : Window
     /// <summary>
     /// Without a store, queries return an empty list and deletes return false.
     /// </summary>
-    public List<FightSummary> QueryFightHistory(string search)
+    public List<FightSummary> QueryFightHistory(string? search = null)
         => _fightStore?.Query(search) ?? [];
 
     public FightDetail? LoadFightHistory(long id) => _fightStore?.Load(id);
+    public FightDetail? LoadFightDetailForRow(long id) => LoadFightHistory(id);
     public bool DeleteFightHistory(long id) => _fightStore?.Delete(id) ?? false;
 }

@@ -146,10 +146,10 @@ namespace AionDPS.Ui
         private readonly object _liveMapSync = new();
         private uint? _liveMapId;
         private DateTime? _liveMapObservedAtUtc;
-        // MobCode (NPC template id) → resolved boss/dungeon/title, in first-seen
+        // Target object id → resolved boss or player name, in first-seen
         // order, for the Boss filter box. Grows monotonically per run
         // (matching History so the set is stable); cleared on NewSession.
-        private readonly List<(int MobCode, string Name)> _mobBossEntries = new();
+        private readonly List<(int TargetId, string Name)> _mobBossEntries = new();
         private bool _mobBossFilterNeedsRebuild;
         private ComboBoxItem? _mobBossAllItem;
         // Cached "All" entry content/tag so RebuildMobBossFilterNow can restore it
@@ -295,7 +295,7 @@ namespace AionDPS.Ui
         private const double MinOverlayScale = 0.5;
         private const double MaxOverlayScale = 2;
         private bool _compactOverlayCollapsed;
-        private (double, double, double, double, double, double)? _sizeBeforeCompactOverlay;
+        private (double Width, double Height, double Left, double Top, double MinWidth, double MinHeight)? _sizeBeforeCompactOverlay;
         private bool _combatOverlayPositionApplied;
         private double _combatOverlayRightEdge;
 
