@@ -51,7 +51,8 @@ public partial class MainWindow
         bool IsCompleted(int id) => completion?.EntityId == id;
         string? NameOf(int id) => IsCompleted(id) ? completion!.HistoryTargetName
             : BossInfoOf(id)?.Name ?? (directory?.HasName(id) == true ? directory.NameFor(id)
-                : _targetNames.GetValueOrDefault(id));
+                : _targetNames.GetValueOrDefault(id)
+                    ?? (directory?.NpcIdOf(id) is { } npc ? Aion2NameLocalization.MonsterName(npc, $"0x{id:X8}") : null));
         bool IsSelf(int id) => directory is not null && (directory.IsLocalPlayer(id) || directory.InferLocalPlayer() == id);
         string? OwnFaction() => directory?.InferLocalPlayer() is { } own ? directory.FactionOf(own) : null;
         string? Text(string? value) => string.IsNullOrEmpty(value) ? null : value;

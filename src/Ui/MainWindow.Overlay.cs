@@ -74,14 +74,16 @@ public partial class MainWindow
 
     /// <summary>
     /// The compact overlay has no run picker: a chosen target shows its newest run, whose end
-    /// moves with each new hit.
+    /// moves with each new hit, so the rows are refreshed when it moved.
     /// </summary>
     private void FollowNewestRun()
     {
         if (_selectedTargetId is not { } targetId) return;
         var newest = MobBossRowsFor(targetId, "").Select(row => row.Item1).MaxBy(tag => tag.WindowStart);
+        if (newest.WindowStart == _selectedRunWindowStart && newest.WindowEnd == _selectedRunWindowEnd) return;
         _selectedRunWindowStart = newest.WindowStart;
         _selectedRunWindowEnd = newest.WindowEnd;
+        RefreshRows();
     }
 
     /// <summary>
