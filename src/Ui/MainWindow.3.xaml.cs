@@ -4,19 +4,15 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using AionDPS.Aion2;
-using AionDPS.Aion2.Anticipation;
 using AionDPS.Aion2.Capture;
-using AionDPS.Aion2.Instances;
 using AionDPS.Aion2.Pets;
 using AionDPS.Aion2.Protocol;
 using AionDPS.Aion2.Research;
-using AionDPS.Aion2.Skills;
 using AionDPS.Combat;
 using AionDPS.Combat.Sources;
 using AionDPS.Data;
 using AionDPS.History;
 using AionDPS.Presence;
-using AionDPS.Supports;
 using AionDPS.Update;
 using AionDPS.Upload;
 using System.Threading.Channels;
@@ -604,6 +600,7 @@ public partial class MainWindow
         HideResurrectionStoneOverlay();
         _petProgressOverlay?.HideTracker();
         _petTrackerOverlay?.HideTracker();
+        _groupLobbyOverlay?.HideLobby();
         _overlayControlBar?.HideBar();
     }
 
@@ -652,7 +649,7 @@ public partial class MainWindow
                 CopyChatLineChunk(BuildDmgRankingText(), "No damage has been recorded yet.");
                 break;
             case HotkeyAction.ClearDamage:
-                ClearDamageData(reapplyAnticipation: true, autoClearTriggered: false);
+                ClearDamageData(true, false);
                 break;
             case HotkeyAction.NextMode:
                 NextMode();

@@ -3,13 +3,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using AionDPS.Combat;
-using AionDPS.Classes;
 using AionDPS.Combat.Sources;
-using AionDPS.Updates;
 using AionDPS.Diagnostics;
-using AionDPS.Extraction;
 using AionDPS.History;
-using AionDPS.Support;
 using AionDPS.Upload;
 
 namespace AionDPS.Ui;
@@ -613,9 +609,10 @@ public partial class MainWindow : Window
     /// <summary>
     /// Without a store, queries return an empty list and deletes return false.
     /// </summary>
-    public List<FightSummary> QueryFightHistory(string search)
+    public List<FightSummary> QueryFightHistory(string? search = null)
         => _fightStore?.Query(search) ?? [];
 
     public FightDetail? LoadFightHistory(long id) => _fightStore?.Load(id);
+    public FightDetail? LoadFightDetailForRow(long id) => LoadFightHistory(id);
     public bool DeleteFightHistory(long id) => _fightStore?.Delete(id) ?? false;
 }

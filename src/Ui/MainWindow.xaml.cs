@@ -146,10 +146,10 @@ namespace AionDPS.Ui
         private readonly object _liveMapSync = new();
         private uint? _liveMapId;
         private DateTime? _liveMapObservedAtUtc;
-        // MobCode (NPC template id) → resolved boss/dungeon/title, in first-seen
+        // Target object id → resolved boss or player name, in first-seen
         // order, for the Boss filter box. Grows monotonically per run
         // (matching History so the set is stable); cleared on NewSession.
-        private readonly List<(int MobCode, string Name)> _mobBossEntries = new();
+        private readonly List<(int TargetId, string Name)> _mobBossEntries = new();
         private bool _mobBossFilterNeedsRebuild;
         private ComboBoxItem? _mobBossAllItem;
         // Cached "All" entry content/tag so RebuildMobBossFilterNow can restore it
@@ -264,13 +264,6 @@ namespace AionDPS.Ui
         private readonly DispatcherTimer _updateTimer;
         private Velopack.UpdateInfo? _downloadedUpdate;
         private Velopack.UpdateInfo? _pendingRestartUpdate;
-        /// <summary>
-        /// Ring buffer of recent (timestamp, caster-object-id, skill-name) entries,
-        /// populated by OnStatusEvent with "[Buff] " prefixed names. Lookback
-        /// at damage-display time attributes a damage row to the most recent
-        /// buff cast by its actor within the window (Blessings, Earth Bless, etc.).
-        /// </summary>
-        private readonly List<(DateTime Time, int CasterId, string Name)> _buffCasts = new();
         private DateTime _lastPreviewInvalidate = DateTime.MinValue;
         /// <summary>A gap between captured hits longer than this (two minutes) starts a new
         /// capture-time cluster when grouping runs into per-play runs.</summary>
@@ -302,7 +295,7 @@ namespace AionDPS.Ui
         private const double MinOverlayScale = 0.5;
         private const double MaxOverlayScale = 2;
         private bool _compactOverlayCollapsed;
-        private (double, double, double, double, double, double)? _sizeBeforeCompactOverlay;
+        private (double Width, double Height, double Left, double Top, double MinWidth, double MinHeight)? _sizeBeforeCompactOverlay;
         private bool _combatOverlayPositionApplied;
         private double _combatOverlayRightEdge;
 
