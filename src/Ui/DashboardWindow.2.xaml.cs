@@ -6,8 +6,6 @@ using System.Windows;
 using AionDPS.Aion2.Protocol;
 using AionDPS.Aion2.Research;
 using AionDPS.Diagnostics;
-using AionDPS.Network;
-using AionDPS.Race;
 using AionDPS.Schedule;
 using Microsoft.Win32;
 

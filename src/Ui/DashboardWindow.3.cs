@@ -70,7 +70,7 @@ public partial class DashboardWindow : Window
             }
             // This runs after the upcoming-alert check, so a single refresh can raise both an
             // upcoming alert and a spawn alert.
-            if (checkAlert && ShouldNotifyFieldBoss(previouslyAlive, wasAlive, reading.Alive, enabled)) ShowFieldBossNotification(boss);
+            if (checkAlert && ShouldNotifyFieldBoss(previouslyAlive, wasAlive, reading.Alive, enabled)) ShowFieldBossNotification(boss, false);
             // Alive state is recorded even when checkAlert is false, so a refresh without alerts
             // still sets the baseline and a later alerting refresh does not fire for a state that
             // was already known.
@@ -106,7 +106,7 @@ public partial class DashboardWindow : Window
         // alert to once per occurrence even though this check runs on every refresh.
         if (checkAlert && enabled && timeLeft > TimeSpan.Zero && timeLeft <= TimeSpan.FromMinutes(5) && _lastRiftAlertStart != nextRift.Start)
         {
-            _lastRiftAlertStart = nextRift.Start; ShowRiftNotification();
+            _lastRiftAlertStart = nextRift.Start; ShowRiftNotification(false);
         }
     }
 
@@ -134,7 +134,7 @@ public partial class DashboardWindow : Window
         ShugoTimerStateText.Foreground = new SolidColorBrush(enabled ? Color.FromRgb(0x61,0xA6,0x6F) : Color.FromRgb(0x8E,0x87,0x83));
         if (checkAlert && enabled && timeLeft > TimeSpan.Zero && timeLeft <= TimeSpan.FromMinutes(5) && _lastShugoAlertStart != nextFestival.Start)
         {
-            _lastShugoAlertStart = nextFestival.Start; ShowShugoNotification();
+            _lastShugoAlertStart = nextFestival.Start; ShowShugoNotification(false);
         }
     }
 

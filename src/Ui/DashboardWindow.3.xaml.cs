@@ -10,15 +10,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Text.Json;
-using AionDPS.ApiAuth;
-using AionDPS.Aion2.Aion2CommunityBuilds;
-using AionDPS.Aion2.Aion2SkillCalculator;
 using AionDPS.Aion2.Protocol;
 using AionDPS.Combat;
-using AionDPS.OfflinePlatforms;
-using AionDPS.RecruitmentBoards;
 using AionDPS.Aion2;
-using AionDPS.BossStats;
 using AionDPS.History;
 
 namespace AionDPS.Ui;

@@ -3,8 +3,6 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using AionDPS.Aion2.Launcher;
-using AionDPS.Aion2.Ocr;
 using AionDPS.Aion2.Protocol;
 using AionDPS.Aion2.Research;
 using AionDPS.Combat;

@@ -3,7 +3,6 @@ using Microsoft.Data.Sqlite;
 using AionDPS.Account;
 using AionDPS.Aion2.Capture;
 using AionDPS.Aion2.Research;
-using AionDPS.Buffs;
 using AionDPS.Schedule;
 
 namespace AionDPS.Ui;
@@ -145,7 +144,7 @@ public partial class DashboardWindow
                 hasData = abyssTimers.Length != 0,
                 alivePublic = abyssAlively,
                 badge = abyssTimers.Length != 0
-                    ? FieldBossMapLabel(bossEntries.First(item => IsTrackedFieldBossMap(item.snapshot.MapId)).snapshot.MapId)
+                    ? FieldBossMapName(bossEntries.First(item => IsTrackedFieldBossMap(item.snapshot.MapId)).snapshot.MapId)
                     : "Abismo",
                 updatedAt = abyssTimers.Length != 0 && abyssUpdate is not null
                     ? $"Horários recebidos ao entrar no mapa · {TimeZoneInfo.ConvertTimeFromUtc(abyssUpdate.Value, brazil):HH:mm:ss}"
@@ -233,19 +232,19 @@ public partial class DashboardWindow
     {
         if (string.Equals(timer, "rift", StringComparison.Ordinal))
         {
-            ShowRiftNotification(preview: true);
+            ShowRiftNotification(test: true);
             return;
         }
 
         if (string.Equals(timer, "shugo", StringComparison.Ordinal))
         {
-            ShowShugoNotification(preview: true);
+            ShowShugoNotification(test: true);
             return;
         }
 
         if (string.Equals(timer, "invasion", StringComparison.Ordinal))
         {
-            ShowDimensionalInvasionNotification(preview: true);
+            ShowDimensionalInvasionNotification(test: true);
             return;
         }
 
@@ -258,7 +257,7 @@ public partial class DashboardWindow
             Name = "Os alertas estão funcionando",
             Map = "Eventos e chefes de campo",
             ImageUrl = illustration.ImageUrl
-        }, preview: true);
+        }, test: true);
     }
 
     private object LauncherAccountState()

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
 using AionDPS.Account;
 using AionDPS.Aion2.Capture;
 using AionDPS.History;
@@ -29,7 +30,7 @@ public partial class DashboardWindow : System.Windows.Window
         if (MeterSettings.Load().CheckForUpdates)
         {
             _automaticUpdateTimer.Start();
-            _ = CheckForUpdatesAsync(showNoUpdateMessage: false);
+            _ = CheckForUpdatesAsync(announceCurrent: false);
         }
         if (!NpcapAvailability.Detect().IsInstalled)
         {
@@ -63,7 +64,7 @@ public partial class DashboardWindow : System.Windows.Window
     private async void OnAutomaticUpdateTimerTick(object? sender, EventArgs e)
     {
         if (!ShouldRunAutomaticUpdateCheck(_updateBusy, _readyUpdate is not null)) return;
-        await CheckForUpdatesAsync(showNoUpdateMessage: false);
+        await CheckForUpdatesAsync(announceCurrent: false);
     }
 
     private void PlayOpeningMotion()
