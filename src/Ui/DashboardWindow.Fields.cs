@@ -94,6 +94,7 @@ public partial class DashboardWindow : Window
 
         LoadTimerAlerts();
         _meter.PetCollectionChanged += OnPetCollectionChanged;
+        _meter.CaptureStatusChanged += OnCaptureStatusChanged;
         // The overlay hotkey needs the window's handle, which exists from SourceInitialized on.
         SourceInitialized += (_, _) =>
         {
@@ -111,23 +112,26 @@ public partial class DashboardWindow : Window
             _refreshTimer.Stop();
             _automaticUpdateTimer.Stop();
             _meter.PetCollectionChanged -= OnPetCollectionChanged;
+            _meter.CaptureStatusChanged -= OnCaptureStatusChanged;
             _launcherHotkeys?.Dispose();
             _launcherHotkeys = null;
         };
     }
 
     /// <summary>
-    /// Each second: the timer countdowns and their alerts, the live page, the launcher's realtime
-    /// state, and the ready update again for the launcher while one waits to be installed.
+    /// Each second: the timer countdowns and their alerts, the live page when the meter's damage
+    /// moved, the launcher's realtime state, and the ready update again for the launcher while one
+    /// waits to be installed.
     /// </summary>
     private void OnRefreshTimerTick(object? sender, EventArgs e)
     {
         RefreshTimerAlerts();
-        var damage = _meter.LiveRows.Sum(row => row.Damage);
-        RefreshLiveMetrics(bossDamageChanged: damage != _lastLiveDamage);
-        _lastLiveDamage = damage;
+        if (_meter.LiveRows.Sum(row => row.Damage) != _lastLiveDamage)
+            RefreshLiveMetrics(bossDamageChanged: true);
         RefreshLauncherRealtimeState();
         if (ShouldRepublishUpdateReady(_readyUpdate is not null, _launcherShellReady, DateTimeOffset.UtcNow, _nextLauncherUpdateStateRefresh))
             SendLauncherSystemState();
     }
+
+    private void OnCaptureStatusChanged(string status) => RefreshLiveMetrics(bossDamageChanged: false);
 }

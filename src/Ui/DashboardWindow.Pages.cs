@@ -38,10 +38,13 @@ public partial class DashboardWindow
     /// <summary>
     /// Brings the live page up to date with the meter: its status line and dot show the capture
     /// state, and when the boss damage moved since the last refresh the group's DPS is added to the
-    /// last 12 samples.
+    /// last 12 samples. The damage seen here is the mark the refresh tick compares against, so a
+    /// message written to the status line after this call (a loaded fight) stays until the
+    /// meter's damage moves again.
     /// </summary>
     private void RefreshLiveMetrics(bool bossDamageChanged)
     {
+        _lastLiveDamage = _meter.LiveRows.Sum(row => row.Damage);
         if (bossDamageChanged)
         {
             _dpsSamples.Enqueue(_meter.LiveRows.Sum(row => row.Dps ?? 0));
