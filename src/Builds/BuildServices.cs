@@ -228,7 +228,7 @@ public sealed class BuildServices
     /// Any missing file, missing or non-absolute baseUrl, or malformed JSON falls back to the
     /// default service address.
     /// </summary>
-    internal static string ReadConfiguredBaseUrl()
+    private static string ReadConfiguredBaseUrl()
     {
         string path = Path.Combine(AppContext.BaseDirectory, "assets", "app", "service.json");
         if (!File.Exists(path)) return "https://build-service.example";

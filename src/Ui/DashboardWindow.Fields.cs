@@ -17,10 +17,8 @@ public partial class DashboardWindow : Window
 {
     /// <summary>
     /// The service's home page, shown in the remote home view; A2_LAUNCHER_HOME_URL overrides it.
-    /// The service's base address is read as the build service reads it.
     /// </summary>
-    private static readonly string ProductionHomeUrl =
-        (Environment.GetEnvironmentVariable("A2_SERVICE_BASE_URL") ?? Builds.BuildServices.ReadConfiguredBaseUrl()).TrimEnd('/') + "/";
+    private static readonly string ProductionHomeUrl = Builds.BuildServices.ServiceBaseUrl() + "/";
 
     /// <summary>How often the countdowns, alerts and realtime launcher state are refreshed.</summary>
     private static readonly TimeSpan RefreshInterval = TimeSpan.FromSeconds(1);
@@ -85,6 +83,8 @@ public partial class DashboardWindow : Window
     {
         _meter = meter;
         InitializeComponent();
+        // The live page lists the meter's rows, bound through the window's data context.
+        DataContext = _meter;
         ApplyDashboardTheme(dark: true);
 
         _automaticUpdateTimer = new DispatcherTimer { Interval = AutomaticUpdateCheckInterval };
