@@ -120,15 +120,13 @@ public partial class DashboardWindow : Window
 
     /// <summary>
     /// Each second: the timer countdowns and their alerts, the live page when the meter's damage
-    /// moved, the launcher's realtime state, and the ready update again for the launcher while one
-    /// waits to be installed.
+    /// moved, and the ready update again for the launcher while one waits to be installed.
     /// </summary>
     private void OnRefreshTimerTick(object? sender, EventArgs e)
     {
         RefreshTimerAlerts();
         if (_meter.LiveRows.Sum(row => row.Damage) != _lastLiveDamage)
             RefreshLiveMetrics(bossDamageChanged: true);
-        RefreshLauncherRealtimeState();
         if (ShouldRepublishUpdateReady(_readyUpdate is not null, _launcherShellReady, DateTimeOffset.UtcNow, _nextLauncherUpdateStateRefresh))
             SendLauncherSystemState();
     }
