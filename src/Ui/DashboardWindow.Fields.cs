@@ -92,6 +92,9 @@ public partial class DashboardWindow : Window
         _refreshTimer = new DispatcherTimer { Interval = RefreshInterval };
         _refreshTimer.Tick += OnRefreshTimerTick;
 
+        // The account page asks for the sign-in form through its XAML-wired event; its Discord
+        // request has no handler shape XAML can wire, so it is handled here.
+        AccountModule.DiscordRequested += () => _ = StartDiscordFlowAsync();
         LoadTimerAlerts();
         _meter.PetCollectionChanged += OnPetCollectionChanged;
         _meter.CaptureStatusChanged += OnCaptureStatusChanged;
