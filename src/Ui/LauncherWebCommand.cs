@@ -60,6 +60,7 @@ public sealed record LauncherWebCommand(string Id, string Type, JsonElement Payl
     /// <summary>Returns a typed payload integer or <see langword="null"/>.</summary>
     public long? Int64(string name) => Payload.ValueKind == JsonValueKind.Object &&
                                         Payload.TryGetProperty(name, out var value) &&
+                                        value.ValueKind == JsonValueKind.Number &&
                                         value.TryGetInt64(out var number)
         ? number : null;
 
