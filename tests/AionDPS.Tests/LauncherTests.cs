@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using AionDPS.Ui;
 
 namespace AionDPS.Tests;
@@ -76,5 +79,67 @@ public sealed class LauncherTests
         Assert.Null(command!.Int32("volume"));
         Assert.Null(command.Boolean("enabled"));
         Assert.Null(command.String("timer"));
+    }
+
+    // The OBS pages, drawn from launcher states shaped as the dashboard sends them.
+    private static object? ObsState(string scope) => scope switch
+    {
+        "live" => new
+        {
+            status = "Leitura ativa", totalDps = 12345.6,
+            rows = new[] { new { rank = 1, nameDisplay = "<Ana>", className = "Gladiador", dpsCompact = "12,3k", shareDisplay = "100%", fillPercent = 100 } },
+        },
+        "home" => new
+        {
+            status = "Leitura pausada", character = new { name = "Ana", className = "Gladiador", level = 45, server = "Ariel" },
+            counters = new { odyleTotal = 1500, dailyAbyssPointsEarned = 300, dailyAbyssPointsCap = 1000, supplyUrgentCompleted = 2 },
+            pets = (object?)null,
+        },
+        _ => null,
+    };
+
+    [Fact]
+    public async Task ObsServerServesTheDpsPageFromTheLiveState()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var preferred = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = new ObsOverlayServer(path => Task.FromResult(ObsOverlayPages.Render(path, ObsState)));
+        var port = server.Start(preferred);
+        using var http = new HttpClient();
+
+        using var response = await http.GetAsync($"http://127.0.0.1:{port}/dps");
+        var html = await response.Content.ReadAsStringAsync();
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal("text/html", response.Content.Headers.ContentType?.MediaType);
+        Assert.Contains("<meta http-equiv=\"refresh\" content=\"2\">", html);
+        Assert.Contains("DPS 12.346 · Leitura ativa", html);
+        Assert.Contains("<td>&lt;Ana&gt;</td>", html);
+        Assert.Contains("rgba(238,106,80,.4) 100%", html);
+    }
+
+    [Fact]
+    public void ObsPagesReadTheHomeState()
+    {
+        static string Page(string path) => Encoding.UTF8.GetString(ObsOverlayPages.Render(path, ObsState).Body);
+
+        var checklist = Page("/checklist");
+        Assert.Contains("<td>1.500</td>", checklist);
+        Assert.Contains("<td>300 / 1.000</td>", checklist);
+        // A count with no total reads alone.
+        Assert.Contains("Suprimentos urgentes</td><td>2</td>", checklist);
+        Assert.Contains("Aguardando a coleção", Page("/pets"));
+        Assert.Contains("<h1>Leitura pausada</h1><p>Ana", Page("/STATUS/"));
+    }
+
+    [Fact]
+    public void UnknownObsPageIsNotFound()
+    {
+        var response = ObsOverlayPages.Render("/overlay", ObsState);
+
+        Assert.Equal(404, response.StatusCode);
+        Assert.Equal("text/plain; charset=utf-8", response.ContentType);
     }
 }

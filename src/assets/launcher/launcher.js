@@ -65,7 +65,7 @@ function duration(milliseconds) {
 }
 
 function icon(url, fallback) {
-    return url ? el("img", { className: "icon", src: url, alt: "" }) : el("span", { className: "icon fallback" }, fallback || "?");
+    return url ? el("img", { className: "icon", src: url, alt: "" }) : el("span", { className: "icon fallback" }, fallback ?? "?");
 }
 
 function field(label, value) {
@@ -227,8 +227,12 @@ function renderFight() {
             el("thead", {}, el("tr", {}, ["Jogador", "Classe", "Dano", "DPS"].map(text => el("th", {}, text)))),
             el("tbody", {}, (fight.participants || []).map(player => el("tr", { className: player.isSelf ? "self" : null },
                 el("td", {}, player.name), el("td", {}, player.className), el("td", {}, number(player.damage)), el("td", {}, number(Math.round(player.dps))))))),
-        el("h2", {}, "Análise"),
-        generic(fight.analysis));
+        fight.analysis && el("h2", {}, "Análise"),
+        fight.analysis && el("table", { className: "grid" },
+            el("thead", {}, el("tr", {}, ["Jogador", "Parcela", "Críticos", "Mortes", "Habilidades que mais causaram dano"].map(text => el("th", {}, text)))),
+            el("tbody", {}, (fight.analysis.participants || []).map(player => el("tr", { className: player.isSelf ? "self" : null },
+                el("td", {}, player.name), el("td", {}, player.share + "%"), el("td", {}, player.critRate + "%"), el("td", {}, player.deaths ?? 0),
+                el("td", {}, (player.skills || []).map(skill => skill.name + " " + number(skill.damage)).join(" · ")))))));
     renderHistory();
 }
 
@@ -353,11 +357,14 @@ function renderTimers() {
     const bossList = (title, entries, stateInfo) => el("div", { className: "card" },
         el("h2", {}, title + (stateInfo && stateInfo.badge ? " · " + stateInfo.badge : "")),
         stateInfo && stateInfo.updatedAt && el("p", { className: "muted" }, stateInfo.updatedAt),
-        (entries || []).length === 0 ? el("p", { className: "muted" }, "Nenhum chefe no momento.") : el("ul", { className: "list" }, entries.map(boss => el("li", {},
-            generic(boss),
-            (boss.id ?? boss.bossId) > 0 && el("div", { className: "toolbar" },
-                button("Ativar alerta", () => send("timer.boss.toggle", { bossId: boss.id ?? boss.bossId, enabled: true })),
-                button("Desativar alerta", () => send("timer.boss.toggle", { bossId: boss.id ?? boss.bossId, enabled: false })))))));
+        (entries || []).length === 0 ? el("p", { className: "muted" }, "Nenhum chefe no momento.") : el("table", { className: "grid" },
+            el("tbody", {}, entries.map(boss => el("tr", {},
+                el("td", {}, icon(boss.imageUrl, "")),
+                el("td", {}, boss.name, boss.tag ? el("span", { className: "badge" }, boss.tag) : null),
+                el("td", {}, boss.map + (boss.enemyTerritory ? " (território inimigo)" : "")),
+                el("td", { className: boss.alive ? "alive" : null }, boss.status),
+                el("td", {}, button(boss.alertEnabled ? "Desativar alerta" : "Ativar alerta",
+                    () => send("timer.boss.toggle", { bossId: boss.id, enabled: !boss.alertEnabled }))))))));
     fill("timers-body",
         el("p", { className: "muted" }, timers.locationName + " · " + timers.updatedAt + " · " + timers.activeSchedules + " ativo(s) de " + timers.scheduledEventCount),
         el("div", { className: "card" },
@@ -426,7 +433,15 @@ function renderSettings() {
 }
 
 function renderSystem() {
-    fill("system-body", generic(state.system));
+    const system = state.system;
+    if (!system) return;
+    const update = system.update || {};
+    fill("system-body", el("div", { className: "fields" },
+        field("Versão", system.version),
+        field("Npcap", system.npcapInstalled ? "instalado" : "não instalado"),
+        field("Leitura", system.capture),
+        field("Atualizações", update.ready ? "versão " + update.version + " pronta para instalar"
+            : update.busy ? "verificando..." : update.available ? (update.checkAutomatically ? "automáticas" : "manuais") : "indisponíveis nesta cópia")));
 }
 
 const renderers = {
