@@ -129,8 +129,6 @@ public partial class DashboardWindow : Window
         if (_meter.LiveRows.Sum(row => row.Damage) != _lastLiveDamage)
             RefreshLiveMetrics(bossDamageChanged: true);
         RefreshLauncherRealtimeState();
-        // The launcher's live view, and a live share while one runs, get the meter every tick.
-        if (_launcherShellReady) SendLauncherLiveState();
         if (ShouldRepublishUpdateReady(_readyUpdate is not null, _launcherShellReady, DateTimeOffset.UtcNow, _nextLauncherUpdateStateRefresh))
             SendLauncherSystemState();
     }
