@@ -96,7 +96,7 @@ public partial class DashboardWindow
             case "share.stop":
             case "share.stopped":
                 await StopLauncherLiveShareAsync(command, reply: command.Type == "share.stop");
-                CloseLauncherLiveSocket();
+                await CloseLauncherLiveSocketAsync();
                 break;
             case "share.copy": CopyLauncherLiveShare(command); break;
             case "share.heartbeat": await HeartbeatLauncherLiveShareAsync(); break;
@@ -285,13 +285,18 @@ public partial class DashboardWindow
         }
     }
 
-    private void CloseLauncherLiveSocket()
+    private async Task CloseLauncherLiveSocketAsync()
     {
         var socket = _launcherLiveSocket;
         _launcherLiveSocket = null;
-        // Abort drops the connection at once; the service learns of the end from EndLiveShareAsync.
-        socket?.Abort();
-        socket?.Dispose();
+        if (socket is null) return;
+        try
+        {
+            if (socket.State == WebSocketState.Open)
+                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "transmissão encerrada", CancellationToken.None);
+        }
+        catch (WebSocketException) { }
+        socket.Dispose();
     }
 
     private object LauncherObsState() => new

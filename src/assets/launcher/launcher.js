@@ -13,7 +13,6 @@ let commandSequence = 0;
 const pendingReplies = new Map();
 let share = null;
 let shareHeartbeat = 0;
-let shareExpiry = 0;
 let selectedPetsKey = null;
 
 const webview = window.chrome && window.chrome.webview;
@@ -182,21 +181,18 @@ function renderShare() {
         fill("share-body", "Nenhuma transmissão ativa.");
         return;
     }
-    fill("share-body", "Transmitindo em ", el("a", { href: "#", onclick: event => { event.preventDefault(); send("external.open", { url: share.shareUrl }); } }, share.shareUrl),
-        share.expiresAt ? " · expira em " + date(share.expiresAt) : "");
+    fill("share-body", "Transmitindo em ", el("a", { href: "#", onclick: event => { event.preventDefault(); send("external.open", { url: share.shareUrl }); } }, share.shareUrl));
 }
 
-function startShareTimers() {
-    stopShareTimers();
-    shareHeartbeat = setInterval(() => send("share.heartbeat"), 30000);
-    const remaining = share && share.expiresAt ? new Date(share.expiresAt) - Date.now() : NaN;
-    if (remaining > 0) shareExpiry = setTimeout(() => { send("share.stopped"); share = null; stopShareTimers(); renderShare(); }, remaining);
-}
-
-function stopShareTimers() {
+// The share stays open while the page touches it; a page that goes away ends its share.
+function startShareHeartbeat() {
     clearInterval(shareHeartbeat);
-    clearTimeout(shareExpiry);
+    shareHeartbeat = setInterval(() => send("share.heartbeat"), 30000);
 }
+
+window.addEventListener("pagehide", () => {
+    if (share) send("share.stopped");
+});
 
 function renderHistory() {
     fill("history-list", (state.history || []).length === 0
@@ -485,14 +481,14 @@ document.addEventListener("click", event => {
         send("share.start", {}, reply => {
             if (!reply.ok || !reply.data) return;
             share = reply.data;
-            startShareTimers();
+            startShareHeartbeat();
             renderShare();
         });
     } else if (target.dataset.command === "share.stop") {
         send("share.stop", {}, reply => {
             if (!reply.ok) return;
             share = null;
-            stopShareTimers();
+            clearInterval(shareHeartbeat);
             renderShare();
         });
     } else if (target.dataset.command) send(target.dataset.command);
