@@ -75,6 +75,7 @@ public partial class DashboardWindow
         {
             case "app.ready":
                 _launcherShellReady = true;
+                LauncherWebView.Visibility = Visibility.Visible;
                 LauncherLoading.Visibility = Visibility.Collapsed;
                 StartLauncherRealtimeTimer();
                 SendLauncherBootstrap();
@@ -155,8 +156,11 @@ public partial class DashboardWindow
                 else Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
                 break;
             case "npcap.install":
+                // The native setup downloads and runs the official installer, whose own window
+                // shows its progress, and restarts the program once Npcap is found.
                 ShowNpcapSetup();
                 OnInstallNpcapClicked(this, new RoutedEventArgs());
+                ReplyLauncher(command, true, "Baixando o instalador oficial do Npcap...");
                 break;
             case "npcap.verify":
                 var installed = NpcapAvailability.Detect().IsInstalled;
