@@ -393,6 +393,9 @@ function renderAccount() {
     const account = state.account || { loggedIn: false };
     document.getElementById("account-forms").hidden = account.loggedIn;
     document.getElementById("signout").hidden = !account.loggedIn;
+    const discord = document.getElementById("discord");
+    discord.hidden = account.loggedIn && account.discordLinked;
+    discord.textContent = account.loggedIn ? "Vincular Discord" : "Entrar com Discord";
     fill("account-body", account.loggedIn
         ? el("div", { className: "card row" },
             account.discordAvatarUrl ? el("img", { className: "avatar", src: account.discordAvatarUrl, alt: "" }) : null,
