@@ -91,7 +91,8 @@ public partial class DashboardWindow
                 WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
                 PostLauncher("window-state", new { isMaximized = WindowState == WindowState.Maximized });
                 break;
-            case "window.close": Close(); break;
+            // The window closes after this message's handler returns, not while WebView2 runs it.
+            case "window.close": Dispatcher.BeginInvoke(Close); break;
             case "overlay.open": _meter.ShowOverlayOnly(); break;
             case "share.start": await StartLauncherLiveShareAsync(command); break;
             case "share.stop":
