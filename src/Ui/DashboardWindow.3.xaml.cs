@@ -276,7 +276,7 @@ public partial class DashboardWindow : Window
 
     private async void OnShareHistoryClicked(object sender, RoutedEventArgs e)
     {
-        if ((sender as Button)?.DataContext is not FightHistoryRow row ||
+        if ((sender as Button)?.DataContext is not FightSummary row ||
             _meter.LoadFightDetailForRow(row.Id) is not { } fight) return;
         var dialog = new ShareReportDialog(_meter, fight, ResolveUiLanguage()) { Owner = this };
         dialog.ShowDialog();
