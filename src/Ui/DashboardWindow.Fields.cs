@@ -4,6 +4,7 @@ using AionDPS.Account;
 using AionDPS.Aion2.Pets;
 using AionDPS.Aion2.Protocol;
 using AionDPS.History;
+using AionDPS.Presence;
 using Velopack;
 
 namespace AionDPS.Ui;
@@ -123,7 +124,8 @@ public partial class DashboardWindow : Window
 
     /// <summary>
     /// Each second: the timer countdowns and their alerts, the live page when the meter's damage
-    /// moved, and the ready update again for the launcher while one waits to be installed.
+    /// moved, the ready update again for the launcher while one waits to be installed, and the
+    /// Discord presence every DiscordPresenceService.RefreshInterval.
     /// </summary>
     private void OnRefreshTimerTick(object? sender, EventArgs e)
     {
@@ -132,6 +134,11 @@ public partial class DashboardWindow : Window
             RefreshLiveMetrics(bossDamageChanged: true);
         if (ShouldRepublishUpdateReady(_readyUpdate is not null, _launcherShellReady, DateTimeOffset.UtcNow, _nextLauncherUpdateStateRefresh))
             SendLauncherSystemState();
+        if (DateTimeOffset.UtcNow >= _nextPresenceUpdate)
+        {
+            _nextPresenceUpdate = DateTimeOffset.UtcNow + DiscordPresenceService.RefreshInterval;
+            ((App)Application.Current).Presence.Update(MeterSettings.Load().DiscordRichPresence, _meter.GetDiscordPresence());
+        }
     }
 
     private void OnCaptureStatusChanged(string status) => RefreshLiveMetrics(bossDamageChanged: false);
