@@ -49,10 +49,9 @@ public partial class MainWindow
         PlaceCompactOverlayAtRightEdge(_combatOverlayRightEdge, settings.CombatOverlayTop ?? area.Top + 16);
     }
 
-    /// <summary>Keeps the right edge where the user left it after a drag; a moved overlay drops the manual collapse choice.</summary>
+    /// <summary>Keeps the right edge where the user left it after a drag.</summary>
     private void SaveCompactOverlayPosition()
     {
-        _compactOverlayManualCollapsed = null;
         _combatOverlayRightEdge = Left + CompactOverlayVisualWidth();
         _combatOverlayPositionApplied = true;
         var settings = MeterSettings.Load();
@@ -127,8 +126,12 @@ public partial class MainWindow
         var room = directory?.GroupRoom;
         if (room is not null && room.Id != _lastGroupRoomId)
         {
+            // The previous room's content session ends with it.
             _lastGroupRoomId = room.Id;
             _groupRoomOpenedAtUtc = DateTime.UtcNow;
+            _groupContentSessionActive = false;
+            _startedGroupRoomId = null;
+            _activeGroupDungeonId = null;
         }
 
         var blocked = room is not null && _groupContentCompletionGate.Blocks(
@@ -170,7 +173,7 @@ public partial class MainWindow
         if (!abyss.Active)
         {
             OverlayPvpText.Text = "PvP";
-            OverlayPvpButton.ToolTip = null;
+            OverlayPvpButton.ToolTip = "Só jogadores";
             return;
         }
 
