@@ -9,6 +9,7 @@ namespace AionDPS.Ui;
 public static class ThemeManager
 {
     private const string ThemeFolder = "/AionDPS;component/Ui/Themes/";
+    private static double? _fontSize;
 
     /// <summary>"Light" picks the light theme; any other name the dark one, the default.</summary>
     public static void Apply(Application app, string theme, double fontSize)
@@ -22,9 +23,12 @@ public static class ThemeManager
         }
         dictionaries.Add(new ResourceDictionary { Source = new Uri(ThemeFolder + name + ".xaml", UriKind.Relative) });
 
-        // Text inherits the window's font size, so open windows take it at once; XAML can also
-        // use the Font.Size resource.
-        app.Resources["Font.Size"] = fontSize;
+        // Text inherits the window's font size, so open windows take it at once; a window opened
+        // later (at start none is open yet) takes it when it loads.
+        if (_fontSize is null)
+            EventManager.RegisterClassHandler(typeof(Window), FrameworkElement.LoadedEvent,
+                new RoutedEventHandler((sender, _) => ((Window)sender).FontSize = _fontSize!.Value));
+        _fontSize = fontSize;
         foreach (Window window in app.Windows)
         {
             window.FontSize = fontSize;
