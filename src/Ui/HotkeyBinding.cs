@@ -25,7 +25,9 @@ public sealed record HotkeyBinding(bool Ctrl, bool Alt, bool Shift, bool Win, Ke
                 default: return null;
             }
         }
-        return Enum.TryParse<Key>(parts[^1], true, out var key) && key != Key.None
+        // A bare number is no key name (Enum.TryParse would read "1" as the Key with value 1; the
+        // digit keys are D0 to D9).
+        return !int.TryParse(parts[^1], out _) && Enum.TryParse<Key>(parts[^1], true, out var key) && key != Key.None
             ? new HotkeyBinding(ctrl, alt, shift, win, key)
             : null;
     }
