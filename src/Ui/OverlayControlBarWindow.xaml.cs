@@ -62,6 +62,7 @@ public partial class OverlayControlBarWindow : Window
         var settings = MeterSettings.Load();
         _scale = Math.Clamp(settings.OverlayControlBarScale, MinScale, MaxScale);
         _collapsed = settings.OverlayControlBarCollapsed;
+        ApplyOpacity(settings.ResolveOverlayOpacity());
         if (settings.OverlayControlBarLeft is { } left && settings.OverlayControlBarTop is { } top)
         {
             Left = left;
