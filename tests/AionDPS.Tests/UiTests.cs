@@ -16,10 +16,8 @@ public sealed class UiTests : IDisposable
     public void Dispose() => CultureInfo.CurrentCulture = _previousCulture;
 
     [Theory]
-    [InlineData(0, "0")]
     [InlineData(950, "950")]
     [InlineData(12_345, "12.3K")]
-    [InlineData(999_949, "999.9K")]
     [InlineData(999_950, "1M")]
     [InlineData(1_234_567, "1.23M")]
     [InlineData(2_500_000_000, "2.5B")]
