@@ -11,7 +11,10 @@ namespace AionDPS.Aion2;
 /// </summary>
 public static class Aion2HttpApiClient
 {
-    /// <summary>The publisher region used for a game region after TryAutoSelectRegionAsync switched it.</summary>
+    /// <summary>
+    /// The publisher region the next lookup of a game region uses after TryAutoSelectRegionAsync
+    /// switched it; that lookup takes it, so each new search starts in its own region again.
+    /// </summary>
     private static readonly ConcurrentDictionary<string, string> SelectedRegions = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
@@ -21,7 +24,7 @@ public static class Aion2HttpApiClient
     public static async Task<JsonElement?> GetOfficialCharacterInfoAsync(
         string region, int serverId, string name, CancellationToken token)
     {
-        var apiRegion = SelectedRegions.GetValueOrDefault(region, region);
+        var apiRegion = SelectedRegions.TryRemove(region, out var selected) ? selected : region;
         var characterId = await Aion2OfficialArtworkClient.FindCharacterIdAsync(name.Trim(), serverId, apiRegion, token);
         if (characterId is null) return JsonSerializer.SerializeToElement(new JsonObject());
         using var info = await Aion2OfficialArtworkClient.GetJsonAsync(
@@ -33,7 +36,7 @@ public static class Aion2HttpApiClient
     }
 
     /// <summary>
-    /// Switches the lookups of <paramref name="region"/> to the next publisher region not yet
+    /// Switches the next lookup of <paramref name="region"/> to the next publisher region not yet
     /// attempted, preferring one that has servers of <paramref name="preferredTier"/>; false when
     /// every region has been tried.
     /// </summary>
