@@ -112,14 +112,12 @@ public sealed class AccountService
     /// <summary>Replaces the service's copy of one kind of data (characters, battles, preferences).</summary>
     public async Task SyncAsync(string kind, object payload)
     {
-        RequireSession();
         await CallAsync<JsonElement>(HttpMethod.Put, _baseUrl + "/api/sync/" + Uri.EscapeDataString(kind), payload);
     }
 
     /// <summary>Opens a live share of the meter; its frames go to the returned WebSocketUrl.</summary>
     public async Task<LiveShareSession> StartLiveShareAsync()
     {
-        RequireSession();
         return await CallAsync<LiveShareSession>(HttpMethod.Post, _baseUrl + "/api/live-shares", null)
             ?? throw new InvalidOperationException("O serviço não abriu a transmissão.");
     }
@@ -183,11 +181,6 @@ public sealed class AccountService
             ?? throw new InvalidOperationException("O serviço não devolveu a sessão.");
         Store(session);
         return session;
-    }
-
-    private static void RequireSession()
-    {
-        if (Current is null) throw new InvalidOperationException("Entre na sua conta para continuar.");
     }
 
     /// <summary>

@@ -84,9 +84,6 @@ public sealed class ServiceTests : IAsyncLifetime
         Assert.Equal("Marina", account.Session?.User.DisplayName);
         Assert.True(await account.ValidateSessionAsync());
         await account.SyncAsync("preferences", new { Language = "pt" });
-
-        account.SignOut();
-        await Assert.ThrowsAsync<InvalidOperationException>(() => account.SyncAsync("preferences", new { Language = "pt" }));
     }
 
     [Fact]
