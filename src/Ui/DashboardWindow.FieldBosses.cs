@@ -1,4 +1,3 @@
-using System.Globalization;
 using AionDPS.Aion2.Pets;
 using AionDPS.Aion2.Research;
 
@@ -49,19 +48,11 @@ public partial class DashboardWindow
             id = reading.Id,
             name = entry.Boss.Name,
             map = entry.Boss.Map,
-            mapId = snapshot.MapId,
-            level = entry.Boss.Level,
             tag = entry.Boss.Tag,
             imageUrl = entry.Boss.ImageUrl,
-            audience = entry.Audience.ToString(),
-            faction = mapFaction,
             enemyTerritory = IsPublicFieldBossMap(snapshot.MapId) && playerFaction is not null && mapFaction != playerFaction,
             alive = reading.Alive,
             status = reading.Alive ? "Ativo" : returnAt is { } at ? FormatRemaining(at - now) : "Aguardando horário",
-            returnsUtc = returnAt?.UtcDateTime.ToString("O", CultureInfo.InvariantCulture),
-            x = reading.X,
-            y = reading.Y,
-            observedUtc = snapshot.ObservedAtUtc.ToString("O", CultureInfo.InvariantCulture),
             alertEnabled = !_disabledFieldBossNotifications.Contains(reading.Id),
         };
     }

@@ -124,14 +124,18 @@ public partial class DashboardWindow : Window
 
     /// <summary>
     /// Each second: the timer countdowns and their alerts, the live page when the meter's damage
-    /// moved, the ready update again for the launcher while one waits to be installed, and the
-    /// Discord presence every DiscordPresenceService.RefreshInterval.
+    /// moved, the launcher's live state (and the share's, while one runs) and its home, character
+    /// and timer states at the pace RefreshLauncherRealtimeState allows, the ready update again for
+    /// the launcher while one waits to be installed, and the Discord presence every
+    /// DiscordPresenceService.RefreshInterval.
     /// </summary>
     private void OnRefreshTimerTick(object? sender, EventArgs e)
     {
         RefreshTimerAlerts();
         if (_meter.LiveRows.Sum(row => row.Damage) != _lastLiveDamage)
             RefreshLiveMetrics(bossDamageChanged: true);
+        if (_launcherShellReady) SendLauncherLiveState();
+        RefreshLauncherRealtimeState();
         if (ShouldRepublishUpdateReady(_readyUpdate is not null, _launcherShellReady, DateTimeOffset.UtcNow, _nextLauncherUpdateStateRefresh))
             SendLauncherSystemState();
         if (DateTimeOffset.UtcNow >= _nextPresenceUpdate)

@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Threading;
 using AionDPS.Account;
 using AionDPS.Aion2.Capture;
 using AionDPS.Diagnostics;
@@ -28,7 +27,6 @@ public partial class DashboardWindow
     private ObsOverlayServer? _obsServer;
     private ClientWebSocket? _launcherLiveSocket;
     private bool _launcherLiveSending;
-    private DispatcherTimer? _launcherRealtimeTimer;
 
     private async Task InitializeLauncherShellAsync()
     {
@@ -77,7 +75,6 @@ public partial class DashboardWindow
                 _launcherShellReady = true;
                 LauncherWebView.Visibility = Visibility.Visible;
                 LauncherLoading.Visibility = Visibility.Collapsed;
-                StartLauncherRealtimeTimer();
                 SendLauncherBootstrap();
                 break;
             case "app.refresh": SendLauncherScope(command.String("scope") ?? ""); break;
@@ -211,21 +208,6 @@ public partial class DashboardWindow
 
     private void ReplyLauncher(LauncherWebCommand command, bool ok, string message, object? payload = null) =>
         PostLauncher("reply", new { id = command.Id, command = command.Type, ok, message, data = payload });
-
-    /// <summary>
-    /// Each second: the live state (the page's live view, and the share while one runs), then the
-    /// home, character and timer states at the pace RefreshLauncherRealtimeState allows.
-    /// </summary>
-    private void StartLauncherRealtimeTimer()
-    {
-        if (_launcherRealtimeTimer is not null) return;
-        _launcherRealtimeTimer = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) =>
-        {
-            SendLauncherLiveState();
-            RefreshLauncherRealtimeState();
-        }, Dispatcher);
-        Closed += (_, _) => _launcherRealtimeTimer.Stop();
-    }
 
     private async Task StartLauncherLiveShareAsync(LauncherWebCommand command)
     {

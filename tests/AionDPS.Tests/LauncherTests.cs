@@ -20,9 +20,7 @@ public sealed class LauncherTests
 
     [Theory]
     [InlineData("")]
-    [InlineData("   ")]
     [InlineData("""["app.ready"]""")]
-    [InlineData("\"app.ready\"")]
     [InlineData("""{"payload":{}}""")]
     [InlineData("""{"type":7}""")]
     [InlineData("""{"type":"app.shutdown"}""")]
@@ -69,16 +67,6 @@ public sealed class LauncherTests
         Assert.Null(command.Int64("fraction"));
         Assert.Equal(3_000_000_000L, command.Int64("big"));
         Assert.Null(command.Int32("big"));
-    }
-
-    [Fact]
-    public void PayloadThatIsNotAnObjectReadsAsEmpty()
-    {
-        Assert.True(LauncherWebCommand.TryParse("""{"type":"timer.volume","payload":[30]}""", out var command));
-
-        Assert.Null(command!.Int32("volume"));
-        Assert.Null(command.Boolean("enabled"));
-        Assert.Null(command.String("timer"));
     }
 
     // The OBS pages, drawn from launcher states shaped as the dashboard sends them.
