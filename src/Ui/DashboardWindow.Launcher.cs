@@ -166,6 +166,12 @@ public partial class DashboardWindow
                 if (installed) RestartApplication();
                 break;
             case "update.check":
+                // A copy without the updater checks nothing and would answer with an empty title.
+                if (!Update.UpdateService.IsConfigured || !Update.UpdateService.CanUpdate)
+                {
+                    ReplyLauncher(command, false, "Atualizações indisponíveis nesta cópia.");
+                    break;
+                }
                 await CheckForUpdatesAsync(true);
                 ReplyLauncher(command, true, SettingsUpdateTitle.Text);
                 break;
