@@ -36,7 +36,6 @@ public sealed class Aion2PacketCombatSource : ICombatSource
     private readonly object _gate = new();
     private Direction _fromServer = new(true);
     private Direction _fromClient = new(false);
-    private StreamWriter? _packetLog;
 
     public Aion2PacketCombatSource(Aion2Protocol protocol, string? adapterId, string? characterName,
         string characterStorePath, string? packetLogPath)
@@ -80,8 +79,6 @@ public sealed class Aion2PacketCombatSource : ICombatSource
     {
         try
         {
-            if (_packetLogPath is not null)
-                _packetLog = new StreamWriter(_packetLogPath, append: true);
             foreach (var device in CaptureAdapters.Select(_adapterId))
             {
                 try
@@ -128,11 +125,6 @@ public sealed class Aion2PacketCombatSource : ICombatSource
             device.Close();
         }
         _devices.Clear();
-        lock (_gate)
-        {
-            _packetLog?.Dispose();
-            _packetLog = null;
-        }
     }
 
     private void OnPacketArrival(object sender, PacketCapture capture)
@@ -235,10 +227,28 @@ public sealed class Aion2PacketCombatSource : ICombatSource
         var frame = new Aion2ObservedFrame(timestamp, opcode, _protocol.FamilyOf(opcode), data.ToArray(), nested);
         lock (_decoder)
             _decoder.Accept(frame);
-        _packetLog?.WriteLine(JsonSerializer.Serialize(new ContentResearchSession.FrameLine(
-            frame.Timestamp.ToUniversalTime(), opcode, $"0x{opcode:X4}", frame.Family.ToString(), frame.Data.Length,
-            nested, Convert.ToBase64String(frame.Data))));
+        if (_packetLogPath is not null)
+            WritePacketLine(JsonSerializer.Serialize(new ContentResearchSession.FrameLine(
+                frame.Timestamp.ToUniversalTime(), opcode, $"0x{opcode:X4}", frame.Family.ToString(), frame.Data.Length,
+                nested, Convert.ToBase64String(frame.Data))));
         FrameObserved?.Invoke(frame);
+    }
+
+    /// <summary>
+    /// Appends one line and closes the file, as debug.log is written, so the diagnostic bundle can
+    /// read the log while the capture runs. Frames arrive under the capture's lock.
+    /// </summary>
+    private void WritePacketLine(string line)
+    {
+        try
+        {
+            lock (_gate)
+                File.AppendAllText(_packetLogPath!, line + Environment.NewLine);
+        }
+        catch (IOException)
+        {
+            // The bundle holds the file for a moment while it copies it; that frame's line is skipped.
+        }
     }
 
     private void Report(SourceState state, string message) => StatusChanged?.Invoke(new SourceStatus(state, message));

@@ -239,11 +239,13 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Self scope needs the directory; without it no one is shown. In other scopes PvP, a missing
-    /// directory, or the local player always pass.
+    /// Self scope needs the directory; without it no one is shown. All passes everyone. In other
+    /// scopes PvP, a missing directory, or the local player always pass.
     /// </summary>
     private bool IsInScope(int sourceId)
     {
+        if (_scope == MeterScope.All)
+            return true;
         if (_scope == MeterScope.Self)
         {
             if (_source?.Entities is not Aion2EntityDirectory selfDirectory)

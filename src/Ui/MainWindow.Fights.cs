@@ -82,26 +82,36 @@ public partial class MainWindow
 
     /// <summary>
     /// Shows a stored fight in the meter. Live fights are recorded first; the fight's players
-    /// keep their names, classes and stored deaths and kills.
+    /// keep their names, classes and stored deaths and kills, and its own side stands as the group.
     /// </summary>
     private void EnterHistoryMode(FightDetail detail)
     {
         RecordFinishedFights(true);
         _historyMode = true;
-        ReplaceSource(new FakeCombatSource(detail.Summary.SelfName ?? "You", SourceCapabilities.None));
+        // A participant is matched to the id that carried its name and dealt or healed.
+        var sources = detail.Events.Select(ev => ev.SourceObjectId).ToHashSet();
+        var participants = detail.Names
+            .Where(entry => entry.Value is not null && sources.Contains(entry.Key))
+            .Select(entry => (Id: entry.Key, Participant: detail.Participants.FirstOrDefault(p => p.Name == entry.Value)))
+            .Where(entry => entry.Participant is not null).ToList();
+        // The replay's directory learns the fight's players, as a session file's roster restores it.
+        var replay = new FakeCombatSource(detail.Summary.SelfName ?? "You", SourceCapabilities.None);
+        ((Aion2EntityDirectory)replay.Entities).RestoreFrom(new Aion2DirectorySnapshot(
+            participants.FirstOrDefault(entry => entry.Participant!.IsSelf) is { Participant: not null } self ? self.Id : -1, null,
+            [.. participants.Select(entry => new Aion2KnownPlayer(entry.Id, entry.Participant!.Name, entry.Participant.ClassName, entry.Participant.Faction))],
+            new Dictionary<int, int>(), new Dictionary<int, int>()));
+        ReplaceSource(replay);
         ClearDamageData(false, false);
 
-        var sources = detail.Events.Select(ev => ev.SourceObjectId).ToHashSet();
         foreach (var (id, name) in detail.Names)
+            if (name is not null)
+                _targetNames[id] = name;
+        foreach (var (id, participant) in participants)
         {
-            if (name is null) continue;
-            _targetNames[id] = name;
-            // A participant is matched to the id that carried its name and dealt or healed.
-            if (sources.Contains(id) && detail.Participants.FirstOrDefault(p => p.Name == name) is { } participant)
-            {
-                _playerIdentities[id] = (participant.Name, participant.ClassName, 0);
-                _historyParticipantStats[id] = participant;
-            }
+            _playerIdentities[id] = (participant!.Name, participant.ClassName, 0);
+            _historyParticipantStats[id] = participant;
+            if (!participant.IsEnemy)
+                _groupNames.Add(participant.Name);
         }
         _consumables.AddRange(detail.Consumables);
         _aggregator.IngestEvents(detail.Events);
