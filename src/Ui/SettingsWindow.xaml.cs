@@ -39,6 +39,7 @@ public partial class SettingsWindow : Window
         AutoResetBox.IsChecked = settings.AutoResetEnabled;
         AutoResetSecondsBox.Text = settings.AutoResetSeconds.ToString(CultureInfo.InvariantCulture);
         PetOverlayEnabledBox.IsChecked = settings.PetOverlayEnabled;
+        DiscordRichPresenceBox.IsChecked = settings.DiscordRichPresence;
         // The empty device is the default: the details window opens beside its owner.
         DetailsMonitorBox.Items.Add(new ComboBoxItem { Content = "Junto à janela do medidor", Tag = "" });
         foreach (var screen in System.Windows.Forms.Screen.AllScreens)
@@ -125,6 +126,7 @@ public partial class SettingsWindow : Window
         _settings.AutoResetEnabled = AutoResetBox.IsChecked == true;
         _settings.AutoResetSeconds = autoResetSeconds;
         _settings.PetOverlayEnabled = PetOverlayEnabledBox.IsChecked == true;
+        _settings.DiscordRichPresence = DiscordRichPresenceBox.IsChecked == true;
         _settings.DetailsMonitorDevice = SelectedTag(DetailsMonitorBox);
         _settings.Theme = SelectedTag(ThemeBox);
         _settings.FontSize = fontSize;
