@@ -9,7 +9,8 @@
 //   live shares  created, touched and ended; the share's WebSocket keeps the last frame it
 //                receives, and the share's page shows it
 //   sync         each kind of data is stored per account
-//   official     character profiles come from a JSON file (standing in for the publisher)
+//   official     character profiles come from a JSON file (standing in for the publisher); their
+//                public link is on the service's profiles host, as the service gives it
 //   builds       listed and read from a JSON file
 // "/" is a plain home page for the dashboard's home view.
 //
@@ -119,7 +120,6 @@ internal sealed class Service(string charactersPath, string buildsPath)
         app.Map("/api/live-shares/{token}/ws", ReceiveFrames);
         app.MapGet("/ao-vivo/{token}", SharePage);
         app.MapGet("/api/official/character", OfficialCharacter);
-        app.MapGet("/personagem/{region}/{serverId:int}/{name}", CharacterPage);
         app.MapGet("/api/builds", ListBuilds);
         app.MapGet("/api/builds/{id}", ReadBuild);
     }
@@ -412,19 +412,11 @@ internal sealed class Service(string charactersPath, string buildsPath)
         {
             info = entry["info"],
             equipment = entry["equipment"],
-            shareUrl = $"{Base(c)}/personagem/{Uri.EscapeDataString(region)}/{serverId}/{Uri.EscapeDataString(Text(entry, "name"))}",
+            // The service's profile links live on the profiles host, not on this server.
+            shareUrl = $"https://profiles.example/personagem/{Uri.EscapeDataString(region)}/{serverId}/{Uri.EscapeDataString(Text(entry, "name"))}",
             retrievedAtUtc = new DateTimeOffset(retrievedAt),
             cached
         });
-    }
-
-    private IResult CharacterPage(string region, int serverId, string name)
-    {
-        if (FindCharacter(region, serverId, name) is not { } entry)
-            return Page("Personagem", "<p>Personagem não encontrado.</p>", 404);
-        var profile = entry["info"]?["profile"] as JsonObject;
-        return Page(Text(entry, "name"), Table(["Classe", "Nível", "Servidor", "Poder de combate"],
-            [[Text(profile, "className"), Text(profile, "characterLevel"), Text(profile, "serverName"), Text(profile, "combatPower")]]));
     }
 
     private IResult ListBuilds(string? @class, string? region, string? tag, string? q, int? page)

@@ -234,7 +234,7 @@ public sealed class PetsTests : IDisposable
     }
 
     [Fact]
-    public async Task MapStatePlacesTheRadarOnlyOnItsRegion()
+    public async Task MapStatePlacesTheRadarOnlyOnItsRegionAndTheLayerOnItsMap()
     {
         var maps = new Aion2MapDatabase();
         await maps.RefreshAsync("verteron");
@@ -247,7 +247,9 @@ public sealed class PetsTests : IDisposable
 
         Assert.Equal(1, onMap.RootElement.GetProperty("monsters").GetArrayLength());
         Assert.NotEqual(JsonValueKind.Null, onMap.RootElement.GetProperty("player").ValueKind);
-        Assert.Equal(1, onMap.RootElement.GetProperty("layer").GetProperty("points").GetArrayLength());
+        var point = Assert.Single(elsewhere.RootElement.GetProperty("layer").GetProperty("points").EnumerateArray());
+        Assert.Equal("Kobold Scout", point.GetProperty("Name").GetString());
+        Assert.Equal(onMap.RootElement.GetProperty("monsters")[0].GetProperty("X").GetDouble(), point.GetProperty("X").GetDouble());
         Assert.Equal(0, elsewhere.RootElement.GetProperty("monsters").GetArrayLength());
         Assert.Equal(JsonValueKind.Null, elsewhere.RootElement.GetProperty("player").ValueKind);
     }

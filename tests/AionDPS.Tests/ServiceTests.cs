@@ -105,7 +105,7 @@ public sealed class ServiceTests : IAsyncLifetime
         var profile = await new AccountService(_url).GetOfficialCharacterProfileAsync("na", 1001, "marina");
 
         Assert.Equal("Clérigo", profile.Info.GetProperty("profile").GetProperty("className").GetString());
-        Assert.StartsWith(_url + "/", profile.ShareUrl);
+        Assert.StartsWith("https://profiles.example/personagem/na/1001/", profile.ShareUrl);
     }
 
     [Fact]

@@ -6,8 +6,8 @@ namespace AionDPS.Aion2.Pets;
 /// <summary>
 /// Map layers (categories, templates and points) per region, read from
 /// assets/aion2/maps/&lt;region&gt;.json by <see cref="RefreshAsync"/>, and the map payload the
-/// launcher draws: the region, its tile route, the player's fix and the radar's pet monsters in
-/// map pixels.
+/// launcher draws: the region, its tile route, the player's fix, the radar's pet monsters and the
+/// layer's points in map pixels.
 /// </summary>
 public sealed class Aion2MapDatabase
 {
@@ -70,6 +70,14 @@ public sealed class Aion2MapDatabase
         var points = onRegion
             ? (monsters ?? []).Select(monster => Project(region!, monster.Name, monster.X, monster.Y)).OfType<Aion2KnownMonsterPoint>().ToArray()
             : [];
+        // The layer's points belong to the region whatever map the player is on; each is named
+        // from its template.
+        var templateNames = layer?.Templates.EnumerateArray()
+            .ToLookup(template => template.GetProperty("id").GetInt64(), template => template.GetProperty("name").GetString() ?? "");
+        var layerPoints = region is null || layer is null ? [] : layer.Points.EnumerateArray()
+            .Select(point => Project(region, templateNames![point.GetProperty("template").GetInt64()].FirstOrDefault() ?? "",
+                point.GetProperty("x").GetDouble(), point.GetProperty("y").GetDouble()))
+            .OfType<Aion2KnownMonsterPoint>().ToArray();
         return new
         {
             assetRouteBase,
@@ -95,7 +103,7 @@ public sealed class Aion2MapDatabase
             {
                 categories = layer.Categories,
                 templates = layer.Templates,
-                points = layer.Points,
+                points = layerPoints,
                 loadedAtUtc = layer.LoadedAtUtc
             }
         };

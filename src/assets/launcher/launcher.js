@@ -293,6 +293,13 @@ function renderPets() {
     const character = characters.find(item => item.key === selectedPetsKey);
     const owned = new Map(((character && character.pets) || []).map(pet => [pet.id, pet]));
     const pinned = new Set(pets.pinnedPetIds || []);
+    const regionNames = new Map(((pets.map && pets.map.regions) || []).map(region => [region.key, region.name]));
+    // Each source with the regions it was seen in and when it was last seen.
+    const sourceText = source => {
+        const seen = (source.sightings || []).map(item => item.seen).sort((a, b) => new Date(a) - new Date(b)).pop();
+        const where = [(source.mapKeys || []).map(key => regionNames.get(key) || key).join(", "), seen && "visto em " + date(seen)];
+        return source.displayName + (where.some(Boolean) ? " (" + where.filter(Boolean).join(" · ") + ")" : "");
+    };
     fill("pets-body",
         el("p", { className: "muted" }, pets.detector ? pets.detector.status : ""),
         character && el("div", { className: "fields" },
@@ -310,7 +317,7 @@ function renderPets() {
                     el("td", {}, icon(pet.iconUrl, "P")), el("td", {}, pet.displayName), el("td", {}, pet.genus),
                     el("td", {}, progress ? progress.level : "—"), el("td", {}, progress ? number(progress.souls) : "—"),
                     el("td", {}, progress && progress.toNext != null ? number(progress.toNext) : "—"),
-                    el("td", {}, (pet.sources || []).map(source => source.displayName).join(", ")),
+                    el("td", {}, (pet.sources || []).map(sourceText).join(", ")),
                     el("td", {}, button(isPinned ? "Desafixar" : "Fixar", () => send("pets.pin", { petId: pet.id, pinned: !isPinned }))));
             }))));
 }
@@ -329,6 +336,7 @@ function renderMap() {
     });
     fill("map-body",
         region ? el("div", { className: "map", style: "aspect-ratio:" + region.mapWidth + "/" + region.mapHeight },
+            ((map.layer && map.layer.points) || []).map(point => dot(point, "point")),
             map.player && dot(map.player, "player"),
             (map.monsters || []).map(point => dot(point, "monster")))
             : el("p", { className: "muted" }, "Região sem mapa."),
