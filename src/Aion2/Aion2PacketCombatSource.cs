@@ -236,7 +236,7 @@ public sealed class Aion2PacketCombatSource : ICombatSource
 
     /// <summary>
     /// Appends one line and closes the file, as debug.log is written, so the diagnostic bundle can
-    /// read the log while the capture runs. Frames arrive under the capture's lock.
+    /// read the log while the capture runs.
     /// </summary>
     private void WritePacketLine(string line)
     {
