@@ -436,7 +436,7 @@ public partial class DashboardWindow
     /// Works out when a dead field boss comes back, in UTC. It returns null when the boss is alive,
     /// the reported time cannot be converted, or the map or boss has no schedule entry.
     /// </summary>
-    static DateTimeOffset? ResolveFieldBossReturnAt(uint mapId, FieldBossReading reading, DateTimeOffset nowUtc)
+    internal static DateTimeOffset? ResolveFieldBossReturnAt(uint mapId, FieldBossReading reading, DateTimeOffset nowUtc)
     {
         // A living boss has no return time, so upcoming alerts never fire while it is up.
         if (reading.Alive) return null;

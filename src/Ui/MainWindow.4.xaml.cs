@@ -7,6 +7,7 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using AionDPS.Aion2;
+using AionDPS.Aion2.Protocol;
 using AionDPS.Combat;
 using AionDPS.Combat.Sources;
 using AionDPS.History;
@@ -57,6 +58,9 @@ public partial class MainWindow : Window
         _avoids.AddRange(batch.Avoids);
         _kills.AddRange(batch.Kills);
         _consumables.AddRange(batch.Consumables);
+        _buffCasts.AddRange(batch.Consumables
+            .Where(c => Aion2SkillNames.IsBuffEffect(c.SkillId))
+            .Select(c => (c.Timestamp, c.TargetObjectId, Aion2SkillNames.Display(c.Name))));
         // Avoids, kills and consumables are kept in their own lists and never go through the
         // aggregator. Clearing damage data does not reach them unless ClearDamageData itself does
         // so.

@@ -164,6 +164,32 @@ namespace AionDPS.Ui
                     MapGlyphVisibility: Visibility.Collapsed));
             }
 
+            // Field bosses join the events: a living one as an active row, a dead one with the
+            // game's return time as a countdown to it.
+            foreach (var snapshot in _bosses?.Invoke() ?? [])
+            foreach (var reading in snapshot.Entries)
+            {
+                var at = DashboardWindow.ResolveFieldBossReturnAt(snapshot.MapId, reading, DateTimeOffset.UtcNow) is { } returnAt
+                    ? TimeZoneInfo.ConvertTimeFromUtc(returnAt.UtcDateTime, eventZone)
+                    : now;
+                if (!ShouldIncludeFieldBoss(reading.Alive, reading.TimeMilliseconds, at, now)) continue;
+
+                var key = $"boss:{snapshot.MapId}:{reading.Id}";
+                candidates.Add(new TimerOverlayRow(
+                    Icon: "♛",
+                    Name: CompactBossName(DashboardWindow.FieldBossEntry(snapshot, reading).Name),
+                    TimeText: reading.Alive ? "" : CompactTime(at, now),
+                    CountdownText: reading.Alive ? "" : CompactCountdown(at - now),
+                    IsActive: reading.Alive,
+                    IsReset: false,
+                    ActiveText: reading.Alive ? "Vivo agora" : "",
+                    At: at,
+                    SortLast: false,
+                    Key: key,
+                    ReminderEnabled: savedReminderKeys.Contains(key),
+                    MapGlyphVisibility: Visibility.Visible));
+            }
+
             // Rows are deduplicated by name plus shown time, and an active row wins over a pending
             // one with the same key. The result is ordered with active rows first, then resets
             // last, then by nearest time. The list is capped at 32 rows.
