@@ -110,7 +110,9 @@ public sealed class BuildServices
                     {
                         byte[] bytes = await Http.GetByteArrayAsync(
                             "https://assets.playnccdn.com/static-aion2-gamedata/resources/" + Uri.EscapeDataString(item[1]) + ".png", token);
-                        await File.WriteAllBytesAsync(localPath, bytes, token);
+                        // Written beside it and moved in, so a cut-off write never stands as the icon.
+                        await File.WriteAllBytesAsync(localPath + ".tmp", bytes, token);
+                        File.Move(localPath + ".tmp", localPath, true);
                     }
                     catch (Exception ex) when (ex is HttpRequestException
                         or IOException or TaskCanceledException) { return; }

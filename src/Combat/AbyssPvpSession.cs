@@ -134,8 +134,8 @@ internal sealed class AbyssPvpSession
             }
         }
 
-        // Uses local time while hit timestamps are compared elsewhere against UTC nowUtc; entries
-        // older than the window are dropped.
+        // Hit timestamps are the decoder's frame times in local time, so the cutoff is local too;
+        // entries older than the window are dropped.
         var staleBefore = DateTime.Now - AssistWindow;
         foreach (var stale in _recentLocalHits.Where(pair => pair.Value < staleBefore)
                                               .Select(pair => pair.Key).ToArray())

@@ -79,8 +79,9 @@ public sealed class FightRecorder
                 // final blow still counts as a kill.
                 if (!training && !context.WasDefeatedDuring(targetId, segment.Start, segment.End.AddSeconds(5))) continue;
                 // Unless flushAll is set, a segment is held back until CompletionDelay has passed
-                // since its last hit, so a quickly respawned target can still extend it.
-                if (!(flushAll || now - segment.End >= CompletionDelay)) continue;
+                // since its last hit and no hit within SegmentGap can extend it any more, so a
+                // respawned target still joins the same record.
+                if (!(flushAll || (now - segment.End >= CompletionDelay && now - segment.End > SegmentGap))) continue;
                 // Short segments are dropped only after the defeat and delay checks; a dropped one
                 // is not remembered and is checked again on later ticks.
                 if (segment.Duration < MinDuration) continue;

@@ -212,6 +212,10 @@ public partial class DashboardWindow : System.Windows.Window
 
     private void OnRemoteHomeNavigationCompleted(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e)
     {
+        // A link the view cancelled (an app command, or a page opened in the browser) leaves the
+        // shown home as it is.
+        if (!e.IsSuccess && e.WebErrorStatus == Microsoft.Web.WebView2.Core.CoreWebView2WebErrorStatus.OperationCanceled
+            && RemoteHomeView.Visibility == Visibility.Visible) return;
         if (!e.IsSuccess) ShowNativeHomeFallback();
         else { RemoteHomeLoading.Visibility = Visibility.Collapsed; RemoteHomeView.Visibility = Visibility.Visible; }
     }

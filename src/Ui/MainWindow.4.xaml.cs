@@ -237,8 +237,8 @@ public partial class MainWindow : Window
         try
         {
             _fightStore = new FightStore(FightStore.DefaultPath);
-            _fightStore.Prune(settings.HistoryRetentionDays, settings.HistoryMaxFights);
             _fightRecorder = new FightRecorder(_fightStore);
+            _fightStore.Prune(settings.HistoryRetentionDays, settings.HistoryMaxFights);
         }
         catch (Exception ex)
         {

@@ -346,7 +346,7 @@ public partial class MainWindow : Window
 
         ShowUploadStatus(uploaded > 0
             ? $"Uploaded {uploaded} of {targetIds.Count} boss fight(s)."
-            : $"Upload failed: {lastError}");
+            : lastError is null ? "No boss fight had anything to upload." : $"Upload failed: {lastError}");
     }
 
     private void ShowUploadStatus(string message)
@@ -413,7 +413,7 @@ public partial class MainWindow : Window
                 (_source?.Entities as Aion2EntityDirectory)?.Snapshot(), _consumables);
             ShowUploadStatus($"Session saved to {Path.GetFileName(dialog.FileName)}.");
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             ThemedMessageBox.Show(this, $"Não foi possível salvar esta sessão.\n\n{ex.Message}",
                 "Salvar sessão", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -93,7 +93,10 @@ public partial class MainWindow
         }
 
         details.WindowStartupLocation = WindowStartupLocation.Manual;
-        var area = screen.WorkingArea;
+        // The screen's working area is in pixels; the window is placed in device-independent units.
+        var dpi = VisualTreeHelper.GetDpi(owner);
+        var area = new Rect(screen.WorkingArea.Left / dpi.DpiScaleX, screen.WorkingArea.Top / dpi.DpiScaleY,
+            screen.WorkingArea.Width / dpi.DpiScaleX, screen.WorkingArea.Height / dpi.DpiScaleY);
         // The window is centered in the working area, kept at least 20 px from the top-left edge.
         // Example: a 1000 px area and a 1200 px window put it at Left + 20.
         details.Left = area.Left + Math.Max(20, (area.Width - details.Width) / 2.0);

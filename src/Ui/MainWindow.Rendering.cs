@@ -140,7 +140,7 @@ public partial class MainWindow
             : openWorldActiveTime
                 ? DpsCalculator.ActiveDuration(shownHits, countedPlayers, OpenWorldActiveGap)
                 : shownHits.Max(h => h.Timestamp) - shownHits.Min(h => h.Timestamp);
-        OverlayTimeText.Text = shownHits.Count > 0 ? elapsed.ToString(@"m\:ss") : "";
+        OverlayTimeText.Text = shownHits.Count > 0 ? elapsed.ToString(elapsed.TotalHours >= 1 ? @"h\:mm\:ss" : @"m\:ss") : "";
         OverlayTotalPanel.Visibility = Visibility.Collapsed;
 
         long total_;

@@ -15,6 +15,9 @@ public sealed class MeterSettings
     private static readonly object Gate = new();
     private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
 
+    /// <summary>Set when the file could not be opened, so Save leaves it as it is.</summary>
+    private bool _unreadable;
+
     private static string FilePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "A2 Overlay",
@@ -150,7 +153,10 @@ public sealed class MeterSettings
             ? Math.Clamp(opacity, 0.2, 1)
             : DefaultOverlayOpacity;
 
-    /// <summary>A missing, unreadable or malformed file loads as the defaults.</summary>
+    /// <summary>
+    /// A missing, unreadable or malformed file loads as the defaults; a locked or denied one is
+    /// not written over by their Save.
+    /// </summary>
     public static MeterSettings Load()
     {
         var path = FilePath;
@@ -162,9 +168,13 @@ public sealed class MeterSettings
                     ? JsonSerializer.Deserialize<MeterSettings>(File.ReadAllText(path), Options) ?? new MeterSettings()
                     : new MeterSettings();
             }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+            catch (JsonException)
             {
                 return new MeterSettings();
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                return new MeterSettings { _unreadable = true };
             }
         }
     }
@@ -172,6 +182,7 @@ public sealed class MeterSettings
     public void Save()
     {
         var path = FilePath;
+        if (_unreadable) return;
         lock (Gate)
         {
             try

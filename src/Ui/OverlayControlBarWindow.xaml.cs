@@ -220,6 +220,8 @@ public partial class OverlayControlBarWindow : Window
             OuterCard.BeginAnimation(WidthProperty, null);
             Width = targetWidth * _scale;
             OuterCard.Width = targetWidth;
+            // A bar expanded near the screen's edge is pulled back inside the work area.
+            ClampToWorkArea();
             ExpandableColumn.Width = _collapsed ? new GridLength(0) : new GridLength(318);
             if (_collapsed) ExpandablePanel.Visibility = Visibility.Collapsed;
         };

@@ -83,5 +83,15 @@ public sealed class HistoryTests : IDisposable
         Assert.Equal(["Chefe Teste", "Chefe Teste"], store.Query().Select(f => f.TargetName));
         store.Prune(retentionDays: 0, maxFights: 1);
         Assert.Single(store.Query());
+
+        // A target hit again a minute after its last hit is one fight, stored once it is over.
+        using var respawnStore = new FightStore(Path.Combine(_dir, "respawn.db"));
+        var respawn = new FightRecorder(respawnStore);
+        var pull = now.AddMinutes(-10);
+        var hits = new List<DamageEvent> { new(pull, 1, 100, 1000, false), new(pull.AddSeconds(12), 1, 100, 1000, false) };
+        Assert.Equal(0, respawn.Tick(hits, pull.AddSeconds(42), Context));
+        hits.Add(new DamageEvent(pull.AddSeconds(72), 1, 100, 1000, false));
+        Assert.Equal(1, respawn.Tick(hits, pull.AddSeconds(200), Context));
+        Assert.Equal(3000, Assert.Single(respawnStore.Query()).TotalDamage);
     }
 }

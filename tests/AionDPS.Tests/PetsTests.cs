@@ -169,6 +169,12 @@ public sealed class PetsTests : IDisposable
         Assert.Equal(2 + 3 + 1, session.Souls);
         Assert.Equal(5, session.Pets[1002].Souls);
         Assert.Equal(0, session.NewPets);
+
+        // Gains that come before any capture leave no empty baseline behind.
+        var early = new PetSessionTracker();
+        early.ObserveGains("2:ANA", [new PetSoulGain(1002, 2)], new PetCollectionState(), Now);
+        early.Observe("2:ANA", Collection((1002, 1, 40)), Now.AddMinutes(1));
+        Assert.Equal(2, Assert.Single(early.SnapshotAll()).Souls);
     }
 
     [Theory]
@@ -192,6 +198,14 @@ public sealed class PetsTests : IDisposable
 
         Assert.Equal(2, PetCollectionStore.Find(path, "HERO", 3)?.Collection.Pets[1002].Level);
         Assert.Null(PetCollectionStore.Find(path, "Hero", 4));
+
+        // While another process holds the file, writes leave it as it is.
+        using (File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            PetCollectionStore.Upsert(path, hero with { Name = "Ana" }, Collection((1003, 1, 5)), Now);
+            PetCollectionStore.SetPinned(path, 1003, true);
+        }
+        Assert.Equal(["Hero"], PetCollectionStore.LoadAll(path).Select(item => item.Name));
     }
 
     private static PetRadarMonster Sighted(double x, DateTime seen) =>
@@ -212,6 +226,10 @@ public sealed class PetsTests : IDisposable
         var sightings = PetSightingStore.Load(path);
         Assert.Equal([130d, 105d], sightings.Select(item => item.X));
         Assert.Equal(Now.AddSeconds(20), sightings[1].LastSeenAtUtc);
+
+        using (File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            PetSightingStore.Observe(path, 1010, [Sighted(300, Now.AddSeconds(40))]);
+        Assert.Equal(2, PetSightingStore.Load(path).Count);
     }
 
     [Theory]

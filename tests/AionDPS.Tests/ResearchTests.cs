@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using AionDPS.Aion2;
 using AionDPS.Aion2.Protocol;
 using AionDPS.Aion2.Research;
 
@@ -118,6 +119,20 @@ public class ResearchTests
         }
     }
 
+    [Fact]
+    public void CharacterChecklistStore_KeepsTheFileWhileItIsLocked()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "character-checklists.json");
+        var hero = new Aion2CharacterInfo(1, "Hero", 1, 45, [], Observed, false, ServerId: 3);
+        CharacterChecklistStore.Upsert(path, hero, new ContentCounterState(), Observed);
+
+        using (File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            CharacterChecklistStore.Upsert(path, hero with { Name = "Ana" }, new ContentCounterState(), Observed);
+
+        Assert.Equal(["Hero"], CharacterChecklistStore.LoadAll(path).Select(item => item.Name));
+        Directory.Delete(Path.GetDirectoryName(path)!, true);
+    }
+
     private static byte[] FieldBossFrame(uint mapId, params byte[][] entries)
     {
         var frame = new List<byte> { 0x01, 0x91, 0, 0 };
@@ -170,6 +185,11 @@ public class ResearchTests
             Assert.Equal(Observed.AddMinutes(1), loaded.ObservedAtUtc);
             Assert.Equal(100, loaded.Entries.Single().TimeMilliseconds);
             Assert.Empty(FieldBossStore.Load(path, 8));
+
+            // While another process holds the file, a save leaves it as it is.
+            using (File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                FieldBossStore.Save(path, 8, [Snapshot(Observed, 100)]);
+            Assert.Single(FieldBossStore.Load(path, 7));
         }
         finally
         {

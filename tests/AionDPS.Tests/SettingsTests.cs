@@ -57,6 +57,19 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
+    public void ALockedFileIsNotWrittenOverByTheDefaults()
+    {
+        var settings = MeterSettings.Load();
+        settings.MaxPlayersDisplayed = 12;
+        settings.Save();
+
+        using (File.Open(Path.Combine(_directory, "A2 Overlay", "settings.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            MeterSettings.Load().Save();
+
+        Assert.Equal(12, MeterSettings.Load().MaxPlayersDisplayed);
+    }
+
+    [Fact]
     public void RecordAcceptanceStoresTheCurrentVersionAndUtcTime()
     {
         var settings = new MeterSettings();

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace AionDPS.Aion2.Pets;
 
@@ -59,6 +60,8 @@ public static class PetCollectionStore
         lock (Gate)
         {
             var document = Read(path);
+            // A file that could not be opened is left as it is rather than written over.
+            if (document.Unreadable) return;
             // Removing first keeps an id unique and moves a re-pinned pet to the newest end.
             document.PinnedPetIds.RemoveAll(id => id == petId);
             if (pinned) document.PinnedPetIds.Add(petId);
@@ -83,6 +86,7 @@ public static class PetCollectionStore
         lock (Gate)
         {
             var document = Read(path);
+            if (document.Unreadable) return;
             var key = Key(character.Name, character.ServerId);
             var existing = document.Characters.FirstOrDefault(item => Key(item.Name, item.ServerId) == key);
             if (existing == null)
@@ -207,7 +211,10 @@ public static class PetCollectionStore
             document.PinnedPetIds = document.PinnedPetIds.Distinct().TakeLast(12).ToList();
             return document;
         }
-        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { return new Document(); }
+        // Damaged JSON reads as empty and is replaced on the next write; a file that is locked or
+        // denied reads as unreadable, so the writers keep it.
+        catch (JsonException) { return new Document(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return new Document { Unreadable = true }; }
     }
 
     private static void Write(string path, Document document)
@@ -229,5 +236,8 @@ public static class PetCollectionStore
         public List<PetCollectionCharacterSnapshot> Characters { get; set; } = [];
 
         public List<int> PinnedPetIds { get; set; } = [];
+
+        [JsonIgnore]
+        public bool Unreadable { get; init; }
     }
 }

@@ -166,8 +166,8 @@ public sealed class PetSessionTracker
             if (session.State.Recent.Count > 20)
                 session.State.Recent.RemoveRange(20, session.State.Recent.Count - 20);
             // Replacing the baseline here keeps the next Observe from counting these souls a
-            // second time.
-            session.Baseline = collection.Clone();
+            // second time. An empty collection is no baseline: the next full capture sets one.
+            if (collection.Pets.Count > 0) session.Baseline = collection.Clone();
         }
     }
 

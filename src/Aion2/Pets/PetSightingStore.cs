@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace AionDPS.Aion2.Pets;
 
@@ -35,6 +36,8 @@ public static class PetSightingStore
         lock (Gate)
         {
             var document = Read(path);
+            // A file that could not be opened is left as it is rather than written over.
+            if (document.Unreadable) return;
             bool changed = false;
             foreach (var monster in monsters)
             {
@@ -76,7 +79,8 @@ public static class PetSightingStore
         => Math.Sqrt((ax - bx) * (ax - bx) + (ay - by) * (ay - by));
 
     /// <summary>
-    /// A missing, unreadable or malformed file reads as empty. The next write then replaces it.
+    /// A missing or malformed file reads as empty, and the next write replaces it. A file that is
+    /// locked or denied reads as unreadable, and Observe keeps it.
     /// </summary>
     private static Document Read(string path)
     {
@@ -87,8 +91,9 @@ public static class PetSightingStore
             document.Sightings ??= [];
             return document;
         }
-        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
-        { return new Document(); }
+        catch (JsonException) { return new Document(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        { return new Document { Unreadable = true }; }
     }
 
     private static void Write(string path, Document document)
@@ -108,5 +113,8 @@ public static class PetSightingStore
     private sealed class Document
     {
         public List<PetSourceSighting> Sightings { get; set; } = [];
+
+        [JsonIgnore]
+        public bool Unreadable { get; init; }
     }
 }

@@ -59,7 +59,7 @@ public static class CharacterChecklistStore
         // Gate serializes access only within this process.
         lock (Gate)
         {
-            return ReadAll(path, nowUtc)
+            return (ReadAll(path, nowUtc) ?? [])
                 .Select(snapshot => snapshot.Clone())
                 .ToArray();
         }
@@ -88,6 +88,8 @@ public static class CharacterChecklistStore
         lock (Gate)
         {
             var snapshots = ReadAll(path, seenAtUtc);
+            // A file that could not be opened is left as it is rather than written over.
+            if (snapshots is null) return;
             var key = Key(character.Name, character.ServerId);
             var snapshot = snapshots.FirstOrDefault(item => Key(item.Name, item.ServerId) == key);
             if (snapshot is null)
@@ -174,7 +176,8 @@ public static class CharacterChecklistStore
             .ThenByDescending(snapshot => snapshot.LastSeenAtUtc)
             .FirstOrDefault();
 
-    private static List<CharacterChecklistSnapshot> ReadAll(string path, DateTime nowUtc)
+    /// <summary>Damaged JSON reads as empty; a file that is locked or denied reads as null.</summary>
+    private static List<CharacterChecklistSnapshot>? ReadAll(string path, DateTime nowUtc)
     {
         try
         {
@@ -215,9 +218,13 @@ public static class CharacterChecklistStore
                 .Select(group => group.OrderByDescending(item => item.LastSeenAtUtc).First())
                 .ToList();
         }
-        catch (Exception exception) when (exception is IOException or JsonException or UnauthorizedAccessException)
+        catch (JsonException)
         {
             return [];
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return null;
         }
     }
 

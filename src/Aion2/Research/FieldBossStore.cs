@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace AionDPS.Aion2.Research;
 
@@ -16,6 +17,9 @@ public static class FieldBossStore
     private sealed class Document
     {
         public Dictionary<int, List<FieldBossSnapshot>> Servers { get; set; } = [];
+
+        [JsonIgnore]
+        public bool Unreadable { get; init; }
     }
 
     public static string DefaultPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -57,6 +61,8 @@ public static class FieldBossStore
             try
             {
                 var document = Read(path);
+                // A file that could not be opened is left as it is rather than written over.
+                if (document.Unreadable) return;
                 document.Servers[serverId] = [.. MergeLatest(document.Servers.GetValueOrDefault(serverId) ?? [], snapshots)];
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 var tempPath = path + ".tmp";
@@ -75,7 +81,7 @@ public static class FieldBossStore
 
     /// <summary>
     /// A missing, unreadable or malformed file reads as an empty document, so such a file loads as
-    /// no history.
+    /// no history; one that is locked or denied is marked unreadable, so Save keeps it.
     /// </summary>
     private static Document Read(string path)
     {
@@ -85,9 +91,13 @@ public static class FieldBossStore
                 ? JsonSerializer.Deserialize<Document>(File.ReadAllText(path), Options) ?? new Document()
                 : new Document();
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        catch (JsonException)
         {
             return new Document();
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return new Document { Unreadable = true };
         }
     }
 
