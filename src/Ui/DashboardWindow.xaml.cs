@@ -45,9 +45,9 @@ public partial class DashboardWindow : System.Windows.Window
                 await TrySyncCurrentDataAsync();
             }
         }
-        catch (HttpRequestException)
+        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
         {
-            // Keep the local companion usable while the account API is unavailable.
+            // Keep the local companion usable while the account API is unavailable or times out.
         }
         RefreshAccountUi();
         RefreshHomeDashboard();

@@ -323,12 +323,12 @@ public partial class MainWindow : Window
             return;
         }
 
+        // Leaving history mode wipes the loaded fight, still in history mode so that it is not
+        // recorded again, and restarts capture with the settings reloaded from disk.
+        ClearDamageData(false, false);
         _historyMode = false;
         HistoryBanner.Visibility = Visibility.Collapsed;
         OverlaySessionLabel.Text = "Meu DPS";
-        // Leaving history mode wipes the loaded fight and restarts capture with the settings
-        // reloaded from disk.
-        ClearDamageData(false, false);
         StartCapture(MeterSettings.Load());
         RefreshRows();
     }

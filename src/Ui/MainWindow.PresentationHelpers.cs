@@ -374,13 +374,21 @@ public partial class MainWindow
         if (_overlaySkillSourceId is not int objectId)
             return;
 
+        // Heals and hits taken are not among the shown damage hits, so outside PvP those modes
+        // read the aggregator's events over the shown hits' span, as their rows do.
+        var span = _overlayLastShownHits!.Count == 0 ? ((DateTime, DateTime)?)null
+            : (_overlayLastShownHits.Min(hit => hit.Timestamp), _overlayLastShownHits.Max(hit => hit.Timestamp));
+        IReadOnlyList<AionDPS.Combat.DamageEvent> hits = _pvpOnly ? _overlayLastShownHits
+            : _takenMode ? HostileHitsTaken(span)
+            : _healMode ? _aggregator.Events.Where(ev => span is not ({ } start, { } end) || (ev.Timestamp >= start && ev.Timestamp <= end)).ToList()
+            : _overlayLastShownHits;
         // Taken mode counts non-heal hits received by the player and drops the heal flag.
         // Otherwise the player's outgoing hits are used, with heal mode passed through.
         List<AionDPS.Combat.SkillUsage> skills = _takenMode
-            ? AionDPS.Combat.SkillBreakdown.For(_overlayLastShownHits
+            ? AionDPS.Combat.SkillBreakdown.For(hits
                 .Where(hit => !hit.IsHeal && hit.TargetObjectId == objectId)
                 .ToList(), _healMode && !_takenMode)
-            : AionDPS.Combat.SkillBreakdown.For(_overlayLastShownHits
+            : AionDPS.Combat.SkillBreakdown.For(hits
                 .Where(hit => hit.SourceObjectId == objectId)
                 .ToList(), _healMode && !_takenMode);
 
@@ -504,6 +512,8 @@ public partial class MainWindow
 
     private void OnOverlayResetClicked(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
+        // A saved fight in view is left first, so the restarted capture is live and recorded.
+        ExitHistoryMode();
         ClearDamageData(true, false);
         StartCapture(MeterSettings.Load());
         RefreshRows();
