@@ -81,7 +81,7 @@ public static class FieldBossStore
 
     /// <summary>
     /// A missing, unreadable or malformed file reads as an empty document, so such a file loads as
-    /// no history; one that is locked or denied is marked unreadable, so Save keeps it.
+    /// no history; one that is locked or denied is also marked unreadable, so Save keeps it.
     /// </summary>
     private static Document Read(string path)
     {
