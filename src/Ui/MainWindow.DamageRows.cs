@@ -76,11 +76,11 @@ public partial class MainWindow
             return;
         }
         // Who gets a row: everyone who dealt or received damage in the window, narrowed by scope.
-        var history = (displayedSpan is { } hSpan ? _aggregator.Events.Where(e => !e.IsHeal && e.Timestamp >= hSpan.Item1 && e.Timestamp <= hSpan.Item2) : Enumerable.Empty<DamageEvent>())
+        var history = (displayedSpan is { } historySpan ? _aggregator.Events.Where(e => !e.IsHeal && e.Timestamp >= historySpan.Item1 && e.Timestamp <= historySpan.Item2) : Enumerable.Empty<DamageEvent>())
             .Select(e => e.TargetObjectId);
         var sourceIds = damageBySource.Keys.Union(history).Where(IsPlayerName).ToList();
 
-        var damageTaken = (displayedSpan is { } taSpan ? damage.Where(e => e.Timestamp >= taSpan.Item1 && e.Timestamp <= taSpan.Item2) : Enumerable.Empty<DamageEvent>());
+        var damageTaken = (displayedSpan is { } takenSpan ? damage.Where(e => e.Timestamp >= takenSpan.Item1 && e.Timestamp <= takenSpan.Item2) : Enumerable.Empty<DamageEvent>());
         var takenBySource = damageTaken.Where(e => !e.IsHeal).GroupBy(e => e.TargetObjectId)
             .ToDictionary(g => g.Key, g => g.Sum(e => e.Amount));
         if (_selectedClassFilter is not null)

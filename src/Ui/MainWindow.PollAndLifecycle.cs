@@ -24,10 +24,10 @@ public partial class MainWindow : Window
     private void OnPollTimerTick(object? sender, EventArgs e)
     {
         // Slow-cadence work (overlay refreshes, keep-on-top, history flush) runs every fifth tick.
-        bool slowTick = ++_historyTickCounter >= 5;
+        bool slowTick = ++_slowTickCounter >= 5;
         if (slowTick)
         {
-            _historyTickCounter = 0;
+            _slowTickCounter = 0;
         }
 
         if (_hideUiActive && DateTime.UtcNow - _lastPreviewInvalidate > TimeSpan.FromSeconds(2))

@@ -66,7 +66,7 @@ public partial class MainWindow : Window
         if (candidateServers.Length == 0) return;
         // An unknown server uses a region-wide wildcard key, so one lookup per name and region
         // covers every candidate server and keeps duplicate lookups from running in parallel.
-        var key = serverId is { } key_id ? $"{key_id}:{name}" : $"{region}:*:{name}";
+        var key = serverId is { } keyServerId ? $"{keyServerId}:{name}" : $"{region}:*:{name}";
         lock (_pvpTargetProfileGate)
         {
             // Skip when a result is cached, a lookup for the same key is in flight, or the last
@@ -173,7 +173,7 @@ public partial class MainWindow : Window
         static long JsonLong(JsonElement value) =>
             value.ValueKind is JsonValueKind.String && long.TryParse(
                 value.GetString(), NumberStyles.Integer,
-                CultureInfo.InvariantCulture, out var text) ? text
+                CultureInfo.InvariantCulture, out var parsed) ? parsed
             : value.ValueKind is JsonValueKind.Number && value.TryGetInt64(out var number) ? number
             : 0;
 

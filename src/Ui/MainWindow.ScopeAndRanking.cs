@@ -51,8 +51,8 @@ public partial class MainWindow : Window
     private bool IsGroupMember(int id, Aion2EntityDirectory directory)
     {
         if (directory.IsLocalPlayer(id) || directory.InferLocalPlayer() == id) return true;
-        var n = ResolveDisplayName(id);
-        return _groupNames.Contains(n) || directory.PartyNames.Contains(n) || n == directory.LocalCharacter?.Name;
+        var name = ResolveDisplayName(id);
+        return _groupNames.Contains(name) || directory.PartyNames.Contains(name) || name == directory.LocalCharacter?.Name;
     }
 
     /// <summary>
@@ -265,8 +265,8 @@ public partial class MainWindow : Window
         ScopeSelfItem.IsChecked = _scope == MeterScope.Self;
 
         var currentText = "";
-        Border[]? OverlayButtons = [.. OverlayScopeSwitch.Children.OfType<Border>()];
-        foreach (var button in OverlayButtons)
+        Border[]? overlayButtons = [.. OverlayScopeSwitch.Children.OfType<Border>()];
+        foreach (var button in overlayButtons)
         {
             var isCurrent = button.Tag as string == _scope.ToString();
             button.Background = isCurrent
@@ -305,9 +305,9 @@ public partial class MainWindow : Window
                 .Select(s => (s.At, s.Hp)).ToList();
             // The target's heals on itself go in alongside the hits so that health it regained
             // isn't counted as unrecorded damage.
-            var willed = targetHits.Concat(OwnHeals(targetId, from, to)).ToList();
+            var hitsAndHeals = targetHits.Concat(OwnHeals(targetId, from, to)).ToList();
             // When no highest health value has been seen, 0 is passed.
-            result = HpCheck.Evaluate(samples, willed, directory.HitPoints.HighestSeen(targetId) ?? 0);
+            result = HpCheck.Evaluate(samples, hitsAndHeals, directory.HitPoints.HighestSeen(targetId) ?? 0);
         }
 
         // Saved before the visibility check so a null result also clears the last stored check.

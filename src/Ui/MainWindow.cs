@@ -47,11 +47,11 @@ public partial class MainWindow : Window
         // settings on every repeat.
         source.LocalNameLearned += learned =>
         {
-            var menu = MeterSettings.Load();
-            if (!string.Equals(menu.Aion2CharacterName, learned, StringComparison.Ordinal))
+            var saved = MeterSettings.Load();
+            if (!string.Equals(saved.Aion2CharacterName, learned, StringComparison.Ordinal))
             {
-                menu.Aion2CharacterName = learned;
-                menu.Save();
+                saved.Aion2CharacterName = learned;
+                saved.Save();
             }
         };
         ReplaceSource(source);

@@ -202,7 +202,7 @@ namespace AionDPS.Ui
         private bool _recordFightHistory;
         private bool _historyMode;
         private AionDPS.Ui.TrayIcon? _trayIcon;
-        private int _historyTickCounter;
+        private int _slowTickCounter;
         private ICombatSource? _source;
 
         private ContentCounterDecoder? _contentCounterDecoder;
