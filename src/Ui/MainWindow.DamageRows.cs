@@ -27,7 +27,7 @@ public partial class MainWindow
                 _targetSelectionWindow, _allTargetsWindow, _allTrainingTargets);
         _automaticTargetId = selection.TargetId;
         // In PvP there is no boss to target, so the windows cover every hit instead.
-        var shown = _pvpOnly ? damage.Where(_ => true).ToList()
+        var shown = _pvpOnly ? damage.ToList()
             : (_selectedTargetId ?? (_targetSelectionMode == TargetSelectionMode.Kills ? selection.TargetId : null)) is { } shownTargetId
                 ? ShownFightHits(damage, shownTargetId)
                 : selection.Events.ToList();

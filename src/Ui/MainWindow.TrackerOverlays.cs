@@ -76,8 +76,7 @@ public partial class MainWindow
             return;
         }
 
-        var open = _characterWindow;
-        if (open is { IsLoaded: true })
+        if (_characterWindow is { IsLoaded: true })
         {
             _characterWindow.Activate();
             return;
