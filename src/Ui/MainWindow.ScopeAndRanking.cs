@@ -361,7 +361,7 @@ public partial class MainWindow : Window
 
     private void RefreshCompactRows()
     {
-        var topFive = _rows.OrderByDescending(row => row.Damage).Take(5).ToList();
+        var topFive = _rows.OrderByDescending(row => row.Damage).Take(CompactOverlayTopCount).ToList();
         // Leave the collection alone when the top five hasn't changed, so bound views don't
         // rebuild on every refresh.
         if (_compactRows.SequenceEqual(topFive)) return;

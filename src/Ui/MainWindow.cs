@@ -178,12 +178,12 @@ public partial class MainWindow : Window
                 _lastPetCollectionObservedAtUtc = capturedAtUtc;
                 // Each of the two opcodes records its own session flag and time; other accepted
                 // frames update only the collection.
-                if (frame.Opcode == 0x0090)
+                if (frame.Opcode == Aion2.Pets.PetCollectionDecoder.CollectionOpcode)
                 {
                     _petSnapshotSeenThisSession = true;
                     _lastPetSnapshotAtUtc = capturedAtUtc;
                 }
-                else if (frame.Opcode == 0x0D90)
+                else if (frame.Opcode == Aion2.Pets.PetCollectionDecoder.SoulGainOpcode)
                 {
                     _petSoulGainSeenThisSession = true;
                     _lastPetSoulGainAtUtc = capturedAtUtc;
