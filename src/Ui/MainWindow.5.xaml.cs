@@ -78,7 +78,7 @@ public partial class MainWindow
         // Who gets a row: everyone who dealt or received damage in the window, narrowed by scope.
         var history = (displayedSpan is { } hSpan ? _aggregator.Events.Where(e => !e.IsHeal && e.Timestamp >= hSpan.Item1 && e.Timestamp <= hSpan.Item2) : Enumerable.Empty<DamageEvent>())
             .Select(e => e.TargetObjectId);
-        var sourceIds = damageBySource.Keys.Union(history).Where(IsPlayerName).ToList();
+        var sourceIds = damageBySource.Keys.Union(history).Where(IsPlayer).ToList();
 
         var damageTaken = (displayedSpan is { } taSpan ? damage.Where(e => e.Timestamp >= taSpan.Item1 && e.Timestamp <= taSpan.Item2) : Enumerable.Empty<DamageEvent>());
         var takenBySource = damageTaken.Where(e => !e.IsHeal).GroupBy(e => e.TargetObjectId)
@@ -158,7 +158,7 @@ public partial class MainWindow
         IReadOnlyList<DamageEvent> shownDamage, Aion2EntityDirectory? directory)
     {
         var deathsById = new Dictionary<int, List<Death>>();
-        var players = sourceIds.Concat(shownDamage.Select(e => e.TargetObjectId)).Where(IsPlayerName).ToHashSet();
+        var players = sourceIds.Concat(shownDamage.Select(e => e.TargetObjectId)).Where(IsPlayer).ToHashSet();
         var hitsByTarget = shownDamage.GroupBy(e => e.TargetObjectId).ToDictionary(group => group.Key, group => group.ToList());
         var biggestHitBySource = shownDamage.GroupBy(e => e.SourceObjectId).ToDictionary(group => group.Key, group => group.Max(e => e.Amount));
         // Stone uses get the same BlowWindow extension as deaths, so a revive right after a death
@@ -226,7 +226,7 @@ public partial class MainWindow
         var directory = _source?.Entities as Aion2EntityDirectory;
         return BossFight.ShownHits(damage, targetId, _selectedRunWindowStart, _selectedRunWindowEnd,
             id => IsMobBossFilterTarget(id, directory),
-            id => IsPlayerName(id),
+            id => IsPlayer(id),
             id => ShouldExcludeCombatDecoyTarget(id, directory));
     }
 

@@ -81,7 +81,7 @@ public partial class MainWindow : Window
             .Select(ev => ev.TargetObjectId)
             .ToHashSet();
         foreach (var ev in shown)
-            if (corpsTargets.Contains(ev.TargetObjectId) && IsPlayerName(ev.SourceObjectId))
+            if (corpsTargets.Contains(ev.TargetObjectId) && IsPlayer(ev.SourceObjectId))
                 corps.Add(ev.SourceObjectId);
         return corps;
     }
@@ -375,7 +375,7 @@ public partial class MainWindow : Window
         // Heals landing on summons are left out, so only heals on non-summon targets count toward
         // a healer's total.
         var hits = _aggregator.Events
-            .Where(ev => ev.IsHeal && IsPlayerName(ev.SourceObjectId)
+            .Where(ev => ev.IsHeal && IsPlayer(ev.SourceObjectId)
                 && directory?.SummonOwnerOf(ev.TargetObjectId) is null
                 && (span is not ({ } start, { } end) || (ev.Timestamp >= start && ev.Timestamp <= end)))
             .ToList();
@@ -421,7 +421,7 @@ public partial class MainWindow : Window
     // Hostile hits a player took.
     private List<DamageEvent> HostileHitsTaken((DateTime Start, DateTime End)? span) =>
         _aggregator.Events
-            .Where(ev => !ev.IsHeal && IsPlayerName(ev.TargetObjectId) && !IsPlayerName(ev.SourceObjectId)
+            .Where(ev => !ev.IsHeal && IsPlayer(ev.TargetObjectId) && !IsPlayer(ev.SourceObjectId)
                 && (span is not ({ } start, { } end) || (ev.Timestamp >= start && ev.Timestamp <= end)))
             .ToList();
 }

@@ -60,7 +60,7 @@ public partial class MainWindow
             NameOf,
             id => directory?.ClassOf(id),
             id => directory?.FactionOf(id),
-            IsPlayerName,
+            IsPlayer,
             IsSelf,
             id => directory?.FactionOf(id) is { } faction && OwnFaction() is { } own && faction != own,
             // Only catalog bosses and training targets reach this check, and neither is a guide.

@@ -95,7 +95,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private bool IsPlayerName(int id)
+    private bool IsPlayer(int id)
     {
         if (_playerIdentities.ContainsKey(id))
             return true;
@@ -153,7 +153,7 @@ public partial class MainWindow : Window
 
         foreach (var targetId in targetIds)
         {
-            var isPlayer = IsPlayerName(targetId);
+            var isPlayer = IsPlayer(targetId);
             if (known.Contains(targetId))
                 continue;
 
@@ -241,7 +241,7 @@ public partial class MainWindow : Window
 
         // PvP mode lists only player targets, and PvE lists only non-players.
         var rows = _mobBossEntries
-            .Where(entry => IsPlayerName(entry.Item1) == _pvpOnly)
+            .Where(entry => IsPlayer(entry.Item1) == _pvpOnly)
             .SelectMany(entry => MobBossRowsFor(entry.Item1, entry.Item2))
             .Where(row => search.Length == 0 || row.Item2.Contains(search, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(row => row.Item3)

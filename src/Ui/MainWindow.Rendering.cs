@@ -129,7 +129,7 @@ public partial class MainWindow
 
         // Denominador de tempo coerente com o ranking por modo.
         var countedPlayers = shownHits.Select(h => h.SourceObjectId)
-            .Where(IsPlayerName)
+            .Where(IsPlayer)
             .Where(IsInScope)
             .ToHashSet();
         // Open-world time counts only active stretches of the counted players, split by
@@ -209,7 +209,7 @@ public partial class MainWindow
             ClearDamageData();
             ApplyAbyssAutomaticMode(AbyssCombatKind.Pvp);
         }
-        bool IsPlayerCandidate(int id) => directory?.IsKnownPlayer(id) == true || IsPlayerName(id);
+        bool IsPlayerCandidate(int id) => directory?.IsKnownPlayer(id) == true || IsPlayer(id);
 
         var abyssGroupSide = new HashSet<int>();
         if (active && directory is not null)

@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         // Only targets that have a boss entry count, and heals are left out, so a healer's last
         // heal never picks the fight. Each target is ranked by its newest event, not by its event
         // count.
-        var knownIds = _mobBossEntries.Where(entry => !IsPlayerName(entry.TargetId)).Select(entry => entry.TargetId).ToHashSet();
+        var knownIds = _mobBossEntries.Where(entry => !IsPlayer(entry.TargetId)).Select(entry => entry.TargetId).ToHashSet();
         return _aggregator.Events
             .Where(ev => !ev.IsHeal && knownIds.Contains(ev.TargetObjectId))
             .GroupBy(ev => ev.TargetObjectId)
