@@ -144,7 +144,7 @@ public partial class MainWindow : Window
 
     private void RefreshMobBossFilterItems()
     {
-        var known = _mobBossEntries.Select(entry => entry.Item1).ToHashSet();
+        var known = _mobBossEntries.Select(entry => entry.TargetId).ToHashSet();
         var added = false;
         var targetIds = _aggregator.Events
             .Where(ev => !ev.IsHeal)
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
         UploadBossButton.Visibility = Visibility.Collapsed;
     }
 
-    private IEnumerable<(MobBossTag, string, long)> MobBossRowsFor(int targetId, string name)
+    private IEnumerable<(MobBossTag Tag, string Name, long Amount)> MobBossRowsFor(int targetId, string name)
     {
         var hits = _aggregator.Events
             .Where(ev => !ev.IsHeal && ev.TargetObjectId == targetId)
@@ -241,10 +241,10 @@ public partial class MainWindow : Window
 
         // PvP mode lists only player targets, and PvE lists only non-players.
         var rows = _mobBossEntries
-            .Where(entry => IsPlayer(entry.Item1) == _pvpOnly)
-            .SelectMany(entry => MobBossRowsFor(entry.Item1, entry.Item2))
-            .Where(row => search.Length == 0 || row.Item2.Contains(search, StringComparison.OrdinalIgnoreCase))
-            .OrderByDescending(row => row.Item3)
+            .Where(entry => IsPlayer(entry.TargetId) == _pvpOnly)
+            .SelectMany(entry => MobBossRowsFor(entry.TargetId, entry.Name))
+            .Where(row => search.Length == 0 || row.Name.Contains(search, StringComparison.OrdinalIgnoreCase))
+            .OrderByDescending(row => row.Amount)
             .ToList();
 
         try
@@ -259,13 +259,13 @@ public partial class MainWindow : Window
 
             foreach (var row in rows)
             {
-                var label = BossInfoOf(row.Item1.TargetId)?.DisplayName ?? row.Item2;
+                var label = BossInfoOf(row.Tag.TargetId)?.DisplayName ?? row.Name;
                 // When a boss display name replaces the raw name, the " #n" run suffix is carried
                 // over so runs stay distinct.
-                var runSuffixIndex = row.Item2.LastIndexOf(" #", StringComparison.Ordinal);
-                if (runSuffixIndex >= 0 && label != row.Item2)
-                    label += row.Item2[runSuffixIndex..];
-                MobBossFilter.Items.Add(new ComboBoxItem { Content = label, Tag = row.Item1 });
+                var runSuffixIndex = row.Name.LastIndexOf(" #", StringComparison.Ordinal);
+                if (runSuffixIndex >= 0 && label != row.Name)
+                    label += row.Name[runSuffixIndex..];
+                MobBossFilter.Items.Add(new ComboBoxItem { Content = label, Tag = row.Tag });
             }
         }
         catch (InvalidOperationException)

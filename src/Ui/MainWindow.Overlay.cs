@@ -78,7 +78,7 @@ public partial class MainWindow
     private void FollowNewestRun()
     {
         if (_selectedTargetId is not { } targetId) return;
-        var newest = MobBossRowsFor(targetId, "").Select(row => row.Item1).MaxBy(tag => tag.WindowStart);
+        var newest = MobBossRowsFor(targetId, "").Select(row => row.Tag).MaxBy(tag => tag.WindowStart);
         if (newest.WindowStart == _selectedRunWindowStart && newest.WindowEnd == _selectedRunWindowEnd) return;
         _selectedRunWindowStart = newest.WindowStart;
         _selectedRunWindowEnd = newest.WindowEnd;
