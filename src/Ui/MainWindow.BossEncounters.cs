@@ -94,16 +94,16 @@ public partial class MainWindow : Window
                 new SkillUsageUpload(s.Skill, s.Hits, s.CritHits, s.Total, s.Min, s.Max)).ToList();
             var healSkills = SkillBreakdown.For(heals, isHeal: true).Select(s =>
                 new SkillUsageUpload(s.Skill, s.Hits, s.CritHits, s.Total, s.Min, s.Max)).ToList();
-            var healTotal = heals.Sum(e => (long)e.Amount);
+            var healTotal = heals.Sum(e => e.Amount);
             var healIDps = healTotal / seconds;
-            var totalDamage = hits.Sum(e => (long)e.Amount);
+            var totalDamage = hits.Sum(e => e.Amount);
 
             // Damage taken: every hit this player suffered from the target during
             // the fight, whatever the damage type.
             var received = _aggregator.Events.Where(e =>
                 !e.IsHeal && e.SourceObjectId == targetId && e.TargetObjectId == row.ObjectId
                 && e.Timestamp >= windowStart && e.Timestamp <= windowEnd).ToList();
-            var damageTaken = received.Sum(e => (long)e.Amount);
+            var damageTaken = received.Sum(e => e.Amount);
             var buffs = _buffCasts
                 .Where(b => b.TargetId == row.ObjectId
                     && b.At >= windowStart - BuffPrePullGrace && b.At <= windowEnd)
@@ -185,8 +185,7 @@ public partial class MainWindow : Window
 
     static string ServerSlug(string name)
     {
-        var slug = Regex.Replace(name.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
-        return slug;
+        return Regex.Replace(name.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
     }
 
     string? Aion2ServerName()

@@ -35,7 +35,7 @@ public partial class MainWindow : Window
         { "Belt", "Ring", "Earring", "Necklace", "Helm", "Helmet" };
 
     private static readonly TimeSpan RestartSnapshotMaxAge = TimeSpan.FromMinutes(15);
-    private sealed partial record PendingContentCompletion(
+    private sealed record PendingContentCompletion(
         int EntityId,
         string Message,
         string HistoryTargetName,

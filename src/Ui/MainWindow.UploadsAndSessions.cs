@@ -267,7 +267,7 @@ public partial class MainWindow : Window
             var name = directory.NameFor(combatId);
             var teammateClass = directory.ClassOf(combatId)
                 ?? (directory.SeenProfileOf(combatId)?.ClassId is { } classId
-                    ? AionDPS.Aion2.Protocol.Aion2SkillNames.ClassFromCode(classId * 4 + 1)
+                    ? Aion2SkillNames.ClassFromCode(classId * 4 + 1)
                     : null);
             // The local player is skipped because it was already added first. Placeholder "Player
             // #" names and classless entries are not uploaded.
