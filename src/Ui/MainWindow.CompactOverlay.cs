@@ -91,9 +91,9 @@ public partial class MainWindow
 
     private void UpdateOverlayWidth()
     {
-        // Width is the window width times OverlayWidthShare, floored at RunClusterGapSeconds; with
-        // a 900 px window and a share of 0.5 it becomes 450 unless the floor is larger.
-        OverlayContent.Width = Math.Max(ActualWidth * OverlayWidthShare, RunClusterGapSeconds);
+        // Width is the window width times OverlayWidthShare, floored at 120 px; with a 900 px
+        // window and a share of 0.5 it becomes 450 unless the floor is larger.
+        OverlayContent.Width = Math.Max(ActualWidth * OverlayWidthShare, 120);
     }
 
     private void SetHideUi()
