@@ -174,7 +174,7 @@ public partial class MainWindow
     private void SetCompactOverlayScale(double scale)
     {
         // The scale is kept within 0.5 to 2, and non-finite input falls back to 1.
-        scale = Math.Clamp(double.IsFinite(scale) ? scale : 1, 0.5, 2);
+        scale = Math.Clamp(double.IsFinite(scale) ? scale : 1, MinOverlayScale, MaxOverlayScale);
         CompactOverlayScale.ScaleX = scale;
         CompactOverlayScale.ScaleY = scale;
     }
@@ -185,7 +185,7 @@ public partial class MainWindow
         double verticalChange,
         double baseWidth = 400)
     {
-        currentScale = Math.Clamp(double.IsFinite(currentScale) ? currentScale : 1, 0.5, 2);
+        currentScale = Math.Clamp(double.IsFinite(currentScale) ? currentScale : 1, MinOverlayScale, MaxOverlayScale);
         double horizontal = double.IsFinite(horizontalChange) ? horizontalChange : 0;
         double vertical = double.IsFinite(verticalChange) ? verticalChange : 0;
         // The larger drag axis drives uniform scaling, so a diagonal drag does not count twice.
@@ -193,7 +193,7 @@ public partial class MainWindow
         baseWidth = double.IsFinite(baseWidth) && baseWidth > 0 ? baseWidth : 400;
         // The change is measured in pixels at the base width: at scale 1, dragging +100 on a 400
         // base gives 500/400 = 1.25.
-        return Math.Clamp((baseWidth * currentScale + dominantChange) / baseWidth, 0.5, 2);
+        return Math.Clamp((baseWidth * currentScale + dominantChange) / baseWidth, MinOverlayScale, MaxOverlayScale);
     }
 
     private void OnCompactOverlayResize(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
