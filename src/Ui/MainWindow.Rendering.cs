@@ -143,13 +143,13 @@ public partial class MainWindow
         OverlayTimeText.Text = shownHits.Count > 0 ? elapsed.ToString(elapsed.TotalHours >= 1 ? @"h\:mm\:ss" : @"m\:ss") : "";
         OverlayTotalPanel.Visibility = Visibility.Collapsed;
 
-        long total_;
+        long totalAmount;
         double total;
         if (!_healMode && !_takenMode)
         {
             // Damage total counts only in-scope player sources, matching the players whose rates
             // are summed below.
-            total_ = shownHits.Where(h => countedPlayers.Contains(h.SourceObjectId)).Sum(h => h.Amount);
+            totalAmount = shownHits.Where(h => countedPlayers.Contains(h.SourceObjectId)).Sum(h => h.Amount);
             var rates = effectiveTargetId is { } selected
                 ? DpsCalculator.SharedTargetWindowDpsBySource(shownHits, selected)
                 : openWorldActiveTime
@@ -161,7 +161,7 @@ public partial class MainWindow
         else
         {
             // Heal and taken modes use the already ranked rows instead of recomputing from hits.
-            total_ = _rows.Sum(r => r.Damage);
+            totalAmount = _rows.Sum(r => r.Damage);
             total = _rows.Where(r => r.Dps.HasValue).Sum(r => r.Dps!.Value);
         }
 
@@ -169,10 +169,10 @@ public partial class MainWindow
         var unit = _healMode ? " HPS" : _takenMode ? " DTPS" : " DPS";
         OverlayCurrentRateText.Text = current > 0 ? PlayerRow.Compact((long)Math.Round(current)) + "/s" : "0/s";
         OverlayAverageRateText.Text = total > 0 ? PlayerRow.Compact((long)Math.Round(total)) + "/s" : "—";
-        OverlayDamageTotalText.Text = PlayerRow.Compact(total_);
+        OverlayDamageTotalText.Text = PlayerRow.Compact(totalAmount);
         OverlayDeathsText.Text = _rows.Sum(r => r.Deaths).ToString(CultureInfo.CurrentCulture);
         OverlayTotalText.Text = PlayerRow.Compact((long)Math.Round(total)) + unit
-            + "  ·  " + PlayerRow.Compact(total_);
+            + "  ·  " + PlayerRow.Compact(totalAmount);
         UpdateOverlayBossHp(shownHits);
         UpdateCompactOverlayCombatPresentation();
     }
