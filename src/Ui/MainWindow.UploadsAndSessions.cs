@@ -172,9 +172,9 @@ public partial class MainWindow : Window
         var previousRunWindowEnd = _selectedRunWindowEnd;
         var uploaded = 0;
         string? lastError = null;
-        foreach (var npcId in bosses)
+        foreach (var targetId in bosses)
         {
-            _selectedTargetId = npcId;
+            _selectedTargetId = targetId;
             // Clearing the run window makes the payload cover the boss's whole fight, not a
             // sub-range the player had picked.
             _selectedRunWindowStart = null;
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
             // Rows are rebuilt for this boss before the payload is built, so the payload reflects
             // this target and not the previous one.
             RefreshRows();
-            var payload = BuildEncounterUpload(npcId, fingerprint, displayName);
+            var payload = BuildEncounterUpload(targetId, fingerprint, displayName);
             if (payload == null) continue;
             var result = await UploadClient.SendAsync(payload, "private");
             if (result.Success) uploaded++; else lastError = result.Error;
@@ -286,12 +286,12 @@ public partial class MainWindow : Window
             var profile = directory.SeenProfileOf(combatId);
             var json = ProfilePublicJson.Build(profile, combatId == own.CombatId ? own : null);
             // Zero or missing gear score and item level are sent as null, meaning unknown, not 0.
-            var gs = profile?.GearScore is { Value: > 0 } g ? (int?)g.Value : null;
-            var sp = profile?.BasicItemLevel is { Value: > 0 } b ? (int?)b.Value : null;
-            var items = profile?.Equipment.Count(e => e.EnchantLevel > 0);
+            var gearScore = profile?.GearScore is { Value: > 0 } g ? (int?)g.Value : null;
+            var itemLevel = profile?.BasicItemLevel is { Value: > 0 } b ? (int?)b.Value : null;
+            var enchantedItems = profile?.Equipment.Count(e => e.EnchantLevel > 0);
             // With no profile, the item count is null, and null > 0 is false, so it is sent as
             // null like a zero count.
-            participants.Add(new ProfileParticipantUpload(name, classCode, exposed, json, gs, sp, items > 0 ? items : null));
+            participants.Add(new ProfileParticipantUpload(name, classCode, exposed, json, gearScore, itemLevel, enchantedItems > 0 ? enchantedItems : null));
         }
     }
 
