@@ -20,7 +20,6 @@ using Velopack;
 
 namespace AionDPS.Ui;
 
-// ---------- Dashboard ----------
 public partial class DashboardWindow : Window
 {
     /// <summary>
