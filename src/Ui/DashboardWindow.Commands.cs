@@ -66,19 +66,19 @@ public partial class DashboardWindow
         // more than one list when its map and audience both match.
         object[] fieldBosses = sortedEntries
             .Where(item => IsPublicFieldBossMap(item.snapshot.MapId))
-            .Select(item => (object)BuildFieldBossLiveState(item.snapshot, item.reading, item.entry, playerFaction))
+            .Select(item => BuildFieldBossLiveState(item.snapshot, item.reading, item.entry, playerFaction))
             .ToArray();
         object[] contentTimers = sortedEntries
             .Where(item => item.entry.Audience == FieldBossAudience.SharedContentBoss)
-            .Select(item => (object)BuildFieldBossLiveState(item.snapshot, item.reading, item.entry, playerFaction))
+            .Select(item => BuildFieldBossLiveState(item.snapshot, item.reading, item.entry, playerFaction))
             .ToArray();
         object[] relicTimers = sortedEntries
             .Where(item => item.entry.Audience == FieldBossAudience.RelicBoss)
-            .Select(item => (object)BuildFieldBossLiveState(item.snapshot, item.reading, item.entry, playerFaction))
+            .Select(item => BuildFieldBossLiveState(item.snapshot, item.reading, item.entry, playerFaction))
             .ToArray();
         object[] abyssTimers = sortedEntries
             .Where(item => IsTrackedFieldBossMap(item.snapshot.MapId))
-            .Select(item => (object)BuildFieldBossLiveState(item.snapshot, item.reading, item.entry, playerFaction))
+            .Select(item => BuildFieldBossLiveState(item.snapshot, item.reading, item.entry, playerFaction))
             .ToArray();
 
         // Despite the names, publicAlively counts every public field-boss entry and publicTracked

@@ -399,7 +399,7 @@ public partial class DashboardWindow : Window
             // OfType.
             var recent = _meter.QueryFightHistory(null).Where(fight => fight.IsRecognizedEncounter).Take(500).ToList();
             var analyses = recent.Take(100).Select(summary => _meter.LoadFightHistory(summary.Id)).OfType<FightDetail>()
-                .ToDictionary(detail => detail.Summary.Id, detail => (object)BuildWebFightAnalysis(detail));
+                .ToDictionary(detail => detail.Summary.Id, detail => BuildWebFightAnalysis(detail));
             var battles = recent.Select(fight => new
             {
                 fight.Id, fight.Game, fight.ServerName, fight.StartedAt, fight.EndedAt, fight.TargetName, fight.Kind,

@@ -346,7 +346,7 @@ public partial class DashboardWindow : System.Windows.Window
         var points = new PointCollection();
         // Spread the 18 points evenly across a 360-wide canvas, about 21.2 apart. Y is inverted,
         // so the peak bucket sits at 8 and an empty bucket at 72.
-        for (var index = 0; index < damageByBucket.Length; index++) points.Add(new System.Windows.Point(index * 360d / Math.Max(17, 1), 72 - damageByBucket[index] / peak * 64));
+        for (var index = 0; index < damageByBucket.Length; index++) points.Add(new System.Windows.Point(index * 360d / 17, 72 - damageByBucket[index] / peak * 64));
         HomeFightChartLine.Points = points;
         // Close the polygon along y 78, below the line's lowest point, so the area fill runs from
         // the right edge back to the left.
@@ -360,7 +360,7 @@ public partial class DashboardWindow : System.Windows.Window
         ShowHistoryPage();
         // The selection is re-resolved by Id from the reloaded list, because ShowHistoryPage
         // repopulates it with new summary instances.
-        HistoryFightList.SelectedItem = HistoryFightList.Items.Cast<object>().OfType<FightSummary>().FirstOrDefault(fight => fight.Id == fightId);
+        HistoryFightList.SelectedItem = HistoryFightList.Items.OfType<FightSummary>().FirstOrDefault(fight => fight.Id == fightId);
         HistoryFightList.ScrollIntoView(HistoryFightList.SelectedItem);
     }
 }
