@@ -81,14 +81,13 @@ public partial class DashboardWindow
             .Select(item => BuildFieldBossLiveState(item.snapshot, item.reading, item.entry, playerFaction))
             .ToArray();
 
-        // Despite the names, publicAlively counts every public field-boss entry and publicTracked
-        // counts only the alive ones. Both feed different fields of the payload, so swapping them
-        // changes what the page shows.
-        int publicAlively = bossEntries.Count(item => item.entry.Audience == FieldBossAudience.PublicFieldBoss);
-        int publicTracked = bossEntries.Count(item => item.entry.Audience == FieldBossAudience.PublicFieldBoss && item.reading.Alive);
+        // publicBosses counts every public field-boss entry and publicAlive only the alive ones.
+        // Both feed different fields of the payload, so swapping them changes what the page shows.
+        int publicBosses = bossEntries.Count(item => item.entry.Audience == FieldBossAudience.PublicFieldBoss);
+        int publicAlive = bossEntries.Count(item => item.entry.Audience == FieldBossAudience.PublicFieldBoss && item.reading.Alive);
         int relic = bossEntries.Count(item => item.entry.Audience == FieldBossAudience.RelicBoss);
         int shared = bossEntries.Count(item => item.entry.Audience == FieldBossAudience.SharedContentBoss);
-        int abyssAlively = bossEntries.Count(item => IsTrackedFieldBossMap(item.snapshot.MapId) && item.reading.Alive);
+        int abyssAlive = bossEntries.Count(item => IsTrackedFieldBossMap(item.snapshot.MapId) && item.reading.Alive);
         // Max throws on an empty sequence, hence the explicit Count check. The tracked-map query
         // below uses nullable DateTime, whose Max returns null when nothing matches.
         DateTime? lastBossUpdate = snapshots.Count == 0 ? null : snapshots.Max(snapshot => snapshot.ObservedAtUtc);
@@ -117,8 +116,8 @@ public partial class DashboardWindow
             {
                 mapId = counter.CurrentMapId,
                 hasData = fieldBosses.Length + abyssTimers.Length > 0,
-                alivePublic = publicAlively,
-                badge = fieldBosses.Length + abyssTimers.Length > 0 ? $"{publicAlively} ativos" : "Aguardando teleporte",
+                alivePublic = publicBosses,
+                badge = fieldBosses.Length + abyssTimers.Length > 0 ? $"{publicBosses} ativos" : "Aguardando teleporte",
                 updatedAt = lastBossUpdate is null
                     ? "A seção será exibida somente depois que o jogo transmitir a lista de um mapa visitado."
                     : $"{snapshots.Count} mapa(s) confirmado(s) · atualizado às {TimeZoneInfo.ConvertTimeFromUtc(lastBossUpdate.Value, brazil):HH:mm:ss}",
@@ -127,7 +126,7 @@ public partial class DashboardWindow
             worldInvasionState = new
             {
                 hasData = fieldBosses.Length != 0,
-                alivePublic = publicTracked
+                alivePublic = publicAlive
             },
             contentState = new
             {
@@ -142,7 +141,7 @@ public partial class DashboardWindow
             abyssInvasionState = new
             {
                 hasData = abyssTimers.Length != 0,
-                alivePublic = abyssAlively,
+                alivePublic = abyssAlive,
                 badge = abyssTimers.Length != 0
                     ? FieldBossMapName(bossEntries.First(item => IsTrackedFieldBossMap(item.snapshot.MapId)).snapshot.MapId)
                     : "Abismo",

@@ -38,7 +38,7 @@ public partial class DashboardWindow
         // Items missing from the catalog are left out of the average rather than counted as zero;
         // with no known items DefaultIfEmpty makes the result 0 instead of throwing. Example:
         // known levels 500 and 520 plus one unknown item give 510.0.
-        var energy = equipment.Where(x => x.Info is not null).Select(x => x.Info!.ItemLevel).DefaultIfEmpty(0).Average();
+        var averageItemLevel = equipment.Where(x => x.Info is not null).Select(x => x.Info!.ItemLevel).DefaultIfEmpty(0).Average();
         var skillNames = Aion2SkillNames.Load();
         var daevanion = directory.LocalDaevanion.Select(board => new { boardId = board.BoardId, boardName = Aion2DaevanionCatalog.BoardName(board.BoardId), activeNodeIcon = Aion2DaevanionCatalog.ActiveNodeIcon(board.BoardId) ?? officialArtwork?.DaevanionIcons.GetValueOrDefault(board.BoardId) ?? "" }).ToArray();
         var activeDaevanionNodes = directory.LocalDaevanion.Sum(board => Aion2DaevanionCatalog.Summarize(board.BoardId, board.NodeIds).ActiveNodes);
@@ -51,7 +51,7 @@ public partial class DashboardWindow
             nickname = local.Name, className, classIcon, classIconFallback = className.Length >= 2 ? className[..2].ToUpperInvariant() : "?",
             subtitle = $"{className} · Nível {local.Level}" + (string.IsNullOrWhiteSpace(guild) ? "" : " · " + guild),
             identity = (local.Restored ? "Dados salvos em " : "Atualizado pelo jogo em ") + local.ReceivedAt.ToString("dd/MM/yyyy HH:mm") + (string.IsNullOrWhiteSpace(serverName) ? "" : " · " + serverName),
-            energy = energy.ToString("0.0"), activeDaevanionNodes,
+            energy = averageItemLevel.ToString("0.0"), activeDaevanionNodes,
             equipment = equipment.Select(x => new { slot = x.Item.SlotIndex, slotName = Aion2ItemCatalog.SlotName(x.Item.SlotIndex), itemId = x.Item.ItemId, name = x.Info?.Name ?? "Desconhecido", grade = x.Info is null ? "" : Aion2ItemCatalog.GradeName(x.Info.Grade), category = x.Info is null ? "" : Aion2ItemCatalog.CategoryName(x.Info.Category), itemLevel = x.Info?.ItemLevel ?? 0, icon = x.Info?.IconLocalPath == null ? officialArtwork?.ItemIcons.GetValueOrDefault(x.Item.ItemId) : "/assets/aion2/items/icons/" + Uri.EscapeDataString(Path.GetFileName(x.Info.IconLocalPath)) }).ToArray(),
             skills = directory.LocalSkills.Where(skill => skill.SkillId % 10_000 == 0)
                 .OrderByDescending(skill => skill.Level).ThenBy(skill => Aion2SkillNames.NameOf(skill.SkillId, skillNames))

@@ -36,9 +36,9 @@ public partial class DashboardWindow : Window
         foreach (var item in entries)
         {
             var reading = item.Reading;
-            // previouslyAlive is false the first time a boss id is seen; ShouldNotifyFieldBoss
+            // known is false the first time a boss id is seen; ShouldNotifyFieldBoss
             // receives both values so it can tell a first sighting from a real alive transition.
-            var previouslyAlive = _lastFieldBossAlive.TryGetValue(reading.Id, out var wasAlive);
+            var known = _lastFieldBossAlive.TryGetValue(reading.Id, out var wasAlive);
             var enabled = !_disabledFieldBossNotifications.Contains(reading.Id);
             // A catalog entry is used only when its map matches the reported map; otherwise a
             // placeholder entry is built from the id and map so the notification can still show
@@ -70,7 +70,7 @@ public partial class DashboardWindow : Window
             }
             // This runs after the upcoming-alert check, so a single refresh can raise both an
             // upcoming alert and a spawn alert.
-            if (checkAlert && ShouldNotifyFieldBoss(previouslyAlive, wasAlive, reading.Alive, enabled)) ShowFieldBossNotification(boss, false);
+            if (checkAlert && ShouldNotifyFieldBoss(known, wasAlive, reading.Alive, enabled)) ShowFieldBossNotification(boss, false);
             // Alive state is recorded even when checkAlert is false, so a refresh without alerts
             // still sets the baseline and a later alerting refresh does not fire for a state that
             // was already known.
