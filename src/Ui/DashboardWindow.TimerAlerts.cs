@@ -386,7 +386,7 @@ public partial class DashboardWindow
     /// was already announced makes each occurrence fire once, however often the refresh runs.
     /// </summary>
     internal static bool ShouldNotifyScheduledEvent(bool enabled, TimeSpan remaining, DateTime? lastAlertStart, DateTime occurrenceStart)
-        => enabled && remaining > TimeSpan.Zero && remaining <= TimeSpan.FromMinutes(5) && lastAlertStart != occurrenceStart;
+        => enabled && remaining > TimeSpan.Zero && remaining <= ScheduleEntry.AlertLead && lastAlertStart != occurrenceStart;
 
     void RefreshDimensionalInvasionTimer(bool checkAlert)
     {

@@ -104,7 +104,7 @@ public partial class DashboardWindow : Window
         RiftTimerStateText.Foreground = new SolidColorBrush(enabled ? Color.FromRgb(0x61,0xA6,0x6F) : Color.FromRgb(0x8E,0x87,0x83));
         // The window is (0, 5] minutes before the start. Remembering the start time limits the
         // alert to once per occurrence even though this check runs on every refresh.
-        if (checkAlert && enabled && timeLeft > TimeSpan.Zero && timeLeft <= TimeSpan.FromMinutes(5) && _lastRiftAlertStart != nextRift.Start)
+        if (checkAlert && enabled && timeLeft > TimeSpan.Zero && timeLeft <= ScheduleEntry.AlertLead && _lastRiftAlertStart != nextRift.Start)
         {
             _lastRiftAlertStart = nextRift.Start; ShowRiftNotification(false);
         }
@@ -132,7 +132,7 @@ public partial class DashboardWindow : Window
         var enabled = _shugoTimerEnabled;
         ShugoTimerStateText.Text = enabled ? "ALERTA ATIVO · 5 MIN ANTES" : "ALERTA DESATIVADO";
         ShugoTimerStateText.Foreground = new SolidColorBrush(enabled ? Color.FromRgb(0x61,0xA6,0x6F) : Color.FromRgb(0x8E,0x87,0x83));
-        if (checkAlert && enabled && timeLeft > TimeSpan.Zero && timeLeft <= TimeSpan.FromMinutes(5) && _lastShugoAlertStart != nextFestival.Start)
+        if (checkAlert && enabled && timeLeft > TimeSpan.Zero && timeLeft <= ScheduleEntry.AlertLead && _lastShugoAlertStart != nextFestival.Start)
         {
             _lastShugoAlertStart = nextFestival.Start; ShowShugoNotification(false);
         }
