@@ -36,9 +36,9 @@ public partial class DashboardWindow : Window
         foreach (var item in entries)
         {
             var reading = item.Reading;
-            // previouslyAlive is false the first time a boss id is seen; ShouldNotifyFieldBoss
+            // known is false the first time a boss id is seen; ShouldNotifyFieldBoss
             // receives both values so it can tell a first sighting from a real alive transition.
-            var previouslyAlive = _lastFieldBossAlive.TryGetValue(reading.Id, out var wasAlive);
+            var known = _lastFieldBossAlive.TryGetValue(reading.Id, out var wasAlive);
             var enabled = !_disabledFieldBossNotifications.Contains(reading.Id);
             // A catalog entry is used only when its map matches the reported map; otherwise a
             // placeholder entry is built from the id and map so the notification can still show
@@ -70,7 +70,7 @@ public partial class DashboardWindow : Window
             }
             // This runs after the upcoming-alert check, so a single refresh can raise both an
             // upcoming alert and a spawn alert.
-            if (checkAlert && ShouldNotifyFieldBoss(previouslyAlive, wasAlive, reading.Alive, enabled)) ShowFieldBossNotification(boss, false);
+            if (checkAlert && ShouldNotifyFieldBoss(known, wasAlive, reading.Alive, enabled)) ShowFieldBossNotification(boss, false);
             // Alive state is recorded even when checkAlert is false, so a refresh without alerts
             // still sets the baseline and a later alerting refresh does not fire for a state that
             // was already known.
@@ -104,7 +104,7 @@ public partial class DashboardWindow : Window
         RiftTimerStateText.Foreground = new SolidColorBrush(enabled ? Color.FromRgb(0x61,0xA6,0x6F) : Color.FromRgb(0x8E,0x87,0x83));
         // The window is (0, 5] minutes before the start. Remembering the start time limits the
         // alert to once per occurrence even though this check runs on every refresh.
-        if (checkAlert && enabled && timeLeft > TimeSpan.Zero && timeLeft <= TimeSpan.FromMinutes(5) && _lastRiftAlertStart != nextRift.Start)
+        if (checkAlert && enabled && timeLeft > TimeSpan.Zero && timeLeft <= ScheduleEntry.AlertLead && _lastRiftAlertStart != nextRift.Start)
         {
             _lastRiftAlertStart = nextRift.Start; ShowRiftNotification(false);
         }
@@ -132,7 +132,7 @@ public partial class DashboardWindow : Window
         var enabled = _shugoTimerEnabled;
         ShugoTimerStateText.Text = enabled ? "ALERTA ATIVO · 5 MIN ANTES" : "ALERTA DESATIVADO";
         ShugoTimerStateText.Foreground = new SolidColorBrush(enabled ? Color.FromRgb(0x61,0xA6,0x6F) : Color.FromRgb(0x8E,0x87,0x83));
-        if (checkAlert && enabled && timeLeft > TimeSpan.Zero && timeLeft <= TimeSpan.FromMinutes(5) && _lastShugoAlertStart != nextFestival.Start)
+        if (checkAlert && enabled && timeLeft > TimeSpan.Zero && timeLeft <= ScheduleEntry.AlertLead && _lastShugoAlertStart != nextFestival.Start)
         {
             _lastShugoAlertStart = nextFestival.Start; ShowShugoNotification(false);
         }
@@ -399,7 +399,7 @@ public partial class DashboardWindow : Window
             // OfType.
             var recent = _meter.QueryFightHistory(null).Where(fight => fight.IsRecognizedEncounter).Take(500).ToList();
             var analyses = recent.Take(100).Select(summary => _meter.LoadFightHistory(summary.Id)).OfType<FightDetail>()
-                .ToDictionary(detail => detail.Summary.Id, detail => (object)BuildWebFightAnalysis(detail));
+                .ToDictionary(detail => detail.Summary.Id, detail => BuildWebFightAnalysis(detail));
             var battles = recent.Select(fight => new
             {
                 fight.Id, fight.Game, fight.ServerName, fight.StartedAt, fight.EndedAt, fight.TargetName, fight.Kind,
