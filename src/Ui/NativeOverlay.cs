@@ -81,12 +81,12 @@ public sealed class NativeOverlay : IDisposable
         {
             // The requested maximum size is packed in lParam: width high word, height low word.
             long size = lParam.ToInt64();
-            SendPreview(w => Win32.DwmSetIconicThumbnail(hwnd, w, 0), (int)((size >> 16) & 0xFFFF), (int)(size & 0xFFFF));
+            SendPreview(hbitmap => Win32.DwmSetIconicThumbnail(hwnd, hbitmap, 0), (int)((size >> 16) & 0xFFFF), (int)(size & 0xFFFF));
             handled = true;
         }
         else if (msg == Win32.WM_DWMSENDICONICLIVEPREVIEWBITMAP)
         {
-            SendPreview(w => Win32.DwmSetIconicLivePreviewBitmap(hwnd, w, IntPtr.Zero, 0), 0, 0);
+            SendPreview(hbitmap => Win32.DwmSetIconicLivePreviewBitmap(hwnd, hbitmap, IntPtr.Zero, 0), 0, 0);
             handled = true;
         }
         return IntPtr.Zero;
