@@ -49,9 +49,8 @@ public static class Aion2BossCatalog
     {
         // Linear scan that returns the first name match, so duplicate names resolve to whichever
         // boss enumerates first.
-        var info = Load().Values.FirstOrDefault(candidate =>
+        return Load().Values.FirstOrDefault(candidate =>
             string.Equals(candidate.Name, bossName, StringComparison.OrdinalIgnoreCase));
-        return info;
     }
 
     public static string? InstanceForBossName(string bossName) =>
