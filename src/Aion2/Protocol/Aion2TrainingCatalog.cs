@@ -37,13 +37,13 @@ public static class Aion2TrainingCatalog
         if (string.IsNullOrWhiteSpace(name))
             return false;
 
-        var n = name.Trim();
+        var trimmed = name.Trim();
         // Case-insensitive substring match, so any longer name containing one of these words
         // counts.
-        return n.Contains("Training", StringComparison.OrdinalIgnoreCase)
-            || n.Contains("Dummy", StringComparison.OrdinalIgnoreCase)
-            || n.Contains("Boneco", StringComparison.OrdinalIgnoreCase)
-            || n.Contains("Treino", StringComparison.OrdinalIgnoreCase)
-            || n.Contains("Scarecrow", StringComparison.OrdinalIgnoreCase);
+        return trimmed.Contains("Training", StringComparison.OrdinalIgnoreCase)
+            || trimmed.Contains("Dummy", StringComparison.OrdinalIgnoreCase)
+            || trimmed.Contains("Boneco", StringComparison.OrdinalIgnoreCase)
+            || trimmed.Contains("Treino", StringComparison.OrdinalIgnoreCase)
+            || trimmed.Contains("Scarecrow", StringComparison.OrdinalIgnoreCase);
     }
 }
