@@ -1,7 +1,7 @@
 namespace AionDPS.Aion2.Capture;
 
-// Pinza il flusso di gioco di PCAP dai byte passaggio di protocollo invece
-// di predefinire porte che Aion 2 può rinegoziare senza dichiararlo.
+// Locks onto the game's flow in the capture by the protocol's own bytes instead of
+// fixed ports, which Aion 2 can renegotiate without notice.
 internal sealed class AdaptiveGameFlowDetector
 {
     static readonly byte[][] Signatures =
@@ -161,8 +161,8 @@ internal sealed class AdaptiveGameFlowDetector
                 return true;
             }
 
-                // Con un flusso in chiave, i pacchetti security non da gioco
-                // possono dire altre porte come "server"
+                // With a flow locked, packets that are not the game's (security software among
+                // them) can show other ports as the "server", so only game packets go on.
                 if (!ContainsGameSignature(payload)) return false;
 
                 // The candidate key treats the signature-bearing packet's source as the server, so

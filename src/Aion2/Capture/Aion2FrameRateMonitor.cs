@@ -8,7 +8,7 @@ using System.Text.Json;
 namespace AionDPS.Aion2.Capture;
 
 /// <summary>
-///  PresentMon 2.6.0  AION2   FPS .
+/// Reads the AION2 client's FPS and GPU load from PresentMon 2.6.0, and its CPU load from the process.
 /// </summary>
 internal sealed partial class Aion2FrameRateMonitor : IDisposable
 {
