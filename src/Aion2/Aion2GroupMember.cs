@@ -1,13 +1,13 @@
 namespace AionDPS.Aion2;
 
 /// <summary>
-/// 그룹 방의 멤버 1명.
+/// One member of a group room.
 /// <list type="bullet">
-///   <item><description><b>Slot</b> = 정원 슬롯 인덱스.</description></item>
-///   <item><description><b>Leader</b> = 방장 여부.</description></item>
+///   <item><description><b>Slot</b> = the member's slot index in the room.</description></item>
+///   <item><description><b>Leader</b> = whether the member leads the room.</description></item>
 /// </list>
 /// </summary>
-/// <param name="ResurrectionStones">부활석 보유량. 모르면 null.</param>
+/// <param name="ResurrectionStones">Resurrection stones held; null when unknown.</param>
 public sealed record Aion2GroupMember(
     int Slot,
     int EntityId,

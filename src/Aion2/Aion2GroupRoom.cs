@@ -1,7 +1,7 @@
 namespace AionDPS.Aion2;
 
 /// <summary>
-/// 그룹 진행 중인 던전 방 메타 1개.
+/// One dungeon room a group is running.
 /// </summary>
 public sealed record Aion2GroupRoom(
     int Id,
@@ -15,7 +15,7 @@ public sealed record Aion2GroupRoom(
     IReadOnlyList<Aion2GroupMember> Members)
 {
     /// <summary>
-    /// 모집 중 (State 가 0 또는 2). 이 동안 멤버 로스터는 일시적일 수 있다.
+    /// Recruiting (State 0 or 2); meanwhile the member roster may still change.
     /// </summary>
     public bool IsForming => State is 0 or 2;
 }

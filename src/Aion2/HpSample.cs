@@ -1,4 +1,4 @@
 namespace AionDPS.Aion2;
 
-/// <summary>시각 + HP 한 점.</summary>
+/// <summary>One HP reading and its time.</summary>
 public readonly record struct HpSample(DateTime At, long Hp);

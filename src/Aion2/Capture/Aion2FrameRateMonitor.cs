@@ -39,7 +39,7 @@ internal sealed partial class Aion2FrameRateMonitor : IDisposable
         }
     }
 
-    // 0~100%, Task Manager 처럼 총 CPU 시스템 수로 나눕니다.
+    // 0 to 100%, divided over all logical processors as Task Manager does.
     public int? CurrentCpuPercent
     {
         get
@@ -49,7 +49,7 @@ internal sealed partial class Aion2FrameRateMonitor : IDisposable
         }
     }
 
-    // 0~100%, PresentMon MsGPUActive 값의 전체 GPU 기준 백분율입니다.
+    // 0 to 100%: PresentMon's MsGPUActive as a share of the whole GPU.
     public int? CurrentGpuPercent
     {
         get
@@ -276,7 +276,7 @@ internal sealed partial class Aion2FrameRateMonitor : IDisposable
                 }
                 catch (Exception exception) when (exception is InvalidOperationException or System.ComponentModel.Win32Exception)
                 {
-                    // 프로세스가 조회 도중 종료된 경우는 다음 검사에서 다시 탐색합니다.
+                    // A process that exits while it is read is looked for again on the next check.
                 }
             }
         }
@@ -401,8 +401,8 @@ internal sealed partial class Aion2FrameRateMonitor : IDisposable
                 && double.TryParse(values[GpuActiveIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out var gpuActiveValue)
                 && gpuActiveValue >= 0)
                 gpuActiveMs = gpuActiveValue;
-            // PresentMon의 display interval은 멀티 플레인 확장 컬럼을 포함할 수 있으므로 FrameView처럼
-            // 기본 표시 간격만 추가 컬럼보다 우선해 과소평가되는 체감 FPS를 방지합니다.
+            // As in FrameView, the interval between display changes goes before the interval between
+            // presents, so the FPS the player sees is not underestimated.
             return DisplayIntervalIndex >= 0
                 && double.TryParse(values[DisplayIntervalIndex], NumberStyles.Float, CultureInfo.InvariantCulture, out intervalMs)
                 && intervalMs > 0
