@@ -158,8 +158,8 @@ internal sealed class AdaptiveGameFlowDetector
                 {
                     _lockedLastSeenAt = nowMs;
                     fromServer = false;
-                return true;
-            }
+                    return true;
+                }
 
                 // With a flow locked, packets that are not the game's (security software among
                 // them) can show other ports as the "server", so only game packets go on.
