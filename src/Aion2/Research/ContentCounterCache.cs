@@ -280,13 +280,13 @@ namespace AionDPS.Aion2.Research
 
             // Derived fields are only overwritten when their counter is present. Absent counters
             // leave cached or previously derived values untouched.
-            if (CharacterRawCounters.TryGetValue(4, out var nightmareAttempt))
-                NightmareAttemptsRemaining = Math.Clamp(checked((int)(nightmareAttempt.Count ?? 0)), 0, 14);
+            if (CharacterRawCounters.TryGetValue(ContentCounterDecoder.NightmareAttemptsCounterId, out var nightmareAttempt))
+                NightmareAttemptsRemaining = Math.Clamp(checked((int)(nightmareAttempt.Count ?? 0)), 0, ContentCounterDecoder.NightmareAttemptCap);
 
-            if (CharacterRawCounters.TryGetValue(60000002u, out var nightmareTicket))
+            if (CharacterRawCounters.TryGetValue(ContentCounterDecoder.NightmareTicketsCounterId, out var nightmareTicket))
                 NightmareTickets = checked((int)(nightmareTicket.Count ?? 0));
 
-            if (CharacterRawCounters.TryGetValue(3, out var abyssTimer))
+            if (CharacterRawCounters.TryGetValue(ContentCounterDecoder.AbyssTimeRemainingFieldId, out var abyssTimer))
             {
                 var remaining = (abyssTimer.TimeMilliseconds ?? 0)
                     + (abyssTimer.ChargedTimeMilliseconds ?? 0);
@@ -309,23 +309,23 @@ namespace AionDPS.Aion2.Research
 
         private void RebuildServerDerivedValuesFromRawCounters()
         {
-            if (ServerRawCounters.TryGetValue(15, out var nightmareCharge))
+            if (ServerRawCounters.TryGetValue(ContentCounterDecoder.DailyDungeonUsedCounterId, out var nightmareCharge))
             {
                 var restorations = checked((int)(nightmareCharge.Count ?? 0));
                 // Example: a Count of 3 gives 14 - 3 = 11 entries. A Count above 14 clamps to 0. A
                 // missing Count reads as 0 and gives 14.
-                DailyDungeonEntriesRemaining = Math.Clamp(14 - restorations, 0, 14);
+                DailyDungeonEntriesRemaining = Math.Clamp(ContentCounterDecoder.DailyDungeonEntryCap - restorations, 0, ContentCounterDecoder.DailyDungeonEntryCap);
             }
             else if (NightmareTickets is not null)
             {
                 DailyDungeonEntriesRemaining = NightmareTickets;
             }
 
-            if (ServerRawCounters.TryGetValue(1, out var shugoFestivalBox))
-                ShugoFestivalKeys = Math.Clamp(checked((int)(shugoFestivalBox.Count ?? 0)), 0, 21);
+            if (ServerRawCounters.TryGetValue(ContentCounterDecoder.ShugoFestivalKeysCounterId, out var shugoFestivalBox))
+                ShugoFestivalKeys = Math.Clamp(checked((int)(shugoFestivalBox.Count ?? 0)), 0, ContentCounterDecoder.ShugoFestivalKeysCap);
 
-            if (ServerRawCounters.TryGetValue(8, out var dimensionalInvasionBox))
-                DimensionalInvasionKeys = Math.Clamp(checked((int)(dimensionalInvasionBox.Count ?? 0)), 0, 7);
+            if (ServerRawCounters.TryGetValue(ContentCounterDecoder.DimensionalInvasionKeysCounterId, out var dimensionalInvasionBox))
+                DimensionalInvasionKeys = Math.Clamp(checked((int)(dimensionalInvasionBox.Count ?? 0)), 0, ContentCounterDecoder.DimensionalInvasionKeysCap);
         }
 
         /// <summary>Returns true when this raw observation is new.</summary>

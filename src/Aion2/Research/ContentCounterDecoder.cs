@@ -375,8 +375,8 @@ public sealed partial class ContentCounterDecoder
             case DailyDungeonUsedCounterId:
                 // Observed as completions used; convert to remaining.
                 State.DailyDungeonEntriesRemaining = counter.Count is { } usedDaily
-                    ? Math.Clamp(14 - checked((int)usedDaily), 0, 14)
-                    : 14;
+                    ? Math.Clamp(DailyDungeonEntryCap - checked((int)usedDaily), 0, DailyDungeonEntryCap)
+                    : DailyDungeonEntryCap;
                 return true;
             case NightmareTicketsCounterId:
                 State.NightmareTickets = counter.Count is { } tickets
