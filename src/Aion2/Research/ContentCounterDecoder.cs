@@ -397,7 +397,7 @@ public sealed partial class ContentCounterDecoder
             case AbyssTimeRemainingFieldId:
                 // Seven days is 604,800,000 ms. Readings above this, alone or summed, are rejected
                 // and leave the stored timer untouched.
-                const ulong maxAbyssDurationMs = (ulong)(7UL * 24 * 60 * 60 * 1000);
+                const ulong maxAbyssDurationMs = 7UL * 24 * 60 * 60 * 1000;
                 ulong timeMs = counter.TimeMilliseconds ?? 0;
                 ulong chargedMs = counter.ChargedTimeMilliseconds ?? 0;
                 // Each part is checked before the sum, so the addition cannot wrap a ulong.
@@ -873,14 +873,12 @@ public sealed partial class ContentCounterDecoder
         }
 
         ulong obtained = BinaryPrimitives.ReadUInt64LittleEndian(payload);
-        ulong held = BinaryPrimitives.ReadUInt64LittleEndian(payload[sizeof(ulong)..]);
         if (obtained > long.MaxValue)
         {
             obtainedToday = 0;
             return false;
         }
 
-        _ = held;
         obtainedToday = (long)obtained;
         return true;
     }
