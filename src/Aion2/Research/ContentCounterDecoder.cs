@@ -568,10 +568,10 @@ public sealed partial class ContentCounterDecoder
             }
 
             if (payload[i - 1] == 4
-                && TryReadVarUInt(payload, ref offset, out uint deleteDynamic)
-                && IsPlausibleOdyle(entityId, deleteDynamic, 0))
+                && TryReadVarUInt(payload, ref offset, out uint deleteBase)
+                && IsPlausibleOdyle(entityId, deleteBase, 0))
             {
-                reading = new OdyleReading(knownEntityId, checked((int)deleteDynamic), 0);
+                reading = new OdyleReading(knownEntityId, checked((int)deleteBase), 0);
                 return true;
             }
         }
