@@ -242,11 +242,9 @@ public sealed class PetCollectionDecoder
         // values are computed.
         foreach (var progress in pets.Values) progress.Recalculate();
 
-        var insightResources = new Dictionary<int, int>();
-        var insightGroups = new List<PetInsightGroupState>();
         // The result is ignored, so a missing or malformed insight block still gives a valid state
         // with empty insight collections.
-        TryDecodeInsightSnapshot(frame, offset, out insightResources, out insightGroups);
+        TryDecodeInsightSnapshot(frame, offset, out var insightResources, out var insightGroups);
 
         state = new PetCollectionState
         {
