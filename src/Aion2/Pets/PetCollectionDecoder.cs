@@ -353,14 +353,14 @@ public sealed class PetCollectionDecoder
                 for (var slotIndex = 0; slotIndex < slotCount; slotIndex++)
                 {
                     if (!TryReadByte(frame, ref offset, out var slotId) ||
-                        !TryReadByte(frame, ref offset, out var optionId) ||
-                        !TryReadUInt16(frame, ref offset, out var secondaryOptionId) ||
-                        !TryReadInt32(frame, ref offset, out var optionExperience) ||
-                        !TryReadUInt32(frame, ref offset, out var unknownField) ||
+                        !TryReadByte(frame, ref offset, out var tier) ||
+                        !TryReadUInt16(frame, ref offset, out var statId) ||
+                        !TryReadInt32(frame, ref offset, out var value) ||
+                        !TryReadUInt32(frame, ref offset, out var flags) ||
                         slotId is < 0 or > 64 ||
-                        optionId is < 0 or > 16 ||
-                        secondaryOptionId is < 0 or > 10_000 ||
-                        optionExperience is < 0 or > 1_000_000_000 ||
+                        tier is < 0 or > 16 ||
+                        statId is < 0 or > 10_000 ||
+                        value is < 0 or > 1_000_000_000 ||
                         !slotIndexes.Add(slotId))
                     {
                         resources = new Dictionary<int, int>();
@@ -370,15 +370,15 @@ public sealed class PetCollectionDecoder
                     }
                     // An optional 0xAA byte may follow a slot; it is consumed and recorded on the
                     // slot.
-                    var delimiter = offset < frame.Length && frame[offset] == 0xaa;
-                    if (delimiter) offset++;
+                    var hasMarker = offset < frame.Length && frame[offset] == 0xaa;
+                    if (hasMarker) offset++;
                     preset.Slots.Add(new PetInsightSlotState(
                         slotId,
-                        optionId,
-                        secondaryOptionId,
-                        optionExperience,
-                        unknownField,
-                        delimiter));
+                        tier,
+                        statId,
+                        value,
+                        flags,
+                        hasMarker));
                 }
                 group.Presets.Add(preset);
             }
