@@ -21,7 +21,7 @@ public static class PetCollectionSelfCheck
         var now = new DateTime(2026, 10, 15, 12, 0, 0, DateTimeKind.Utc);
         var snapshot = BuildPacket();
         var decoder = new PetCollectionDecoder();
-        var accepted = decoder.Accept(new(now, 0x0090, OpcodeFamily.Unknown,
+        var accepted = decoder.Accept(new(now, PetCollectionDecoder.CollectionOpcode, OpcodeFamily.Unknown,
             snapshot, false));
         // Pet 1015 has souls but no owned entry in the packet, so it must decode at level 0. Level
         // 3 has no Next, so it is the top level. For 1002 at level 1 with 9 souls: ToNext = 25 - 9
@@ -52,29 +52,29 @@ public static class PetCollectionSelfCheck
         var malformedRejected = !PetCollectionDecoder.TryDecode(malformed, now, out _);
 
         var gainBytes = Convert.FromHexString("0D90014304000001000000");
-        var gained = decoder.Accept(new(now.AddSeconds(1), 0x0D90, OpcodeFamily.Unknown,
+        var gained = decoder.Accept(new(now.AddSeconds(1), PetCollectionDecoder.SoulGainOpcode, OpcodeFamily.Unknown,
             gainBytes, true))
             && decoder.LastSoulGains.Count == 1 && decoder.LastSoulGains[0] == new PetSoulGain(1091, 1);
         var switchBytes = Convert.FromHexString("0B909131000057040000");
         // The switch applies only when the trusted player id matches the one in the frame. The
         // next check replays the same bytes under another id and expects no change.
-        var switched = decoder.Accept(new(now.AddSeconds(2), 0x0B90, OpcodeFamily.Unknown,
+        var switched = decoder.Accept(new(now.AddSeconds(2), PetCollectionDecoder.ActivePetOpcode, OpcodeFamily.Unknown,
             switchBytes, false), localPlayerId: 12689) && decoder.State.ActivePetId == 1111;
-        var otherPlayerIgnored = !decoder.Accept(new(now.AddSeconds(3), 0x0B90,
+        var otherPlayerIgnored = !decoder.Accept(new(now.AddSeconds(3), PetCollectionDecoder.ActivePetOpcode,
             OpcodeFamily.Unknown, switchBytes, false), localPlayerId: 99999) && decoder.State.ActivePetId == 1111;
         var presetBytes = Convert.FromHexString("90E2000006020000");
-        var presetSelected = decoder.Accept(new(now.AddSeconds(4), 0x90E2, OpcodeFamily.Unknown,
+        var presetSelected = decoder.Accept(new(now.AddSeconds(4), PetCollectionDecoder.InsightPresetOpcode, OpcodeFamily.Unknown,
             presetBytes, false)) && decoder.State.ActiveInsightPreset == 2;
         var lockBytes = Convert.FromHexString("1A90000002010001");
         var lockEchoBytes = Convert.FromHexString("1A90000002010000");
         // The same key is read by both lock checks, so the lock and its echo must address the same
         // slot.
         var lockKey = PetCollectionDecoder.InsightLockKey(2, 1, 0);
-        var locked = decoder.Accept(new(now.AddSeconds(5), 0x1A90, OpcodeFamily.Unknown,
+        var locked = decoder.Accept(new(now.AddSeconds(5), PetCollectionDecoder.InsightLockOpcode, OpcodeFamily.Unknown,
             lockBytes, false)) && decoder.State.InsightLocks.GetValueOrDefault(lockKey);
         // The echo must leave an explicit false entry rather than remove the key, so TryGetValue
         // has to succeed.
-        var unlocked = decoder.Accept(new(now.AddSeconds(6), 0x1A90,
+        var unlocked = decoder.Accept(new(now.AddSeconds(6), PetCollectionDecoder.InsightLockOpcode,
             OpcodeFamily.Unknown, lockEchoBytes, false))
             && decoder.State.InsightLocks.TryGetValue(lockKey, out var unlockedValue) && !unlockedValue;
 
