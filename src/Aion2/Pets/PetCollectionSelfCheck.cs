@@ -92,7 +92,7 @@ public static class PetCollectionSelfCheck
             var pinned = PetCollectionStore.LoadPinned(path);
             pinPersistence = pinned.Count == 12 && pinned[0] == 1003 && pinned[^1] == 1014;
 
-            var fromDb = new PetCollectionState
+            var fromHero = new PetCollectionState
             {
                 Pets = new Dictionary<int, PetProgressState>
                 {
@@ -122,7 +122,7 @@ public static class PetCollectionSelfCheck
             // 1002 and Alt's insight level and resources to appear on Hero too, while souls for
             // pet 1001 stay separate per character (8 and 1).
             PetCollectionStore.Upsert(path, new Aion2CharacterInfo(1, "Hero", 1, 45, Array.Empty<Aion2EquippedItem>(),
-                now, DungeonSubmitted: false, MapId: 1401), fromDb, now);
+                now, DungeonSubmitted: false, MapId: 1401), fromHero, now);
             PetCollectionStore.Upsert(path, new Aion2CharacterInfo(2, "Alt", 1, 45, Array.Empty<Aion2EquippedItem>(),
                 now, DungeonSubmitted: false, MapId: 1401), fromAlt, now.AddMinutes(1));
             var rows = PetCollectionStore.LoadAll(path);
@@ -142,7 +142,7 @@ public static class PetCollectionSelfCheck
             try { File.Delete(path); } catch (IOException) { }
         }
 
-        var catalogueCountsAndSplash =
+        var catalogueCountsAndSources =
             PetCatalog.All.Count >= 209
             && PetCatalog.All.ContainsKey(1001)
             && PetCatalog.AllSources.Count >= 468
@@ -223,15 +223,15 @@ public static class PetCollectionSelfCheck
             walkLocal, false), localPlayerId: 4564)
             && walking.Accept(new(walkTime, 0x1A37, OpcodeFamily.Unknown,
                 walkMonster, false), localPlayerId: 4564);
-        var walkingPrediction = walkAccepted
+        var walkingListed = walkAccepted
             && walking.Snapshot(walkTime, entity => entity == 21142 ? 2100179 : null).Monsters.Count == 1;
 
         // The monster moves from 149 to 151 units from the player at (100, 100), just past the 150
         // the summary line calls radius150, so it must vanish.
         walking.Accept(new(walkTime.AddSeconds(1), 0x1A37, OpcodeFamily.Unknown,
             BuildRadarPosition(6711, 21142, 251, 100, false), false), localPlayerId: 4564);
-        var pausedSnapshot = walking.Snapshot(walkTime.AddSeconds(1), entity => entity == 21142 ? 2100179 : null);
-        var headingExpires = walkingPrediction && pausedSnapshot.Monsters.Count == 0;
+        var outOfRangeSnapshot = walking.Snapshot(walkTime.AddSeconds(1), entity => entity == 21142 ? 2100179 : null);
+        var outOfRangeHidden = walkingListed && outOfRangeSnapshot.Monsters.Count == 0;
 
         var stationary = new PetRadarDecoder();
         var stationaryTime = fixTime.AddMinutes(1);
@@ -243,7 +243,7 @@ public static class PetCollectionSelfCheck
             OpcodeFamily.Unknown, stationaryLocal, false), localPlayerId: 4564)
             && stationary.Accept(new(stationaryTime.AddSeconds(6), 0x1A37, OpcodeFamily.Unknown,
                 stationaryMonster, false), localPlayerId: 4564);
-        var headingFallback = stationaryAccepted
+        var stationaryListed = stationaryAccepted
             && stationary.Snapshot(stationaryTime.AddSeconds(6),
                 entity => entity == 21142 ? 2100179 : null).Monsters.Count == 1;
 
@@ -292,7 +292,7 @@ public static class PetCollectionSelfCheck
         // Sixteen seconds after the last fix, the position is kept from that fix and FixAgeMs
         // reports its age, but no monsters are listed.
         var expiredRadar = radar.Snapshot(fixTime.AddSeconds(16), entity => entity == 21142 ? 2100179 : null);
-        var coastsAfterKeepAlive =
+        var lastFixKept =
             Math.Abs(expiredRadar.X.GetValueOrDefault() - (-534.3244)) < 0.001
             && Math.Abs(expiredRadar.Y.GetValueOrDefault() - 686.6425) < 0.001
             && expiredRadar.FixAgeMs >= 16_000
@@ -319,11 +319,11 @@ public static class PetCollectionSelfCheck
 
         var passed = malformedRejected && gained && switched && otherPlayerIgnored && presetSelected
             && locked && unlocked && catalogueSourceKinds
-            && catalogueCountsAndSplash && localizedValuesAndFallback
+            && catalogueCountsAndSources && localizedValuesAndFallback
             && captureValues && progressValues && mapCatalog && mapStateRoutedWithoutSnapshot
             && pinPersistence && serverStatePreservesClientProgress && radarPackets
             && sightingPersistence && selectedCompleteHidden && pinnedIncomplete
-            && coastsAfterKeepAlive && walkingPrediction && headingExpires && headingFallback && sessionAttribution;
+            && lastFixKept && walkingListed && outOfRangeHidden && stationaryListed && sessionAttribution;
         // Each flag is printed by name so a FAIL line shows which check broke.
         Console.WriteLine($"[selftest] pet collection: {(passed ? "ok" : "FAIL")} " +
                           $"(snapshot={captureValues}, soulGain={gained}, rollover={progressValues}, " +
@@ -331,10 +331,10 @@ public static class PetCollectionSelfCheck
                           $"unlock={unlocked}, corrupt={malformedRejected}, pins={pinPersistence}, " +
                           $"serverSharing={serverStatePreservesClientProgress}, catalogue={PetCatalog.All.Count}, " +
                           $"sources={PetCatalog.AllSources.Count}, sourceCategories={catalogueSourceKinds}, localized={localizedValuesAndFallback}, " +
-                          $"session={sessionAttribution}, radar={radarPackets}, radius150={headingExpires}, " +
-                          $"stationary={headingFallback}, excludesComplete={selectedCompleteHidden}, pinned={pinnedIncomplete}, " +
+                          $"session={sessionAttribution}, radar={radarPackets}, radius150={outOfRangeHidden}, " +
+                          $"stationary={stationaryListed}, excludesComplete={selectedCompleteHidden}, pinned={pinnedIncomplete}, " +
                           $"sightings={sightingPersistence}, map={mapCatalog}, " +
-                          $"assetRoute={mapStateRoutedWithoutSnapshot}, lastFix={coastsAfterKeepAlive})");
+                          $"assetRoute={mapStateRoutedWithoutSnapshot}, lastFix={lastFixKept})");
         return passed;
     }
 
