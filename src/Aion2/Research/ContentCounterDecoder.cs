@@ -87,7 +87,7 @@ public sealed partial class ContentCounterDecoder
         bool changed = false;
 
         // Map ids are read at absolute frame offsets: 4 for opcode 401 and 2 for opcode 576.
-        if (opcode == 401 && TryReadMapId(frame, 4, out uint outerMapId))
+        if (opcode == FieldBossDecoder.Opcode && TryReadMapId(frame, 4, out uint outerMapId))
             changed |= ApplyMap(outerMapId, observedAtUtc ?? DateTime.UtcNow);
         else if (opcode == 576 && TryReadMapId(frame, 2, out uint innerMapId))
             changed |= ApplyMap(innerMapId, observedAtUtc ?? DateTime.UtcNow);
