@@ -689,7 +689,7 @@ public sealed partial class ContentCounterDecoder
         int offset = 1;
         for (int i = 0; i < slots; i++)
         {
-            byte flag = payload[offset];
+            byte kind = payload[offset];
             int first = BinaryPrimitives.ReadInt32LittleEndian(payload[(offset + 1)..]);
             int second = BinaryPrimitives.ReadInt32LittleEndian(payload[(offset + 5)..]);
             int division = BinaryPrimitives.ReadInt32LittleEndian(payload[(offset + 9)..]);
@@ -699,9 +699,9 @@ public sealed partial class ContentCounterDecoder
                 return false;
 
             // Slot kind 1 is solo and kind 2 is team; the second field holds the victory count.
-            if (flag == 1)
+            if (kind == 1)
                 soloWins = second;
-            else if (flag == 2)
+            else if (kind == 2)
                 teamWins = second;
             offset += 14;
         }
