@@ -242,11 +242,9 @@ public sealed class PetCollectionDecoder
         // values are computed.
         foreach (var progress in pets.Values) progress.Recalculate();
 
-        var insightResources = new Dictionary<int, int>();
-        var insightGroups = new List<PetInsightGroupState>();
         // The result is ignored, so a missing or malformed insight block still gives a valid state
         // with empty insight collections.
-        TryDecodeInsightSnapshot(frame, offset, out insightResources, out insightGroups);
+        TryDecodeInsightSnapshot(frame, offset, out var insightResources, out var insightGroups);
 
         state = new PetCollectionState
         {
@@ -355,14 +353,14 @@ public sealed class PetCollectionDecoder
                 for (var slotIndex = 0; slotIndex < slotCount; slotIndex++)
                 {
                     if (!TryReadByte(frame, ref offset, out var slotId) ||
-                        !TryReadByte(frame, ref offset, out var optionId) ||
-                        !TryReadUInt16(frame, ref offset, out var secondaryOptionId) ||
-                        !TryReadInt32(frame, ref offset, out var optionExperience) ||
-                        !TryReadUInt32(frame, ref offset, out var unknownField) ||
+                        !TryReadByte(frame, ref offset, out var tier) ||
+                        !TryReadUInt16(frame, ref offset, out var statId) ||
+                        !TryReadInt32(frame, ref offset, out var value) ||
+                        !TryReadUInt32(frame, ref offset, out var flags) ||
                         slotId is < 0 or > 64 ||
-                        optionId is < 0 or > 16 ||
-                        secondaryOptionId is < 0 or > 10_000 ||
-                        optionExperience is < 0 or > 1_000_000_000 ||
+                        tier is < 0 or > 16 ||
+                        statId is < 0 or > 10_000 ||
+                        value is < 0 or > 1_000_000_000 ||
                         !slotIndexes.Add(slotId))
                     {
                         resources = new Dictionary<int, int>();
@@ -372,15 +370,15 @@ public sealed class PetCollectionDecoder
                     }
                     // An optional 0xAA byte may follow a slot; it is consumed and recorded on the
                     // slot.
-                    var delimiter = offset < frame.Length && frame[offset] == 0xaa;
-                    if (delimiter) offset++;
+                    var hasMarker = offset < frame.Length && frame[offset] == 0xaa;
+                    if (hasMarker) offset++;
                     preset.Slots.Add(new PetInsightSlotState(
                         slotId,
-                        optionId,
-                        secondaryOptionId,
-                        optionExperience,
-                        unknownField,
-                        delimiter));
+                        tier,
+                        statId,
+                        value,
+                        flags,
+                        hasMarker));
                 }
                 group.Presets.Add(preset);
             }

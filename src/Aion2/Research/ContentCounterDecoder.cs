@@ -87,7 +87,7 @@ public sealed partial class ContentCounterDecoder
         bool changed = false;
 
         // Map ids are read at absolute frame offsets: 4 for opcode 401 and 2 for opcode 576.
-        if (opcode == 401 && TryReadMapId(frame, 4, out uint outerMapId))
+        if (opcode == FieldBossDecoder.Opcode && TryReadMapId(frame, 4, out uint outerMapId))
             changed |= ApplyMap(outerMapId, observedAtUtc ?? DateTime.UtcNow);
         else if (opcode == 576 && TryReadMapId(frame, 2, out uint innerMapId))
             changed |= ApplyMap(innerMapId, observedAtUtc ?? DateTime.UtcNow);
@@ -375,8 +375,8 @@ public sealed partial class ContentCounterDecoder
             case DailyDungeonUsedCounterId:
                 // Observed as completions used; convert to remaining.
                 State.DailyDungeonEntriesRemaining = counter.Count is { } usedDaily
-                    ? Math.Clamp(14 - checked((int)usedDaily), 0, 14)
-                    : 14;
+                    ? Math.Clamp(DailyDungeonEntryCap - checked((int)usedDaily), 0, DailyDungeonEntryCap)
+                    : DailyDungeonEntryCap;
                 return true;
             case NightmareTicketsCounterId:
                 State.NightmareTickets = counter.Count is { } tickets
@@ -397,7 +397,7 @@ public sealed partial class ContentCounterDecoder
             case AbyssTimeRemainingFieldId:
                 // Seven days is 604,800,000 ms. Readings above this, alone or summed, are rejected
                 // and leave the stored timer untouched.
-                const ulong maxAbyssDurationMs = (ulong)(7UL * 24 * 60 * 60 * 1000);
+                const ulong maxAbyssDurationMs = 7UL * 24 * 60 * 60 * 1000;
                 ulong timeMs = counter.TimeMilliseconds ?? 0;
                 ulong chargedMs = counter.ChargedTimeMilliseconds ?? 0;
                 // Each part is checked before the sum, so the addition cannot wrap a ulong.
@@ -568,10 +568,10 @@ public sealed partial class ContentCounterDecoder
             }
 
             if (payload[i - 1] == 4
-                && TryReadVarUInt(payload, ref offset, out uint deleteDynamic)
-                && IsPlausibleOdyle(entityId, deleteDynamic, 0))
+                && TryReadVarUInt(payload, ref offset, out uint deleteBase)
+                && IsPlausibleOdyle(entityId, deleteBase, 0))
             {
-                reading = new OdyleReading(knownEntityId, checked((int)deleteDynamic), 0);
+                reading = new OdyleReading(knownEntityId, checked((int)deleteBase), 0);
                 return true;
             }
         }
@@ -689,7 +689,7 @@ public sealed partial class ContentCounterDecoder
         int offset = 1;
         for (int i = 0; i < slots; i++)
         {
-            byte flag = payload[offset];
+            byte kind = payload[offset];
             int first = BinaryPrimitives.ReadInt32LittleEndian(payload[(offset + 1)..]);
             int second = BinaryPrimitives.ReadInt32LittleEndian(payload[(offset + 5)..]);
             int division = BinaryPrimitives.ReadInt32LittleEndian(payload[(offset + 9)..]);
@@ -699,9 +699,9 @@ public sealed partial class ContentCounterDecoder
                 return false;
 
             // Slot kind 1 is solo and kind 2 is team; the second field holds the victory count.
-            if (flag == 1)
+            if (kind == 1)
                 soloWins = second;
-            else if (flag == 2)
+            else if (kind == 2)
                 teamWins = second;
             offset += 14;
         }
@@ -873,14 +873,12 @@ public sealed partial class ContentCounterDecoder
         }
 
         ulong obtained = BinaryPrimitives.ReadUInt64LittleEndian(payload);
-        ulong held = BinaryPrimitives.ReadUInt64LittleEndian(payload[sizeof(ulong)..]);
         if (obtained > long.MaxValue)
         {
             obtainedToday = 0;
             return false;
         }
 
-        _ = held;
         obtainedToday = (long)obtained;
         return true;
     }
