@@ -130,9 +130,9 @@ public static class UpdateService
     {
         var safeFileName = Path.GetFileName(fileName);
         if (safeFileName.Length == 0) return null;
-        var base_ = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
-        if (!base_.Name.Equals("current", StringComparison.OrdinalIgnoreCase) || base_.Parent is null) return null;
-        return Path.Combine(base_.Parent.FullName, "packages", safeFileName);
+        var baseDirectory = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+        if (!baseDirectory.Name.Equals("current", StringComparison.OrdinalIgnoreCase) || baseDirectory.Parent is null) return null;
+        return Path.Combine(baseDirectory.Parent.FullName, "packages", safeFileName);
     }
 
     private static string? PendingMarkerPath()
@@ -196,9 +196,9 @@ public static class UpdateService
                 NotesMarkdown = marker.NotesMarkdown,
                 NotesHTML = marker.NotesHTML
             };
-            var validA = ValidPendingAsset(asset, currentVersion);
-            if (validA is null) DeleteIfPresent(markerPath);
-            return validA;
+            var valid = ValidPendingAsset(asset, currentVersion);
+            if (valid is null) DeleteIfPresent(markerPath);
+            return valid;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException)
         {
