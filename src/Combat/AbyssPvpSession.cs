@@ -69,8 +69,8 @@ internal sealed class AbyssPvpSession
         {
             // True for any change of the daily counter since the last reading, not only a
             // decrease.
-            var counterReset = _currentDailyPoints is long previousDaily &&
-                               dailyAbyssPoints != previousDaily;
+            var counterChanged = _currentDailyPoints is long previousDaily &&
+                                 dailyAbyssPoints != previousDaily;
             if (_startingDailyPoints is long startDaily &&
                 _currentDailyPoints is long observedDaily &&
                 dailyValue < observedDaily)
@@ -88,7 +88,7 @@ internal sealed class AbyssPvpSession
             _currentDailyPoints = dailyAbyssPoints;
             // Once the daily counter has changed, points come from the daily counter plus carry
             // for the rest of the session instead of total points.
-            _dailyCounterChangedDuringSession |= counterReset;
+            _dailyCounterChangedDuringSession |= counterChanged;
         }
 
         if (localPlayerId is int localPlayer && localPlayer >= 0)
