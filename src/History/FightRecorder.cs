@@ -277,9 +277,9 @@ public sealed class FightRecorder
 
         // The local player is left out of the target names, so a duel against one opponent is
         // titled with that opponent's name; any other count falls back to "PvP".
-        var cible = pvpHits.Where(e => !context.IsSelf(e.TargetObjectId)).Select(e => e.TargetObjectId).Distinct().Select(context.NameOf)
+        var targetNames = pvpHits.Where(e => !context.IsSelf(e.TargetObjectId)).Select(e => e.TargetObjectId).Distinct().Select(context.NameOf)
             .Where(name => !FightSummary.IsUnresolvedTargetName(name)).ToList();
-        var targetName = cible.Count == 1 ? cible[0] : "PvP";
+        var targetName = targetNames.Count == 1 ? targetNames[0] : "PvP";
 
         var summary = new FightSummary(
             Id: 0,
