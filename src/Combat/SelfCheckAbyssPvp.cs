@@ -53,7 +53,7 @@ internal static class SelfCheckAbyssPvp
         mid.Update(true, 200_000, 10_000, 10, [], [], t0, IsPlayer);
         // Points rose by 375 since the baseline Update (10_375 - 10_000), and that difference is
         // all this session is expected to report as gained.
-        var midAfterDeath = mid.Update(true, 200_000, 10_375, 10, [], [], t0.AddSeconds(2), IsPlayer);
+        var midAfterGain = mid.Update(true, 200_000, 10_375, 10, [], [], t0.AddSeconds(2), IsPlayer);
 
         // Entrada, presença, regresso e saída do Abismo.
         bool enterHasPve = !MainWindow.ResolveAbyssActive(false, 20);
@@ -108,7 +108,7 @@ internal static class SelfCheckAbyssPvp
             stable is { Kills: 1, Deaths: 1, Assists: 1 } &&
             !parked.Active &&
             reset is { Active: true, PointsGained: 0, Kills: 0, Deaths: 0, Assists: 0 } &&
-            midAfterDeath.PointsGained == 375 &&
+            midAfterGain.PointsGained == 375 &&
             combatClassification &&
             enterHasPve && presentPve && returnPve && leavePve &&
             autoFollowGate &&
