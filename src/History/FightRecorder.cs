@@ -4,23 +4,23 @@ using AionDPS.Combat.Sources;
 namespace AionDPS.History;
 
 /// <summary>
-/// Rejoue la détection de combats sur les évènements accumulés pendant la session et enregistre,
-/// dans l'historique local, les rencontres dont la cible a été battue — dès qu'un temps de grâce s'est
-/// écoulé après leur dernier coup (pour détecter une réapparition de la cible, qui prolonge le combat en
-/// un seul enregistrement). Chaque fenêtre n'est enregistrée qu'une fois.
+/// Replays fight detection over the events gathered during the session and stores, in the local
+/// history, the encounters whose target was defeated, once a grace time has passed since their last
+/// hit (so that a respawn of the target, which extends the fight, still ends up in one record). Each
+/// window is stored only once.
 /// </summary>
 public sealed class FightRecorder
 {
     private readonly FightStore _store;
     private readonly HashSet<(int targetId, DateTime start)> _recorded = new();
 
-    /// <summary>Temps sans coup à attendre avant de considérer une fenêtre comme un combat terminé.</summary>
+    /// <summary>Time without a hit to wait before a window counts as a finished fight.</summary>
     public TimeSpan CompletionDelay { get; init; } = TimeSpan.FromSeconds(20);
 
-    /// <summary>Pause maximale entre deux coups d'un même combat (au-delà, la cible est supposée réapparaître).</summary>
+    /// <summary>Longest pause between two hits of one fight (beyond it, the target is taken to have respawned).</summary>
     public TimeSpan SegmentGap { get; init; } = TimeSpan.FromSeconds(120);
 
-    /// <summary>Durée minimale d'un combat pour qu'il soit enregistré.</summary>
+    /// <summary>Shortest fight that is stored.</summary>
     public TimeSpan MinDuration { get; init; } = TimeSpan.FromSeconds(10);
 
     public FightRecorder(FightStore store)
@@ -28,13 +28,13 @@ public sealed class FightRecorder
         _store = store;
     }
 
-    /// <summary>Nombre total de combats enregistrés depuis le début de la session.</summary>
+    /// <summary>Number of fights stored since the session began.</summary>
     public int Recorded { get; private set; }
 
     /// <summary>
-    /// Enregistre les combats terminés dont le temps de grâce est écoulé à l'instant <paramref name="now"/>.
-    /// Avec <paramref name="flushAll"/>, enregistre aussi ceux encore « actifs » (utile à l'arrêt de la capture,
-    /// par exemple lors d'un changement de zone).
+    /// Stores the finished fights whose grace time has passed at <paramref name="now"/>.
+    /// With <paramref name="flushAll"/>, also stores those still "active" (for when the capture stops,
+    /// for example on a zone change).
     /// </summary>
     public int Tick(IReadOnlyList<DamageEvent> events, DateTime now, FightContext context, bool flushAll = false,
         IReadOnlyList<ConsumableEvent>? consumables = null)
@@ -43,7 +43,7 @@ public sealed class FightRecorder
         // Null consumables become an empty list, so the counts below are zero instead of failing.
         consumables ??= Array.Empty<ConsumableEvent>();
 
-        // D'abord les combats JcJ (cibles = joueurs) : on segmente les coups entre joueurs.
+        // PvP fights first (targets are players): the hits between players are segmented.
         foreach (var pvp in SegmentPvp(events, context, Math.Max(1, CompletionDelay.TotalSeconds - 0.001)))
         {
             // The PvP gap is CompletionDelay minus a millisecond (at least 1 s), so a segment is
@@ -67,10 +67,10 @@ public sealed class FightRecorder
             if (context.IsPlayer(targetId)) continue;
             var targetName = context.NameOf(targetId);
             if (FightSummary.IsUnresolvedTargetName(targetName)) continue;
-            if (context.IsIgnoredTarget(targetName)) continue; // PnJ/guides/consigne : pas un combat
+            if (context.IsIgnoredTarget(targetName)) continue; // NPCs, guides, storage: not a fight
             var training = context.IsTrainingTarget(targetId, targetName);
-            // À l'entraînement, toute cible non-joueur est valable (la cible de test peut être non taguée
-            // et l'état de mort n'est pas fiable hors-combat) ; sinon, on exige un boss taggé et vu « mort ».
+            // In training any non-player target counts (the test target may be untagged and its death
+            // state is unreliable out of combat); otherwise a tagged boss seen "dead" is required.
             if (!training && !context.IsBoss(targetId)) continue;
 
             foreach (var segment in FightSegmenter.Segment(events, targetId, SegmentGap.TotalSeconds))
@@ -98,7 +98,7 @@ public sealed class FightRecorder
         return added;
     }
 
-    /// <summary>Oublie l'historique des enregistrements (changement de serveur/personnage, nouvelle capture).</summary>
+    /// <summary>Forgets which fights were stored (server or character change, new capture).</summary>
     public void Reset() => _recorded.Clear();
 
     private static FightDetail Describe(FightSegment segment, string targetName, IReadOnlyList<DamageEvent> allEvents,
@@ -120,7 +120,7 @@ public sealed class FightRecorder
 
         var participants = new List<FightParticipant>();
         var deathsByPlayer = FindDeaths(participantIds, segment.Start, segment.End, window, context);
-        // Pierres de résurrection utilisées pendant le combat ou juste après, par personnage.
+        // Resurrection stones used during the fight or just after, by character.
         var stonesByPlayer = allConsumables
             .Where(e => e.IsResurrectionSpiritstone && e.Timestamp >= segment.Start
                 && e.Timestamp <= segment.End.AddSeconds(AionDPS.Combat.Deaths.BlowWindow.TotalSeconds))
@@ -161,7 +161,7 @@ public sealed class FightRecorder
             StartedAt: segment.Start,
             EndedAt: segment.End,
             TargetName: targetName,
-            // Le mannequin d'entraînement est taggé comme un boss mais n'en est pas un : on le classe à part.
+            // The training dummy is tagged as a boss but is not one, so it gets a class of its own.
             Kind: trainingTarget ? "training" : "pve",
             TotalDamage: segment.Hits.Sum(h => h.Amount),
             ParticipantCount: participants.Count,
@@ -173,8 +173,8 @@ public sealed class FightRecorder
             TotalDeaths: participants.Sum(p => p.Deaths),
             TotalSpiritstones: participants.Sum(p => p.Spiritstones));
 
-        // Consommables posés pendant le combat : on élargit la fenêtre du résumé de quelques secondes
-        // pour capter ceux posés dans le sillage de la dernière attaque (ex. pierre de résurrection).
+        // Consumables used during the fight: the summary's window is widened by a few seconds to catch
+        // those used right after the last attack (e.g. a resurrection stone).
         var summaryConsumables = allConsumables
             .Where(e => e.Timestamp >= segment.Start && e.Timestamp <= segment.End.Add(AionDPS.Combat.Deaths.BlowWindow))
             .ToList();
@@ -182,9 +182,9 @@ public sealed class FightRecorder
         return new FightDetail(summary, participants, window, names, summaryConsumables);
     }
 
-    // --- Combats JcJ (cibles = joueurs) ---
+    // --- PvP fights (targets are players) ---
 
-    /// <summary>Segmente les coups JcJ (joueur contre joueur) par proximité temporelle.</summary>
+    /// <summary>Segments the PvP (player against player) hits by how close in time they are.</summary>
     private static List<FightSegment> SegmentPvp(IReadOnlyList<DamageEvent> events, FightContext context,
         double gapSeconds)
     {
@@ -214,7 +214,7 @@ public sealed class FightRecorder
         return segments;
     }
 
-    /// <summary>Construit le détail d'un combat JcJ : participants = joueurs impliqués (deux factions).</summary>
+    /// <summary>Builds the detail of a PvP fight: the participants are the players involved (both factions).</summary>
     private static FightDetail DescribePvp(FightSegment segment, IReadOnlyList<DamageEvent> allEvents,
         IReadOnlyList<ConsumableEvent> allConsumables, FightContext context)
     {
@@ -229,7 +229,7 @@ public sealed class FightRecorder
 
         var deathsByPlayer = FindDeaths(participantIds, segment.Start, segment.End, window, context);
 
-        // Frappes fatales par joueur (un joueur a pu faire plusieurs kills dans un combat).
+        // Killing blows by player.
         var killsByPlayer = new Dictionary<int, int>();
         // A death without a killing blow adds no kill; one player can be credited with several
         // kills in the same fight.
@@ -306,7 +306,7 @@ public sealed class FightRecorder
         return new FightDetail(summary, participants, window, names, summaryConsumables);
     }
 
-    /// <summary>Groupe, par joueur, le journal de PV et les coups subis pour qualifier ses morts pendant le combat.</summary>
+    /// <summary>Groups, by player, the HP log and the hits taken, to tell their deaths during the fight.</summary>
     private static Dictionary<int, List<Death>> FindDeaths(IEnumerable<int> playerIds, DateTime start, DateTime end,
         IReadOnlyList<DamageEvent> window, FightContext context)
     {

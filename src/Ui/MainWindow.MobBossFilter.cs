@@ -114,9 +114,9 @@ public partial class MainWindow : Window
         // zeroed.
         if (_playerIdentities.TryGetValue(sourceId, out var identity))
         {
-            row.Name = identity.Item1;
-            row.ClassName = identity.Item2;
-            row.Level = identity.Item3;
+            row.Name = identity.Name;
+            row.ClassName = identity.Class;
+            row.Level = identity.Level;
             row.ItemLevel = 0;
             row.CombatPower = 0;
             return;

@@ -73,7 +73,7 @@ namespace AionDPS.Ui
         /// <see cref="_targetNames"/>. Feeds the abyss point estimator, which
         /// needs each combatant's class and item level.
         /// </summary>
-        private readonly Dictionary<int, (string Name, string Class, int ItemLevel)> _playerIdentities = new();
+        private readonly Dictionary<int, (string Name, string Class, int Level)> _playerIdentities = new();
 
         private readonly Combat.LiveAggregator _aggregator = new();
 
