@@ -379,18 +379,18 @@ public partial class MainWindow
         var span = _overlayLastShownHits!.Count == 0 ? ((DateTime, DateTime)?)null
             : (_overlayLastShownHits.Min(hit => hit.Timestamp), _overlayLastShownHits.Max(hit => hit.Timestamp));
         IReadOnlyList<AionDPS.Combat.DamageEvent> hits = _pvpOnly ? _overlayLastShownHits
-            : _takenMode ? HostileHitsTaken(span)
-            : _healMode ? _aggregator.Events.Where(ev => span is not ({ } start, { } end) || (ev.Timestamp >= start && ev.Timestamp <= end)).ToList()
+            : IsTakenMode ? HostileHitsTaken(span)
+            : IsHealMode ? _aggregator.Events.Where(ev => span is not ({ } start, { } end) || (ev.Timestamp >= start && ev.Timestamp <= end)).ToList()
             : _overlayLastShownHits;
         // Taken mode counts non-heal hits received by the player and drops the heal flag.
         // Otherwise the player's outgoing hits are used, with heal mode passed through.
-        List<AionDPS.Combat.SkillUsage> skills = _takenMode
+        List<AionDPS.Combat.SkillUsage> skills = IsTakenMode
             ? AionDPS.Combat.SkillBreakdown.For(hits
                 .Where(hit => !hit.IsHeal && hit.TargetObjectId == objectId)
-                .ToList(), _healMode && !_takenMode)
+                .ToList(), IsHealMode && !IsTakenMode)
             : AionDPS.Combat.SkillBreakdown.For(hits
                 .Where(hit => hit.SourceObjectId == objectId)
-                .ToList(), _healMode && !_takenMode);
+                .ToList(), IsHealMode && !IsTakenMode);
 
         long total = skills.Sum(skill => skill.Total);
         long largest = skills.Count > 0 ? skills.Max(skill => skill.Total) : 0;

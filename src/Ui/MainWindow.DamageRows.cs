@@ -59,7 +59,7 @@ public partial class MainWindow
 
         // Heal and damage-taken modes reuse the same fight window and resolver, but rank and present rows
         // through their own states so healing, taken damage, and outgoing DPS cannot be confused.
-        if (_healMode && !_pvpOnly)
+        if (IsHealMode && !_pvpOnly)
         {
             RefreshHealRows(displayedSpan);
             RankRows();
@@ -67,7 +67,7 @@ public partial class MainWindow
             UpdateCompactOverlay(shown);
             return;
         }
-        if (_takenMode && !_pvpOnly)
+        if (IsTakenMode && !_pvpOnly)
         {
             RefreshTakenRows(displayedSpan);
             RankRows();

@@ -44,7 +44,7 @@ public partial class MainWindow
     private void ShowPlayerDetails(PlayerRow row, System.Windows.Window? owner = null)
     {
         // PvP-only views use the dealt-events path even in taken mode.
-        if (_takenMode && !_pvpOnly)
+        if (IsTakenMode && !_pvpOnly)
         {
             // Who hit THIS player: the hostile hits they took.
             List<DamageEvent> taken = HostileHitsTaken(_takenSpan)
@@ -72,7 +72,7 @@ public partial class MainWindow
             row.Faction,
             selected,
             id => _source?.Entities.NameFor(id) ?? ResolveDisplayName(id),
-            _healMode && !_pvpOnly,
+            IsHealMode && !_pvpOnly,
             providerPingMs: _source?.CurrentPingMs);
         ShowDetailsOnConfiguredMonitor(details, owner ?? this);
     }

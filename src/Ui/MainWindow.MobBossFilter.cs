@@ -378,8 +378,8 @@ public partial class MainWindow : Window
     {
         // The first matching case wins. Heal and taken headers apply only outside PvP, and iDPS
         // only when a target is picked.
-        DpsHeaderText.Text = _healMode && !_pvpOnly ? "Healing / HPS"
-            : _takenMode && !_pvpOnly ? "Taken / DTPS"
+        DpsHeaderText.Text = IsHealMode && !_pvpOnly ? "Healing / HPS"
+            : IsTakenMode && !_pvpOnly ? "Taken / DTPS"
             : _pvpOnly ? "Damage / DPS (PvP)"
             : _selectedTargetId.HasValue ? "Damage / iDPS"
             : "Damage / DPS";

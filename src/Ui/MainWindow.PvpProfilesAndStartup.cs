@@ -439,8 +439,8 @@ public partial class MainWindow : Window
             .ToList();
     }
 
-    private bool _healMode => _mode == MeterMode.Heal;
-    private bool _takenMode => _mode == MeterMode.Taken;
+    private bool IsHealMode => _mode == MeterMode.Heal;
+    private bool IsTakenMode => _mode == MeterMode.Taken;
     internal static bool Headless { get; set; } = false;
     public bool SuppressTrayIcon { get; init; }
 

@@ -111,15 +111,15 @@ public partial class MainWindow
                 : LocalizationManager.Instance["Main.FilterAllTargets"];
 
         // Boss de conteúdo instanciado (para conteúdos de abismo)
-        var bossAlvo = effectiveTargetId is { } te ? BossInfoOf(te) : null;
-        OverlayInstanceText.Text = bossAlvo is null
+        var targetBoss = effectiveTargetId is { } te ? BossInfoOf(te) : null;
+        OverlayInstanceText.Text = targetBoss is null
             ? ""
-            : bossAlvo.ContentTypeDisplay.ToUpperInvariant() + " · " + bossAlvo.Instance;
+            : targetBoss.ContentTypeDisplay.ToUpperInvariant() + " · " + targetBoss.Instance;
         OverlayInstanceText.Visibility = Visibility.Collapsed;
 
         // Caption dos contadores segue o modo do painel (painel guarda o estado)
-        OverlayModeText.Text = _healMode ? "Cura realizada" : _takenMode ? "Dano recebido" : "Dano causado";
-        OverlayRateHeader.Text = _healMode ? "HPS MÉD." : _takenMode ? "DTPS MÉD." : "DPS MÉD.";
+        OverlayModeText.Text = IsHealMode ? "Cura realizada" : IsTakenMode ? "Dano recebido" : "Dano causado";
+        OverlayRateHeader.Text = IsHealMode ? "HPS MÉD." : IsTakenMode ? "DTPS MÉD." : "DPS MÉD.";
         OverlaySessionLabel.Text = _historyMode ? "Histórico" : "Meu DPS";
 
         // Status: paused = orange, real time = lime
@@ -145,7 +145,7 @@ public partial class MainWindow
 
         long totalAmount;
         double total;
-        if (!_healMode && !_takenMode)
+        if (!IsHealMode && !IsTakenMode)
         {
             // Damage total counts only in-scope player sources, matching the players whose rates
             // are summed below.
@@ -166,7 +166,7 @@ public partial class MainWindow
         }
 
         var current = _rows.Where(row => row.CurrentDps.HasValue).Sum(row => row.CurrentDps!.Value);
-        var unit = _healMode ? " HPS" : _takenMode ? " DTPS" : " DPS";
+        var unit = IsHealMode ? " HPS" : IsTakenMode ? " DTPS" : " DPS";
         OverlayCurrentRateText.Text = current > 0 ? PlayerRow.Compact((long)Math.Round(current)) + "/s" : "0/s";
         OverlayAverageRateText.Text = total > 0 ? PlayerRow.Compact((long)Math.Round(total)) + "/s" : "—";
         OverlayDamageTotalText.Text = PlayerRow.Compact(totalAmount);
