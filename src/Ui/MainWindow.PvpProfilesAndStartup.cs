@@ -24,8 +24,6 @@ using AionDPS.Combat;
 using AionDPS.Combat.Sources;
 using AionDPS.Update;
 using Velopack;
-using WpfClipboard = System.Windows.Clipboard;
-using WpfOrientation = System.Windows.Controls.Orientation;
 
 namespace AionDPS.Ui;
 
