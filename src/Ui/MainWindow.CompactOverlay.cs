@@ -361,13 +361,13 @@ public partial class MainWindow
         bool abyssSession,
         bool pvpOnly,
         int contributingPlayers,
-        int partyMembers)
+        int groupMembers)
         => !historyMode
             && !groupContentSessionActive
             && !abyssSession
             && !pvpOnly
             && contributingPlayers <= 1
-            && partyMembers <= 1;
+            && groupMembers <= 1;
 
     private void RefreshOverlaySkillBreakdown()
     {

@@ -17,7 +17,7 @@ public partial class MainWindow
 {
     void UpdateCompactOverlayCombatPresentation()
     {
-        var groupContentActive = IsContentCompletionNoticeActive;
+        var completionNoticeActive = IsContentCompletionNoticeActive;
         var lastCombatActivity = _lastCompactOverlayCombatActivity;
         // Abyss activity can be newer than the group-filtered activity because it also counts hits
         // on unresolved party members; the later of the two keeps the overlay awake.
@@ -29,7 +29,7 @@ public partial class MainWindow
         }
         var combatActive = IsCompactOverlayCombatActive(
             DateTime.Now, lastCombatActivity, _groupContentSessionActive,
-            _groupLobbyWaiting, CompactOverlayCombatIdle, groupContentActive);
+            _groupLobbyWaiting, CompactOverlayCombatIdle, completionNoticeActive);
 
         // Any change in combat state discards the manual collapse choice and re-applies the
         // default, so a user's toggle lasts only until the next transition.
@@ -43,7 +43,7 @@ public partial class MainWindow
 
         var collapsed = ResolveCompactOverlayCollapsed(
             _abyssPvpSnapshot.Active, combatActive, _groupLobbyWaiting,
-            _compactOverlayManualCollapsed, groupContentActive);
+            _compactOverlayManualCollapsed, completionNoticeActive);
         if (collapsed != _compactOverlayCollapsed)
             SetCompactOverlayCollapsed(collapsed);
 

@@ -281,7 +281,7 @@ public partial class MainWindow : Window
             : new ProfilesUploadRequest(AppVersion.Text, fingerprint, displayName,
                 participants.Take(60).ToList(), "aion2");
 
-        void AddProfile(int combatId, string name, string classCode, bool exposed)
+        void AddProfile(int combatId, string name, string className, bool exposed)
         {
             var profile = directory.SeenProfileOf(combatId);
             var json = ProfilePublicJson.Build(profile, combatId == own.CombatId ? own : null);
@@ -291,7 +291,7 @@ public partial class MainWindow : Window
             var enchantedItems = profile?.Equipment.Count(e => e.EnchantLevel > 0);
             // With no profile, the item count is null, and null > 0 is false, so it is sent as
             // null like a zero count.
-            participants.Add(new ProfileParticipantUpload(name, classCode, exposed, json, gearScore, itemLevel, enchantedItems > 0 ? enchantedItems : null));
+            participants.Add(new ProfileParticipantUpload(name, className, exposed, json, gearScore, itemLevel, enchantedItems > 0 ? enchantedItems : null));
         }
     }
 

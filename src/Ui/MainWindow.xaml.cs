@@ -462,12 +462,12 @@ namespace AionDPS.Ui
         }
 
         /// <summary>
-        /// Only a known player counts as a PvP target. An entity that was seen spawning, or is
-        /// known as a monster or boss, is excluded even if it is also flagged as a player.
+        /// Only a known player counts as a PvP target. An entity that was seen spawning, or is a
+        /// summon or a known boss, is excluded even if it is also flagged as a player.
         /// </summary>
-        internal static bool IsPvpTargetCandidate(bool knownPlayer, bool spawned, bool knownMonster, bool knownBoss)
+        internal static bool IsPvpTargetCandidate(bool knownPlayer, bool spawned, bool summon, bool knownBoss)
         {
-            return knownPlayer && !spawned && !knownMonster && !knownBoss;
+            return knownPlayer && !spawned && !summon && !knownBoss;
         }
 
         private void UpdatePvpTargetOverlayState(Aion2EntityDirectory directory, int targetId, bool dead)
