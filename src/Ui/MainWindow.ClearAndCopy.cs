@@ -108,8 +108,7 @@ public partial class MainWindow
         // unknown.
         var cells = _rows
             .OrderByDescending(r => r.Damage)
-            .ToList()
-            .Select(r => (IReadOnlyList<string>)new[]
+            .Select(r => new[]
             {
                 r.Name,
                 r.ClassName,
