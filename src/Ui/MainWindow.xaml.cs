@@ -59,19 +59,18 @@ namespace AionDPS.Ui
         /// </summary>
         private readonly Dictionary<int, PlayerRow> _rowsByObjectId = new();
         /// <summary>
-        /// Mob object-id → encounter name, refreshed by the source's per-tick
-        /// <c>HandleForNames</c> resolution. Snapshot of
-        /// <see cref="Combat.Aion2Parser.TargetNames"/> — read on the UI
+        /// Mob object-id → encounter name, taken from the names saved with a
+        /// loaded fight or session. Read on the UI
         /// thread only, so no locking. Used by the target panel's name
         /// fallback: a mob can be named before its NPC spawn packet is ever
         /// seen.
         /// </summary>
         private readonly Dictionary<int, string> _targetNames = new();
         /// <summary>
-        /// Player object-id → (name, class, ilvl) snapshot, refreshed per tick
-        /// from the source's lazy-emit player list. Same threading note as
-        /// <see cref="_targetNames"/>. Feeds the abyss point estimator, which
-        /// needs each combatant's class and item level.
+        /// Player object-id → (name, class, level), taken from the players of
+        /// a loaded fight. Same threading note as
+        /// <see cref="_targetNames"/>. An id listed here counts as a player,
+        /// and its row takes this name, class and level.
         /// </summary>
         private readonly Dictionary<int, (string Name, string Class, int Level)> _playerIdentities = new();
 
@@ -148,7 +147,7 @@ namespace AionDPS.Ui
         private DateTime? _liveMapObservedAtUtc;
         // Target object id → resolved boss or player name, in first-seen
         // order, for the Boss filter box. Grows monotonically per run
-        // (matching History so the set is stable); cleared on NewSession.
+        // (matching History so the set is stable); cleared by ClearDamageData.
         private readonly List<(int TargetId, string Name)> _mobBossEntries = new();
         private bool _mobBossFilterNeedsRebuild;
         private ComboBoxItem? _mobBossAllItem;
@@ -174,9 +173,9 @@ namespace AionDPS.Ui
         private HpCheckResult? _lastHpCheck;
         private TimeSpan _autoResetIdle = TimeSpan.FromSeconds(30);
         private MeterMode _mode = MeterMode.Damage;
-        /// <summary>Server-stamped deaths per session object id, learnt from WorldRaidBossFieldKill
-        /// (0x2438). Read on the UI thread only, so no locking. Shown beside the session row
-        /// count, which itself counts every NPC kill in the encounter.</summary>
+        /// <summary>Deaths per player object id, found from hit points in Taken mode. Read on
+        /// the UI thread only, so no locking. Shown in that player's details
+        /// window.</summary>
         private readonly Dictionary<int, List<Death>> _deathsById = new();
         /// <summary>
         /// When set, damage taken is restricted to this window instead of the whole run, so
@@ -186,10 +185,10 @@ namespace AionDPS.Ui
         // When on, the target panel swaps the boss HP bar for each source player's own damage taken —
         // the "it's on me" accountability view.
         private bool _showDamageTaken;
-        /// <summary>Avoided-incident decisions, a bounded accumulator like <see cref="Death"/>
-        /// events — feeds the Dodges/Blocks/Parries Details tabs. Cleared on NewSession.</summary>
+        /// <summary>Avoided-incident decisions, kept beside the damage events
+        /// and saved with a session. Cleared by ClearDamageData.</summary>
         private readonly List<AvoidEvent> _avoids = new();
-        /// <summary>Kill note decisions — who killed whom. Powers the Kills column. Cleared on NewSession.</summary>
+        /// <summary>Kill note decisions — who killed whom. Read by the fight recorder and saved with a session. Cleared by ClearDamageData.</summary>
         private readonly List<KillEvent> _kills = new();
         private readonly List<ConsumableEvent> _consumables = new();
         private readonly Dictionary<int, FightParticipant> _historyParticipantStats = new();
