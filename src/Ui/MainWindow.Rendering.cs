@@ -198,7 +198,7 @@ public partial class MainWindow
         var directory = _source?.Entities as Aion2EntityDirectory;
         var localPlayerId = directory?.LocalPlayerId is >= 0 and var playerId ? (int?)playerId : null;
 
-        // PvP das Abyssalzone
+        // Abyss zone PvP
         if (active && !wasActive)
         {
             _abyssModeBeforePvp = _pvpOnly;
