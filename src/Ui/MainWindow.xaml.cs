@@ -119,11 +119,11 @@ namespace AionDPS.Ui
         private bool _overlayCombatPresentationInitialized;
         private bool _overlayCombatActive;
         // Manual toggle for compact-mode collapse; null defers to the
-        // auto-collapse rule (CompactOverlayMinimizedWhenIdle). Any
-        // position change by the user resets this to null.
+        // auto-collapse rule (ResolveCompactOverlayCollapsed). Any
+        // change of the combat state resets this to null.
         private bool? _compactOverlayManualCollapsed;
-        // Tracks the most recent moment combat was "live" (CombatActive,
-        // ActiveWindow phase, or auto-locked target with non-zero DPS).
+        // Tracks the most recent shown hit that involved a group or
+        // corps member.
         // Used by the auto-collapse idle timer + by the overlay-fade
         // state machine.
         private DateTime? _lastCompactOverlayCombatActivity;
@@ -151,8 +151,8 @@ namespace AionDPS.Ui
         private readonly List<(int TargetId, string Name)> _mobBossEntries = new();
         private bool _mobBossFilterNeedsRebuild;
         private ComboBoxItem? _mobBossAllItem;
-        // Cached "All" entry content/tag so RebuildMobBossFilterNow can restore it
-        // without retaining a preview-bound RunTitleDisplay across rebuilds.
+        // Cached "All" entry content/tag so ApplyMobBossSearchFilter can restore it,
+        // with its localized content binding, each time it rebuilds the list.
         private readonly object _mobBossAllContent;
         private readonly BindingBase _mobBossAllContentBinding;
         private readonly object _mobBossAllTag;
