@@ -521,7 +521,7 @@ public partial class MainWindow : Window
         _contentCompletionDelayTimer = new DispatcherTimer { Interval = Deaths.BlowWindow };
         _contentCompletionHideTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
         // Silent update checks at the dashboard's automatic interval.
-        _updateTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(5) };
+        _updateTimer = new DispatcherTimer { Interval = DashboardWindow.AutomaticUpdateCheckInterval };
         _updateTimer.Tick += (_, _) => _ = RunUpdateCheck(false);
         if (!Headless) _updateTimer.Start();
         _pollTimer.Tick += OnPollTimerTick;
