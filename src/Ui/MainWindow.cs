@@ -255,7 +255,7 @@ public partial class MainWindow : Window
             }
             if (_contentCounterDecoder.Accept(frame))
             {
-                if (frame.Opcode is 0x0191 or 0x0240)
+                if (frame.Opcode is Aion2.Research.FieldBossDecoder.Opcode or 0x0240)
                     ObserveLiveMap(_contentCounterDecoder.State.CurrentMapId, frame.Timestamp);
                 _lastContentCounterObservedAtUtc = frame.Timestamp.ToUniversalTime();
                 // Counters reach the display state only when the confirmed character is the one
