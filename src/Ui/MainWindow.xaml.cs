@@ -182,7 +182,7 @@ namespace AionDPS.Ui
         /// the deaths header can say over what span they happened. Null outside Taken mode.
         /// </summary>
         private (DateTime From, DateTime To)? _takenSpan;
-        // When on, the target panel swaps the boss HP bar for each source player's own damage taken —
+        // When on, each row shows the damage its player took in the Recebido column —
         // the "it's on me" accountability view.
         private bool _showDamageTaken;
         /// <summary>Avoided-incident decisions, kept beside the damage events
@@ -197,7 +197,7 @@ namespace AionDPS.Ui
         private FightHistoryWindow? _fightHistoryWindow;
         // Opt-in: off by default so ordinary play doesn't pile up an ever-growing
         // history.db (flows may contain player payload text). See MeterSettings.
-        // User-toggled checkbox in the File menu; persisted via MeterSettings.
+        // User-toggled checkbox in the settings window; persisted via MeterSettings.
         private bool _recordFightHistory;
         private bool _historyMode;
         private AionDPS.Ui.TrayIcon? _trayIcon;
