@@ -117,7 +117,7 @@ public partial class ContentTrackerOverlayWindow : Window
         long abyssDailyCap = state.DailyAbyssPointsCap ?? 1_000_000;
         SetCounter(DailyKinahValueText, state.DailyKinahEarned, DailyKinahCap);
         SetCounter(DailyAbyssValueText, state.DailyAbyssPointsEarned, abyssDailyCap);
-        SetCounter(NightmareAttemptsDot, NightmareAttemptsValueText, state.NightmareAttemptsRemaining, DailyDungeonEntryCap, countsDown: true);
+        SetCounter(NightmareAttemptsDot, NightmareAttemptsValueText, state.NightmareAttemptsRemaining, ContentCounterDecoder.NightmareAttemptCap, countsDown: true);
         SetCounter(DailyDungeonDot, DailyDungeonValueText, state.DailyDungeonEntriesRemaining, DailyDungeonEntryCap, countsDown: true);
         SetCounter(SupplyUrgentDot, SupplyUrgentValueText, state.SupplyUrgentCompleted, state.SupplyUrgentTotal ?? 10);
         UpdateOdyleDisplay(state);
