@@ -450,7 +450,7 @@ public partial class DashboardWindow
         }
         // Only the Abyss maps 20, 22 and 23 fall back to the event schedule; a dead boss elsewhere
         // with no reported time gets no return time.
-        if (mapId != 20 && mapId is not 22 and not 23) return null;
+        if (!FieldBossIsAbyss(mapId)) return null;
         var eventId = AbyssScheduleEventId(reading.Id);
         var scheduledEvent = eventId is null ? null : EventSchedule.Events.FirstOrDefault(item => item.Id == eventId);
         if (scheduledEvent is null) return null;

@@ -48,8 +48,8 @@ public partial class DashboardWindow : Window
                 Id = reading.Id,
                 MapId = item.MapId,
                 Name = $"Chefe de campo #{reading.Id}",
-                Map = item.MapId switch { 20 => "Abismo Inferior", 22 => "Abismo Médio", 23 => "Abismo Superior", 1010 => "Verteron", 1110 => "Altgard", _ => $"Mapa {item.MapId:N0}" },
-                Tag = item.MapId is 20 or >= 22 and <= 23 ? "Abismo" : ""
+                Map = FieldBossMapName(item.MapId),
+                Tag = FieldBossIsAbyss(item.MapId) ? "Abismo" : ""
             };
             var now = DateTimeOffset.UtcNow;
             // The upcoming alert is keyed by the return time in Unix milliseconds. Storing it
