@@ -409,8 +409,8 @@ public partial class DashboardWindow
         // A missing player count defaults to 6 and is clamped to the range 1–48.
         settings.MaxPlayersDisplayed = Math.Clamp(command.Int32("maxPlayers") ?? 6, 1, 48);
         settings.RecordFightHistory = command.Boolean("recordHistory") ?? false;
-        // The fields from here down are fixed values, not read from the command, so every save
-        // overwrites them.
+        // Boss HP, the auto-reset delay, the overlay style, the regions, the language and the dark
+        // mode below are fixed values, not read from the command, so every save overwrites them.
         settings.ShowBossHp = true;
         settings.AutoResetEnabled = command.Boolean("autoReset") ?? false;
         settings.AutoResetSeconds = 10;

@@ -101,8 +101,9 @@ public partial class DashboardWindow : Window
         s.MaxPlayersDisplayed = int.TryParse((SettingsPlayerLimit.SelectedItem as ComboBoxItem)?.Tag as string, out var maxPlayers) ? maxPlayers : 6;
         s.ShowPing = SettingsShowPing.IsChecked == true;
         s.ShowTotalDps = SettingsShowTotalDps.IsChecked == true;
-        // These values are fixed on every save and are not read from the form, so whatever was
-        // stored before is overwritten.
+        // Boss HP, the auto-reset delay, the overlay style, the regions and the language below are
+        // fixed on every save and not read from the form, so whatever was stored before is
+        // overwritten.
         s.ShowBossHp = true;
         s.AutoResetEnabled = SettingsAutoReset.IsChecked == true;
         s.AutoResetSeconds = 10;
