@@ -374,9 +374,9 @@ public partial class DashboardWindow : Window
             var characters = _meter.GetCharacterChecklistSnapshots().Select(snapshot => (object)new
             {
                 snapshot.Name,
-                ClassCode = snapshot.ClassCode,
+                snapshot.ClassCode,
                 snapshot.Level,
-                ServerId = snapshot.ServerId,
+                snapshot.ServerId,
                 snapshot.ItemLevel,
                 snapshot.CombatPower,
                 snapshot.LastSeenAtUtc,
@@ -403,7 +403,7 @@ public partial class DashboardWindow : Window
             var battles = recent.Select(fight => new
             {
                 fight.Id, fight.Game, fight.ServerName, fight.StartedAt, fight.EndedAt, fight.TargetName, fight.Kind,
-                TotalDamage = fight.TotalDamage, fight.ParticipantCount, fight.SelfName,
+                fight.TotalDamage, fight.ParticipantCount, fight.SelfName,
                 fight.InstanceName, fight.ContentType, Analysis = analyses.GetValueOrDefault(fight.Id)
             }).ToArray();
             // Battles and preferences are always synced, even when the list is empty, so the
