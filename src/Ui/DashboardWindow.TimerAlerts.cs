@@ -141,7 +141,7 @@ public partial class DashboardWindow
     public void ShowLiveCombatPage()
     {
         SelectPage(LiveCombatContent, LiveNavButton);
-        // Refreshes with false as soon as the page is shown.
+        // The status is refreshed as soon as the page is shown, without adding a DPS sample.
         RefreshLiveMetrics(false);
     }
 
