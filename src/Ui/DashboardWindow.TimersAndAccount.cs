@@ -48,8 +48,8 @@ public partial class DashboardWindow : Window
                 Id = reading.Id,
                 MapId = item.MapId,
                 Name = $"Chefe de campo #{reading.Id}",
-                Map = item.MapId switch { 20 => "Abismo Inferior", 22 => "Abismo Médio", 23 => "Abismo Superior", 1010 => "Verteron", 1110 => "Altgard", _ => $"Mapa {item.MapId:N0}" },
-                Tag = item.MapId is 20 or >= 22 and <= 23 ? "Abismo" : ""
+                Map = FieldBossMapName(item.MapId),
+                Tag = FieldBossIsAbyss(item.MapId) ? "Abismo" : ""
             };
             var now = DateTimeOffset.UtcNow;
             // The upcoming alert is keyed by the return time in Unix milliseconds. Storing it
@@ -374,9 +374,9 @@ public partial class DashboardWindow : Window
             var characters = _meter.GetCharacterChecklistSnapshots().Select(snapshot => (object)new
             {
                 snapshot.Name,
-                ClassCode = snapshot.ClassCode,
+                snapshot.ClassCode,
                 snapshot.Level,
-                ServerId = snapshot.ServerId,
+                snapshot.ServerId,
                 snapshot.ItemLevel,
                 snapshot.CombatPower,
                 snapshot.LastSeenAtUtc,
@@ -403,7 +403,7 @@ public partial class DashboardWindow : Window
             var battles = recent.Select(fight => new
             {
                 fight.Id, fight.Game, fight.ServerName, fight.StartedAt, fight.EndedAt, fight.TargetName, fight.Kind,
-                TotalDamage = fight.TotalDamage, fight.ParticipantCount, fight.SelfName,
+                fight.TotalDamage, fight.ParticipantCount, fight.SelfName,
                 fight.InstanceName, fight.ContentType, Analysis = analyses.GetValueOrDefault(fight.Id)
             }).ToArray();
             // Battles and preferences are always synced, even when the list is empty, so the
