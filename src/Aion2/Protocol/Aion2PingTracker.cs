@@ -92,7 +92,7 @@ internal sealed class Aion2PingTracker
         if (data.IndexOf(foreground) >= 0 || data.IndexOf(background) >= 0) return true;
 
         var offset = 0;
-        var sawPacket = false;
+        var sawPingLength = false;
         while (offset < data.Length)
         {
             if (!TryReadVarint(data, offset, out var declaredLength, out var bytesRead)) return false;
@@ -100,10 +100,10 @@ internal sealed class Aion2PingTracker
             // bytes; any non-positive or overrunning length rejects the whole payload.
             var packetLength = declaredLength - 3;
             if (packetLength <= 0 || offset + packetLength > data.Length) return false;
-            sawPacket |= packetLength is 12 or 13;
+            sawPingLength |= packetLength is 12 or 13;
             offset += packetLength;
         }
-        return sawPacket;
+        return sawPingLength;
     }
 
     private static bool TryReadVarint(ReadOnlySpan<byte> data, int offset, out int value, out int bytes)
