@@ -93,8 +93,8 @@ public static class Aion2BossCatalog
         var type = info.ContentType.ToLowerInvariant();
         // Sanctuary and ascension take the masculine ending, every other type the feminine one, to
         // agree with the Portuguese label from ContentTypeDisplay.
-        var gender = type is "sanctuary" or "ascension" ? "finalizado!" : "finalizada!";
-        return $"{info.ContentTypeDisplay} {info.Instance} {gender}";
+        var finished = type is "sanctuary" or "ascension" ? "finalizado!" : "finalizada!";
+        return $"{info.ContentTypeDisplay} {info.Instance} {finished}";
     }
 
     private static IReadOnlyDictionary<int, BossInfo> Load()
