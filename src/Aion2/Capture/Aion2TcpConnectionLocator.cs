@@ -155,7 +155,7 @@ internal sealed class Aion2TcpConnectionLocator
     }
 
     /// <summary>
-    /// Returns the given PIDs that own at least one such established connection.
+    /// Returns the given PIDs that own at least one established connection with a remote endpoint.
     /// </summary>
     internal static HashSet<int> ReadEstablishedOwners(IReadOnlySet<int> pids)
     {
