@@ -13,7 +13,7 @@ public sealed class LocExtension : System.Windows.Markup.MarkupExtension
     public override object ProvideValue(IServiceProvider serviceProvider)
         => new System.Windows.Data.Binding("[" + Key + "]")
         {
-            Source = AionDPS.Ui.LocalizationManager.Instance,
+            Source = LocalizationManager.Instance,
             Mode = System.Windows.Data.BindingMode.OneWay,
         }.ProvideValue(serviceProvider);
 }
