@@ -311,10 +311,10 @@ namespace AionDPS.Aion2.Research
         {
             if (ServerRawCounters.TryGetValue(ContentCounterDecoder.DailyDungeonUsedCounterId, out var dailyDungeonUsed))
             {
-                var restorations = checked((int)(dailyDungeonUsed.Count ?? 0));
+                var used = checked((int)(dailyDungeonUsed.Count ?? 0));
                 // Example: a Count of 3 gives 14 - 3 = 11 entries. A Count above 14 clamps to 0. A
                 // missing Count reads as 0 and gives 14.
-                DailyDungeonEntriesRemaining = Math.Clamp(ContentCounterDecoder.DailyDungeonEntryCap - restorations, 0, ContentCounterDecoder.DailyDungeonEntryCap);
+                DailyDungeonEntriesRemaining = Math.Clamp(ContentCounterDecoder.DailyDungeonEntryCap - used, 0, ContentCounterDecoder.DailyDungeonEntryCap);
             }
             else if (NightmareTickets is not null)
             {
