@@ -25,9 +25,9 @@ public sealed partial class ContentCounterDecoder
 
     private static readonly HashSet<uint> ServerScopedCounterIds =
     [
-        1,
-        8,
-        15,
+        ShugoFestivalKeysCounterId,
+        DimensionalInvasionKeysCounterId,
+        DailyDungeonUsedCounterId,
         101,
         60000009,
         72046048,
