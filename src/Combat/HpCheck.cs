@@ -104,7 +104,7 @@ public static class HpCheck
         return new HpCheckResult(lost, counted, killed, highest, runTotal, overkill, verdict, shieldedInHits, healedInHits);
     }
 
-    /// <summary>Bar readings further apart than this mark a frozen gap.</summary>
+    /// <summary>Bar readings at least this far apart mark a frozen gap.</summary>
     public static readonly TimeSpan FrozenGap = TimeSpan.FromSeconds(3);
 
     /// <summary>
