@@ -3,8 +3,8 @@ using System.Windows;
 namespace AionDPS.Combat;
 
 /// <summary>
-/// A single combat log row buffered during the grace window.
-/// Emitted to callers once the owning action closes (direct hits AND ticks).
+/// One hit or heal decoded from the game's traffic; a tick of damage or healing over time
+/// is an event of its own (IsTick).
 /// </summary>
 public readonly record struct DamageEvent(
     DateTime   Timestamp,
@@ -21,7 +21,7 @@ public readonly record struct DamageEvent(
 );
 
 /// <summary>
-/// A detected death in the character's log. <paramref name="KillingBlow"/> is
+/// A death found in a player's HP readings. <paramref name="KillingBlow"/> is
 /// the last hit the player took within the 3-second attribution window before
 /// the HP dropped to 0; null if no hit was observed in the window.
 /// </summary>
