@@ -28,7 +28,7 @@ public sealed record FightSummary(
     string? PvpKind = null,
     // Deaths on our side during this fight. 0 for older rows.
     int TotalDeaths = 0,
-    // Spiritstones earned in this fight. 0 for older rows.
+    // Resurrection spiritstones used in this fight. 0 for older rows.
     int TotalSpiritstones = 0)
 {
     /// <summary>Classes of the fight's participants, filled in when the fight is read back from the history.</summary>
