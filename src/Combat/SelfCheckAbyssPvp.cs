@@ -64,7 +64,7 @@ internal static class SelfCheckAbyssPvp
         bool leavePve = !MainWindow.ResolveAbyssActive(null, 1);
 
         // Combate de que o jogador participa: o último alvo decide entre mobs e PvP.
-        var lightSolo = new HashSet<int> { 10 };
+        var ownSide = new HashSet<int> { 10 };
         var soloDamage = new[] { new DamageEvent(t0, 10, 900, 1_000, false) };
         var soloMob = new[] { new DamageEvent(t0, 10, 21, 1_000, false) };
         var mixed = new[]
@@ -80,11 +80,11 @@ internal static class SelfCheckAbyssPvp
         // The latest event's target decides the kind: in mixed the last hit is on 900 (not a
         // player), so Mobs; reversing the order makes 21 last, so Pvp.
         bool combatClassification =
-            MainWindow.ClassifyAbyssCombat(soloDamage, lightSolo, IsPlayer) == MainWindow.AbyssCombatKind.Mobs &&
-            MainWindow.ClassifyAbyssCombat(soloMob, lightSolo, IsPlayer) == MainWindow.AbyssCombatKind.Pvp &&
-            MainWindow.ClassifyAbyssCombat(mixed, lightSolo, IsPlayer) == MainWindow.AbyssCombatKind.Mobs &&
-            MainWindow.ClassifyAbyssCombat(reversedMixed, lightSolo, IsPlayer) == MainWindow.AbyssCombatKind.Pvp &&
-            MainWindow.ClassifyAbyssCombat([], lightSolo, IsPlayer) == MainWindow.AbyssCombatKind.None;
+            MainWindow.ClassifyAbyssCombat(soloDamage, ownSide, IsPlayer) == MainWindow.AbyssCombatKind.Mobs &&
+            MainWindow.ClassifyAbyssCombat(soloMob, ownSide, IsPlayer) == MainWindow.AbyssCombatKind.Pvp &&
+            MainWindow.ClassifyAbyssCombat(mixed, ownSide, IsPlayer) == MainWindow.AbyssCombatKind.Mobs &&
+            MainWindow.ClassifyAbyssCombat(reversedMixed, ownSide, IsPlayer) == MainWindow.AbyssCombatKind.Pvp &&
+            MainWindow.ClassifyAbyssCombat([], ownSide, IsPlayer) == MainWindow.AbyssCombatKind.None;
 
         // Com o filtro ativo, só segue alvos atingidos pelo jogador local.
         var decoyTurn = new[]
