@@ -58,8 +58,8 @@ internal static class SelfCheckAbyssPvp
         // Entrada, presença, regresso e saída do Abismo.
         bool enterHasPve = !MainWindow.ResolveAbyssActive(false, 20);
         bool presentPve = MainWindow.ResolveAbyssActive(true, 1);
-        // A null zone flag keeps the prior state only when the other argument does not say the
-        // player left; returnPve depends on presentPve being true first.
+        // A null zone flag leaves the map id to decide (20 is an Abyss map, 1 is not);
+        // returnPve depends on presentPve being true first.
         bool returnPve = presentPve && MainWindow.ResolveAbyssActive(null, 20);
         bool leavePve = !MainWindow.ResolveAbyssActive(null, 1);
 
