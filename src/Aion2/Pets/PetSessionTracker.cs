@@ -1,6 +1,6 @@
 namespace AionDPS.Aion2.Pets;
 
-/// <summary>One monster confirmed by the protocol after this session's baseline.</summary>
+/// <summary>One soul gain or level change of a pet, confirmed by the protocol after this session's baseline.</summary>
 public sealed class PetSoulEvent
 {
     public int PetId { get; set; }

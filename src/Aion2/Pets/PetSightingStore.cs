@@ -14,7 +14,7 @@ public sealed class PetSourceSighting
     public DateTime LastSeenAtUtc { get; set; }
 }
 
-/// <summary>Persistent per-machine map sightings for otherwise invisible pet roots.</summary>
+/// <summary>Persistent per-machine map sightings of otherwise invisible pet source monsters.</summary>
 public static class PetSightingStore
 {
     private static readonly object Gate = new();
