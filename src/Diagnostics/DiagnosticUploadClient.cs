@@ -28,11 +28,11 @@ public static class DiagnosticUploadClient
             var json = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
             var config = JsonSerializer.Deserialize<ServiceConfiguration>(
                 await File.ReadAllTextAsync(configPath, token), json);
-            var protectedToken = await File.ReadAllBytesAsync(sessionPath, token);
+            var protectedSession = await File.ReadAllBytesAsync(sessionPath, token);
             // CurrentUser scope means only the same Windows account that saved the session can
             // read it.
-            var tokenBytes = ProtectedData.Unprotect(protectedToken, AccountService.Entropy, DataProtectionScope.CurrentUser);
-            var session = JsonSerializer.Deserialize<AccountSession>(tokenBytes, json);
+            var sessionBytes = ProtectedData.Unprotect(protectedSession, AccountService.Entropy, DataProtectionScope.CurrentUser);
+            var session = JsonSerializer.Deserialize<AccountSession>(sessionBytes, json);
             // A missing or relative BaseUrl is reported as an expired session, the same as a null
             // or past-expiry token.
             if (!Uri.TryCreate(config?.BaseUrl, UriKind.Absolute, out var baseUrl) ||
