@@ -58,13 +58,13 @@ internal static class SelfCheckAbyssPvp
         // Entrada, presença, regresso e saída do Abismo.
         bool enterHasPve = !MainWindow.ResolveAbyssActive(false, 20);
         bool presentPve = MainWindow.ResolveAbyssActive(true, 1);
-        // A null zone flag keeps the prior state only when the other argument does not say the
-        // player left; returnPve depends on presentPve being true first.
+        // A null zone flag leaves the map id to decide (20 is an Abyss map, 1 is not);
+        // returnPve depends on presentPve being true first.
         bool returnPve = presentPve && MainWindow.ResolveAbyssActive(null, 20);
         bool leavePve = !MainWindow.ResolveAbyssActive(null, 1);
 
         // Combate de que o jogador participa: o último alvo decide entre mobs e PvP.
-        var lightSolo = new HashSet<int> { 10 };
+        var ownSide = new HashSet<int> { 10 };
         var soloDamage = new[] { new DamageEvent(t0, 10, 900, 1_000, false) };
         var soloMob = new[] { new DamageEvent(t0, 10, 21, 1_000, false) };
         var mixed = new[]
@@ -80,11 +80,11 @@ internal static class SelfCheckAbyssPvp
         // The latest event's target decides the kind: in mixed the last hit is on 900 (not a
         // player), so Mobs; reversing the order makes 21 last, so Pvp.
         bool combatClassification =
-            MainWindow.ClassifyAbyssCombat(soloDamage, lightSolo, IsPlayer) == MainWindow.AbyssCombatKind.Mobs &&
-            MainWindow.ClassifyAbyssCombat(soloMob, lightSolo, IsPlayer) == MainWindow.AbyssCombatKind.Pvp &&
-            MainWindow.ClassifyAbyssCombat(mixed, lightSolo, IsPlayer) == MainWindow.AbyssCombatKind.Mobs &&
-            MainWindow.ClassifyAbyssCombat(reversedMixed, lightSolo, IsPlayer) == MainWindow.AbyssCombatKind.Pvp &&
-            MainWindow.ClassifyAbyssCombat([], lightSolo, IsPlayer) == MainWindow.AbyssCombatKind.None;
+            MainWindow.ClassifyAbyssCombat(soloDamage, ownSide, IsPlayer) == MainWindow.AbyssCombatKind.Mobs &&
+            MainWindow.ClassifyAbyssCombat(soloMob, ownSide, IsPlayer) == MainWindow.AbyssCombatKind.Pvp &&
+            MainWindow.ClassifyAbyssCombat(mixed, ownSide, IsPlayer) == MainWindow.AbyssCombatKind.Mobs &&
+            MainWindow.ClassifyAbyssCombat(reversedMixed, ownSide, IsPlayer) == MainWindow.AbyssCombatKind.Pvp &&
+            MainWindow.ClassifyAbyssCombat([], ownSide, IsPlayer) == MainWindow.AbyssCombatKind.None;
 
         // Com o filtro ativo, só segue alvos atingidos pelo jogador local.
         var decoyTurn = new[]
