@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using AionDPS.Ui;
 
@@ -89,12 +88,8 @@ public sealed class LauncherTests
     [Fact]
     public async Task ObsServerServesTheDpsPageFromTheLiveState()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var preferred = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
         using var server = new ObsOverlayServer(path => Task.FromResult(ObsOverlayPages.Render(path, ObsState)));
-        var port = server.Start(preferred);
+        var port = server.Start(UiTests.FreeLoopbackPort());
         using var http = new HttpClient();
 
         using var response = await http.GetAsync($"http://127.0.0.1:{port}/dps");

@@ -271,4 +271,22 @@ public sealed class PetsTests : IDisposable
         Assert.Equal(0, elsewhere.RootElement.GetProperty("monsters").GetArrayLength());
         Assert.Equal(JsonValueKind.Null, elsewhere.RootElement.GetProperty("player").ValueKind);
     }
+
+    [Fact]
+    public void OldPetCacheMovesOnceToTheSavedCharacter()
+    {
+        var path = TempFile("pet-collection.json");
+        var observed = new DateTime(2026, 11, 10, 20, 0, 0, DateTimeKind.Utc);
+        var cached = new PetCollectionState { ObservedAtUtc = observed };
+        cached.Pets[7] = new PetProgressState();
+        File.WriteAllText(path, JsonSerializer.Serialize(cached));
+        var saved = new Aion2SavedCharacter("Ana", 3, 1, 45, observed, 0, 0, [], [], []);
+
+        // A blank name cannot be stored per character, so the cache waits for a later start.
+        Assert.False(LegacyPetCollectionMigration.TryLoad(path, saved with { Name = " " }, out _, out _));
+        Assert.True(LegacyPetCollectionMigration.TryLoad(path, saved, out var state, out var at));
+        Assert.Equal([7], state.Pets.Keys);
+        Assert.Equal(observed, at);
+        Assert.False(LegacyPetCollectionMigration.TryLoad(path, saved, out _, out _));
+    }
 }

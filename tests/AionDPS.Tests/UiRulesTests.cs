@@ -1,11 +1,9 @@
-using AionDPS.Aion2;
-using AionDPS.Aion2.Pets;
 using AionDPS.Combat;
 using AionDPS.Ui;
 
 namespace AionDPS.Tests;
 
-/// <summary>The WPF-free rules the meter window rests on: the completion gate, the copied table, the Abyss rules and the old pet cache.</summary>
+/// <summary>The WPF-free rules the meter window rests on: the completion gate, the copied table and the Abyss rules.</summary>
 public sealed class UiRulesTests
 {
     private const uint Instance = 600_100;
@@ -80,31 +78,5 @@ public sealed class UiRulesTests
         Assert.Equal("\u2212 12.000", MainWindow.FormatSignedAbyssPoints(-12_000));
         Assert.Equal("0", MainWindow.FormatSignedAbyssPoints(0));
         Assert.Equal("1:02:05", MainWindow.FormatAbyssSessionDuration(new TimeSpan(1, 2, 5)));
-    }
-
-    [Fact]
-    public void OldPetCacheMovesOnceToTheSavedCharacter()
-    {
-        var folder = Directory.CreateTempSubdirectory();
-        try
-        {
-            var path = Path.Combine(folder.FullName, "pet-collection.json");
-            var observed = new DateTime(2026, 11, 10, 20, 0, 0, DateTimeKind.Utc);
-            var cached = new PetCollectionState { ObservedAtUtc = observed };
-            cached.Pets[7] = new PetProgressState();
-            File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(cached));
-            var saved = new Aion2SavedCharacter("Ana", 3, 1, 45, observed, 0, 0, [], [], []);
-
-            // A blank name cannot be stored per character, so the cache waits for a later start.
-            Assert.False(LegacyPetCollectionMigration.TryLoad(path, saved with { Name = " " }, out _, out _));
-            Assert.True(LegacyPetCollectionMigration.TryLoad(path, saved, out var state, out var at));
-            Assert.Equal([7], state.Pets.Keys);
-            Assert.Equal(observed, at);
-            Assert.False(LegacyPetCollectionMigration.TryLoad(path, saved, out _, out _));
-        }
-        finally
-        {
-            folder.Delete(true);
-        }
     }
 }

@@ -103,7 +103,7 @@ public sealed class UiTests : IDisposable
     }
 
     // A port the system just handed out and released, with the next one free as well.
-    private static int FreeLoopbackPort()
+    internal static int FreeLoopbackPort()
     {
         while (true)
         {
