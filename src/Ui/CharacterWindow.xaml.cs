@@ -45,11 +45,11 @@ public partial class CharacterWindow : Window
         ProfilePanel.Visibility = local is null ? Visibility.Collapsed : Visibility.Visible;
         if (local is null) return;
 
-        var className = _directory.ClassOf(local.CombatId) ?? Aion2SkillNames.ClassFromCode(local.ClassCode) ?? "Classe desconhecida";
+        var className = _directory.ClassOf(local.CombatId) ?? Aion2SkillNames.ClassFromCode(local.ClassCode) ?? "Desconhecida";
         var guild = _directory.GuildOf(local.CombatId);
         NameText.Text = local.Name;
         ClassText.Text = $"{className} · Nível {local.Level}" + (string.IsNullOrWhiteSpace(guild) ? "" : " · " + guild);
-        SourceText.Text = (local.Restored ? "Dados salvos em " : "Lido do jogo em ")
+        SourceText.Text = (local.Restored ? "Dados salvos em " : "Atualizado pelo jogo em ")
             + local.ReceivedAt.ToString("dd/MM/yyyy HH:mm", CultureInfo.GetCultureInfo("pt-BR"))
             + (local.ServerId > 0 ? " · " + Aion2Servers.NameOf(local.ServerId) : "");
 
@@ -62,27 +62,11 @@ public partial class CharacterWindow : Window
         var topLevel = levels.Count > 0 ? levels.Max() : 0;
         GearList.ItemsSource = gear.Select(entry => CharacterGear.Row(entry.Item, entry.Info, topLevel)).ToList();
 
-        // Only base skill ids (whole multiples of 10000) are skills; the rest are their effects.
-        var names = Aion2SkillNames.Load();
-        SkillList.ItemsSource = _directory.LocalSkills
-            .Where(skill => skill.SkillId % 10000 == 0)
-            .Select(skill => new CharacterSkillRow(
-                names.GetValueOrDefault(skill.SkillId, skill.SkillId.ToString(CultureInfo.InvariantCulture)),
-                skill.Level,
-                skill.Level > skill.BaseLevel ? $"+{skill.Level - skill.BaseLevel}" : ""))
-            .OrderByDescending(row => row.Level).ThenBy(row => row.Name)
-            .ToList();
+        SkillList.ItemsSource = DashboardWindow.CharacterSkillRows(_directory);
+        BoardList.ItemsSource = DashboardWindow.CharacterBoardRows(_directory);
 
-        var boards = _directory.LocalDaevanion
-            .Select(board => Aion2DaevanionCatalog.Summarize(board.BoardId, board.NodeIds))
-            .ToList();
-        BoardList.ItemsSource = boards.Select(summary => new CharacterBoardRow(
-            summary.Name,
-            string.Join(" · ", new[] { $"{summary.ActiveNodes} nós" }
-                .Concat(summary.Stats.OrderByDescending(pair => pair.Value).Select(pair => $"{pair.Key} +{pair.Value}")))))
-            .ToList();
-
+        var nodes = _directory.LocalDaevanion.Sum(board => Aion2DaevanionCatalog.Summarize(board.BoardId, board.NodeIds).ActiveNodes);
         SummaryText.Text = $"Nível de item médio {(levels.Count > 0 ? levels.Average() : 0):0.0} · "
-            + $"{gear.Count} itens · {boards.Sum(summary => summary.ActiveNodes)} nós de Daevanion";
+            + $"{gear.Count} itens · {nodes} nós de Daevanion";
     }
 }

@@ -19,16 +19,7 @@ public sealed class ClassIconConverter : IValueConverter
         if (value is not string className || ClassCatalog.IconFileName(className) is not { } fileName)
             return null;
         var path = Path.Combine(AppContext.BaseDirectory, "assets", "classes", "icons", fileName);
-        return Cache.GetOrAdd(fileName, _ =>
-        {
-            var bitmap = new BitmapImage();
-            bitmap.BeginInit();
-            bitmap.CacheOption = BitmapCacheOption.OnLoad; // release the file handle
-            bitmap.UriSource = new Uri(path, UriKind.Absolute);
-            bitmap.EndInit();
-            bitmap.Freeze();
-            return bitmap;
-        });
+        return Cache.GetOrAdd(fileName, _ => RaceIconConverter.LoadFrozen(path));
     }
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)

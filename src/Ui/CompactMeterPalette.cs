@@ -14,7 +14,7 @@ internal static class CompactMeterPalette
 	internal static Brush Accent(int rank) { return Accents[Math.Clamp(rank, 1, Accents.Length) - 1]; }
 	internal static Brush Border(int rank) { return Borders[Math.Clamp(rank, 1, Borders.Length) - 1]; }
 
-	private static Brush Frozen(byte r, byte g, byte b) { return Frozen(255, r, g, b); }
+	internal static Brush Frozen(byte r, byte g, byte b) { return Frozen(255, r, g, b); }
 
 	private static Brush Frozen(byte a, byte r, byte g, byte b)
 	{

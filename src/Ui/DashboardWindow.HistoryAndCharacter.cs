@@ -277,7 +277,7 @@ public partial class DashboardWindow : Window
     private async void OnShareHistoryClicked(object sender, RoutedEventArgs e)
     {
         if ((sender as Button)?.DataContext is not FightSummary row ||
-            _meter.LoadFightDetailForRow(row.Id) is not { } fight) return;
+            _meter.LoadFightHistory(row.Id) is not { } fight) return;
         var dialog = new ShareReportDialog(_meter, fight, ResolveUiLanguage()) { Owner = this };
         dialog.ShowDialog();
         // The dialog reports whether the history changed, and the list is only reloaded when it
@@ -335,28 +335,8 @@ public partial class DashboardWindow : Window
         var maxItemLevel = equipped.Where(static entry => entry.Info is not null).Select(static entry => entry.Info!.ItemLevel).DefaultIfEmpty().Max();
         // With no known items this averages a single 0, so the text shows "0.0".
         var averageItemLevel = equipped.Where(static entry => entry.Info is not null).Select(static entry => entry.Info!.ItemLevel).DefaultIfEmpty().Average();
-        var skillNames = Aion2SkillNames.Load();
-        // Only skill ids that are exact multiples of 10000 are kept. For example, 12340000 passes
-        // and 12340001 is dropped.
-        var skills = directory.LocalSkills
-            .Where(static skill => skill.SkillId % 10000 == 0)
-            .OrderByDescending(static skill => skill.Level)
-            .ThenBy(skill => skillNames.GetValueOrDefault(skill.SkillId, ""))
-            .Select(skill => new CharacterSkillRow(
-                skillNames.GetValueOrDefault(skill.SkillId, skill.SkillId.ToString()),
-                skill.Level,
-                skill.Level > skill.BaseLevel ? $"+{skill.Level - skill.BaseLevel}" : ""))
-            .ToList();
-        var boards = directory.LocalDaevanion
-            .Select(board =>
-            {
-                var summary = Aion2DaevanionCatalog.Summarize(board.BoardId, board.NodeIds);
-                // Only the two largest stat bonuses are shown. A board with no stats shows just
-                // its node count.
-                var stats = string.Join(" · ", summary.Stats.OrderByDescending(static pair => pair.Value).Take(2).Select(static pair => $"{pair.Key} +{pair.Value}"));
-                return new CharacterBoardRow(summary.Name, $"{summary.ActiveNodes} nós" + (stats.Length > 0 ? " · " + stats : ""));
-            })
-            .ToList();
+        var skills = CharacterSkillRows(directory);
+        var boards = CharacterBoardRows(directory);
 
         CharacterNameText.Text = local.Name;
         // The badge shows the first two letters of the class, so the fallback "Desconhecida"
@@ -374,4 +354,34 @@ public partial class DashboardWindow : Window
         // blank.
         CharacterBoardList.ItemsSource = boards.Count > 0 ? boards : [new CharacterBoardRow("Aguardando dados", "Entre no jogo para atualizar")];
     }
+
+    /// <summary>The local character's skills, highest level first; the character window shows the same rows.</summary>
+    internal static List<CharacterSkillRow> CharacterSkillRows(Aion2EntityDirectory directory)
+    {
+        var skillNames = Aion2SkillNames.Load();
+        // Only skill ids that are exact multiples of 10000 are kept. For example, 12340000 passes
+        // and 12340001 is dropped.
+        return directory.LocalSkills
+            .Where(static skill => skill.SkillId % 10000 == 0)
+            .OrderByDescending(static skill => skill.Level)
+            .ThenBy(skill => skillNames.GetValueOrDefault(skill.SkillId, ""))
+            .Select(skill => new CharacterSkillRow(
+                skillNames.GetValueOrDefault(skill.SkillId, skill.SkillId.ToString()),
+                skill.Level,
+                skill.Level > skill.BaseLevel ? $"+{skill.Level - skill.BaseLevel}" : ""))
+            .ToList();
+    }
+
+    /// <summary>The local character's Daevanion boards; the character window shows the same rows.</summary>
+    internal static List<CharacterBoardRow> CharacterBoardRows(Aion2EntityDirectory directory) =>
+        directory.LocalDaevanion
+            .Select(board =>
+            {
+                var summary = Aion2DaevanionCatalog.Summarize(board.BoardId, board.NodeIds);
+                // Only the two largest stat bonuses are shown. A board with no stats shows just
+                // its node count.
+                var stats = string.Join(" · ", summary.Stats.OrderByDescending(static pair => pair.Value).Take(2).Select(static pair => $"{pair.Key} +{pair.Value}"));
+                return new CharacterBoardRow(summary.Name, $"{summary.ActiveNodes} nós" + (stats.Length > 0 ? " · " + stats : ""));
+            })
+            .ToList();
 }

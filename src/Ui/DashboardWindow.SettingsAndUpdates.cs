@@ -127,7 +127,7 @@ public partial class DashboardWindow : Window
     /// <summary>
     /// Selects a setting in a combo box based on its value.
     /// </summary>
-    private static void SelectSetting(ComboBox box, string value)
+    internal static void SelectSetting(ComboBox box, string value)
     {
         // Matches the tag text case-insensitively; when no item matches, the first item is
         // selected, so the box is never left without a selection.

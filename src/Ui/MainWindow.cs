@@ -613,6 +613,5 @@ public partial class MainWindow : Window
         => _fightStore?.Query(search) ?? [];
 
     public FightDetail? LoadFightHistory(long id) => _fightStore?.Load(id);
-    public FightDetail? LoadFightDetailForRow(long id) => LoadFightHistory(id);
     public bool DeleteFightHistory(long id) => _fightStore?.Delete(id) ?? false;
 }

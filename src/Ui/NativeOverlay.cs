@@ -24,7 +24,7 @@ public sealed class NativeOverlay : IDisposable
     }
 
     /// <summary>Pushes the window above every other topmost window without activating it.</summary>
-    public static void KeepOnTop(nint hwnd)
+    public static void KeepOnTop(IntPtr hwnd)
     {
         if (hwnd == IntPtr.Zero) return;
         Win32.SetWindowPos(hwnd, Win32.HWND_TOPMOST, 0, 0, 0, 0,

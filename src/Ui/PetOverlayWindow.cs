@@ -17,8 +17,8 @@ namespace AionDPS.Ui;
 /// </summary>
 public abstract class PetOverlayWindow : Window
 {
-    private static readonly Brush LiveBrush = Frozen(97, 166, 111);
-    private static readonly Brush WaitingBrush = Frozen(224, 154, 84);
+    private static readonly Brush LiveBrush = CompactMeterPalette.Frozen(97, 166, 111);
+    private static readonly Brush WaitingBrush = CompactMeterPalette.Frozen(224, 154, 84);
 
     private NativeOverlay? _nativeOverlay;
     private bool _ownerClosing;
@@ -194,12 +194,5 @@ public abstract class PetOverlayWindow : Window
             nearest is not null,
             nearest?.DistanceMeters ?? double.MaxValue,
             item.LastObservedAtUtc);
-    }
-
-    private static Brush Frozen(byte r, byte g, byte b)
-    {
-        var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
-        brush.Freeze();
-        return brush;
     }
 }

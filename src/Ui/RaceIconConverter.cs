@@ -35,7 +35,7 @@ public sealed class RaceIconConverter : IValueConverter
         return Cache.GetOrAdd(race, _ => LoadFrozen(path));
     }
 
-    private static BitmapImage LoadFrozen(string path)
+    internal static BitmapImage LoadFrozen(string path)
     {
         var bitmap = new BitmapImage();
         bitmap.BeginInit();

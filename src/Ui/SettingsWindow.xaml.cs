@@ -24,7 +24,7 @@ public partial class SettingsWindow : Window
         AdapterBox.Items.Add(new ComboBoxItem { Content = "Todos os adaptadores", Tag = "all" });
         foreach (var adapter in CaptureAdapters.List())
             AdapterBox.Items.Add(new ComboBoxItem { Content = adapter.Label, Tag = adapter.Id });
-        Select(AdapterBox, settings.CaptureAdapterId ?? "");
+        DashboardWindow.SelectSetting(AdapterBox, settings.CaptureAdapterId ?? "");
         CharacterNameBox.Text = settings.Aion2CharacterName ?? "";
         DebugLoggingBox.IsChecked = settings.DebugLogging;
         SaveRawPacketsBox.IsChecked = settings.SaveRawPackets;
@@ -50,9 +50,9 @@ public partial class SettingsWindow : Window
                 Tag = screen.DeviceName
             });
         }
-        Select(DetailsMonitorBox, settings.DetailsMonitorDevice);
+        DashboardWindow.SelectSetting(DetailsMonitorBox, settings.DetailsMonitorDevice);
 
-        Select(ThemeBox, settings.Theme);
+        DashboardWindow.SelectSetting(ThemeBox, settings.Theme);
         FontSizeBox.Text = settings.FontSize.ToString(CultureInfo.CurrentCulture);
 
         RecordHistoryBox.IsChecked = settings.RecordFightHistory;
@@ -65,14 +65,6 @@ public partial class SettingsWindow : Window
         HotkeyClearBox.Text = settings.HotkeyClear;
         HotkeyUploadBossBox.Text = settings.HotkeyUploadBoss;
         HotkeyModeBox.Text = settings.HotkeyMode;
-    }
-
-    /// <summary>Selects the item whose tag matches; an unknown value selects the first item.</summary>
-    private static void Select(ComboBox box, string value)
-    {
-        box.SelectedItem = box.Items.Cast<ComboBoxItem>()
-            .FirstOrDefault(item => string.Equals(item.Tag as string, value, StringComparison.OrdinalIgnoreCase))
-            ?? box.Items[0];
     }
 
     private static string SelectedTag(ComboBox box) => (box.SelectedItem as ComboBoxItem)?.Tag as string ?? "";

@@ -64,8 +64,8 @@ public sealed record ProfileUpload(
 
 /// <summary>
 /// One character of a profiles upload. The roster sends its public summary (PublicJson and the
-/// figures beside it); the fight roster sends the full loadout (Faction, Guild, Profile) through
-/// the second constructor. Exposed marks the uploader's own character.
+/// figures beside it); the second constructor carries the full loadout (Faction, Guild, Profile),
+/// as MainWindow.AddRosterParticipant builds it. Exposed marks the uploader's own character.
 /// </summary>
 public sealed record ProfileParticipantUpload(
     string Name,

@@ -8,7 +8,6 @@ const state = {
     account: null, home: null, live: null, history: [], fight: null, character: null,
     pets: null, timers: null, settings: null, system: null
 };
-let currentPage = "home";
 let commandSequence = 0;
 const pendingReplies = new Map();
 let share = null;
@@ -21,7 +20,6 @@ function send(type, payload, onReply) {
     const id = "c" + (++commandSequence);
     if (onReply) pendingReplies.set(id, onReply);
     if (webview) webview.postMessage({ id, type, payload: payload || {} });
-    return id;
 }
 
 // Builds an element; text is always set as text, never parsed as markup.
@@ -102,7 +100,6 @@ function toast(message, ok) {
 // ---------- Pages ----------
 
 function showPage(page) {
-    currentPage = page;
     for (const view of document.querySelectorAll(".view")) view.classList.toggle("active", view.id === "view-" + page);
     for (const item of document.querySelectorAll("#sidebar [data-page]")) item.classList.toggle("active", item.dataset.page === page);
     send("app.page", { page });
